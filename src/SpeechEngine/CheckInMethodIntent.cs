@@ -1,0 +1,13 @@
+namespace SalonCheckin.SpeechEngine;
+
+/// <summary>
+/// Start is the neutral value, used before any check-in method has been chosen.
+/// </summary>
+public enum CheckInMethodIntent
+{
+    Name,
+    Phone,
+    Qr,
+    Voice,
+    Start
+}

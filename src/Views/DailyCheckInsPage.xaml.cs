@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace SalonCheckin.Views;
+
+public partial class DailyCheckInsPage : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; the markup declares no elements.
+    /// </summary>
+    public DailyCheckInsPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,15 @@
+using System.Windows.Controls;
+
+namespace SalonCheckin.Views
+{
+    public partial class ServiceSelectionPage : UserControl
+    {
+        /// <summary>
+        /// Code-behind only loads the XAML; the page holds no logic here.
+        /// </summary>
+        public ServiceSelectionPage()
+        {
+            InitializeComponent();
+        }
+    }
+}

@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+
+namespace SalonCheckin.Views;
+
+public partial class UpsellManagementPage : UserControl
+{
+    /// <summary>
+    /// Code-behind only loads the XAML; the page holds no logic here.
+    /// </summary>
+    public UpsellManagementPage()
+    {
+        InitializeComponent();
+    }
+}

@@ -1,0 +1,263 @@
+using System.Text.RegularExpressions;
+using System.Windows;
+using Microsoft.Extensions.DependencyInjection;
+using SalonCheckin.Helpers;
+using SalonCheckin.QrScanner;
+using SalonCheckin.Services.Interfaces;
+using SalonCheckin.State;
+using SalonCheckin.ViewModels;
+
+namespace SalonCheckin.VoiceCommands;
+
+/// <summary>
+/// Active listening: recognizes mobile / QR check-in commands and activates the unified QR scanner.
+/// </summary>
+public sealed class MobileQrVoiceCommandHandler
+{
+    /// <summary>
+    /// One process-wide handler; its speech subscription is made by Start and removed by Stop.
+    /// </summary>
+    public static MobileQrVoiceCommandHandler Instance { get; } = new();
+
+    /// <summary>Extra phrases for the listening vocabulary so common spoken check-in requests are recognized.</summary>
+    private static readonly string[] VocabularyPhrases =
+    {
+        "I want to check in by mobile",
+        "I want to check in by mobile QR code",
+        "I want to check in by QR",
+        "mobile check-in",
+        "mobile check in",
+        "scan my QR",
+        "scan my QR code",
+        "scan my mobile QR code",
+        "QR check-in",
+        "QR code check-in",
+        "check in with QR",
+        "check in by QR",
+        "check in by mobile",
+    };
+
+    private ISpeechService? _speechService;
+    private SpeechViewModel? _speechUi;
+    private AppStateViewModel? _app;
+    private bool _started;
+    private bool _busy;
+    private DateTime _lastActivateUtc = DateTime.MinValue;
+
+    private MobileQrVoiceCommandHandler()
+    {
+    }
+
+    /// <summary>
+    /// Only marks itself started when speech and app state resolve, so a later EnsureStarted call
+    /// can retry.
+    /// </summary>
+    public void Start(IServiceProvider services)
+    {
+        if (_started)
+            return;
+
+        _speechService = services.GetService<ISpeechService>();
+        _speechUi = services.GetService<SpeechViewModel>();
+        _app = services.GetService<AppStateViewModel>();
+        if (_speechService is null || _app is null)
+            return;
+
+        _started = true;
+        _speechService.SpeechRecognized += OnSpeechRecognized;
+        try
+        {
+            // Vocabulary update failures are ignored; the recognized-speech subscription stays
+            // active.
+            _speechService.UpdateListeningVocabulary(VocabularyPhrases);
+        }
+        catch
+        {
+        }
+    }
+
+    /// <summary>
+    /// Starts the handler if it is not running yet, otherwise fills in services that were not available
+    /// when <see cref="Start"/> ran.
+    /// </summary>
+    public void EnsureStarted(IServiceProvider? services)
+    {
+        if (services is null)
+            return;
+
+        if (!_started)
+        {
+            Start(services);
+            return;
+        }
+
+        _speechUi ??= services.GetService<SpeechViewModel>();
+        _app ??= services.GetService<AppStateViewModel>();
+    }
+
+    public Task ActivateFromEngineAsync()
+    {
+        EnsureStarted(App.Services);
+        // Stamps the activation time so voice-triggered activations within the next 2.5 seconds
+        // are dropped.
+        _lastActivateUtc = DateTime.UtcNow;
+        return ActivateQrFromVoiceAsync();
+    }
+
+    public void Stop()
+    {
+        if (!_started)
+            return;
+
+        _started = false;
+        if (_speechService is not null)
+            _speechService.SpeechRecognized -= OnSpeechRecognized;
+        _speechService = null;
+        _speechUi = null;
+        _app = null;
+    }
+
+    /// <summary>
+    /// Raised by the speech service; state and timing checks run before work is marshalled to the
+    /// UI dispatcher.
+    /// </summary>
+    private void OnSpeechRecognized(object? sender, string text)
+    {
+        if (!_started || _busy)
+            return;
+
+        if (!IsQrVoiceCommand(text))
+            return;
+
+        var app = _app;
+        if (app is null)
+            return;
+
+        // QR activation is accepted only on the start, greeting and input-selection screens.
+        if (app.CurrentState is not (AppState.StartInteraction or AppState.VoiceGreeting or AppState.InputSelection))
+            return;
+
+        // Debounce: a repeated recognition within 2.5 seconds of the last activation is ignored.
+        if ((DateTime.UtcNow - _lastActivateUtc).TotalSeconds < 2.5)
+            return;
+
+        var dispatcher = Application.Current?.Dispatcher;
+        if (dispatcher is null)
+            return;
+
+        // _busy is set before dispatch and cleared in finally, so overlapping recognitions are
+        // dropped until the activation finishes.
+        _busy = true;
+        _lastActivateUtc = DateTime.UtcNow;
+        _ = dispatcher.BeginInvoke(async () =>
+        {
+            try
+            {
+                await ActivateQrFromVoiceAsync().ConfigureAwait(true);
+            }
+            finally
+            {
+                _busy = false;
+            }
+        });
+    }
+
+    private async Task ActivateQrFromVoiceAsync()
+    {
+        if (_app is not AppStateViewModel app)
+            return;
+
+        var ui = _speechUi;
+        ui?.Interrupt();
+
+        // Voice is skipped for the session, so the QR route proceeds without further spoken
+        // prompts.
+        app.Session.SkipVoice = true;
+        app.StatusMessage = "Sure. Hold your phone up to the camera, and I'll scan your QR code.";
+        if (ui is not null)
+        {
+            try
+            {
+                await ui.SpeakAsync("Sure. Hold your phone up to the camera, and I'll scan your QR code.").ConfigureAwait(true);
+            }
+            catch (OperationCanceledException)
+            {
+                // Still open scanner; speech was interrupted (e.g. TTS cancelled).
+            }
+        }
+
+        // The override service, when present, takes over scanning; otherwise the QR route is
+        // chosen and the live camera starts only if the scanner is already started.
+        if (ScanButtonOverrideService.Instance is not null)
+            ScanButtonOverrideService.Instance.ActivateUnifiedScan();
+        else
+        {
+            app.ChooseQrRoute();
+            if (UnifiedQrScanner.Instance.IsStarted)
+                UnifiedQrScanner.Instance.ActivateLiveCameraScan();
+        }
+    }
+
+    /// <summary>
+    /// Requires mobile, QR, check-in or scan wording, and rejects phone/name routing, a bare "check
+    /// in", and a bare "scan" without "code".
+    /// </summary>
+    internal static bool IsQrVoiceCommand(string? text)
+    {
+        if (string.IsNullOrWhiteSpace(text))
+            return false;
+
+        var lower = text.Trim().ToLowerInvariant();
+        if (lower.Length < 3)
+            return false;
+
+        var mentionsMobile = lower.Contains("mobile", StringComparison.Ordinal);
+        // The regex also catches "q r" spoken as separate letters.
+        var mentionsQr = lower.Contains("qr", StringComparison.Ordinal) ||
+                         Regex.IsMatch(lower, @"\bq\s*r\b");
+        var mentionsCheckIn = lower.Contains("check in", StringComparison.Ordinal) ||
+                              lower.Contains("check-in", StringComparison.Ordinal) ||
+                              lower.Contains("checkin", StringComparison.Ordinal);
+        var mentionsScan = lower.Contains("scan", StringComparison.Ordinal);
+
+        if (!mentionsMobile && !mentionsQr && !mentionsCheckIn && !mentionsScan)
+            return false;
+
+        if (LooksLikePhoneOrNameRoute(lower))
+            return false;
+
+        // Generic "check in" should not hijack name/phone routing unless QR/mobile/scan wording is present.
+        if (mentionsCheckIn && !mentionsMobile && !mentionsQr && !mentionsScan)
+            return false;
+
+        // Scan alone is ambiguous unless a code is mentioned.
+        if (mentionsScan && !mentionsMobile && !mentionsQr && !mentionsCheckIn &&
+            !lower.Contains("code", StringComparison.Ordinal))
+            return false;
+
+        return mentionsMobile || mentionsQr || mentionsScan || mentionsCheckIn;
+    }
+
+    private static bool LooksLikePhoneOrNameRoute(string lower)
+    {
+        // Explicit phone or name routing phrases always win over QR wording.
+        if (lower.Contains("by phone", StringComparison.Ordinal) ||
+            lower.Contains("by name", StringComparison.Ordinal) ||
+            lower.Contains("phone number", StringComparison.Ordinal) ||
+            lower.Contains("my name", StringComparison.Ordinal) ||
+            lower.Contains("me llamo", StringComparison.Ordinal))
+            return true;
+
+        // "phone" or "name" without any mobile or QR wording routes away, e.g. "my phone" alone is
+        // not a QR request.
+        if ((lower.Contains("phone", StringComparison.Ordinal) || lower.Contains("name", StringComparison.Ordinal)) &&
+            !lower.Contains("mobile", StringComparison.Ordinal) &&
+            !lower.Contains("qr", StringComparison.Ordinal) &&
+            !Regex.IsMatch(lower, @"\bq\s*r\b"))
+        {
+            return true;
+        }
+
+        return false;
+    }
+}

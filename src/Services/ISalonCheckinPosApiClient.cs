@@ -16,7 +16,7 @@ public interface ISalonCheckinPosApiClient
     /// <summary>
     /// Passing null for the preferred technician leaves the choice to the turn assignment.
     /// </summary>
-    Task<TurnAssignResult> AssignTechnicianAsync(
+    Task<TurnAssignResult?> AssignTechnicianAsync(
         string categoryId,
         string serviceId,
         string serviceName,

@@ -4,6 +4,7 @@ using System.Speech.Recognition;
 using System.Text.RegularExpressions;
 using Microsoft.CognitiveServices.Speech;
 using Microsoft.CognitiveServices.Speech.Audio;
+using SpeechRecognizer = Microsoft.CognitiveServices.Speech.SpeechRecognizer;
 using SalonCheckin.Configuration;
 using SalonCheckin.Models;
 using SalonCheckin.Models.Settings;

@@ -113,6 +113,8 @@ public sealed class QrSettings
     /// Prefix expected on scanned QR codes.
     /// </summary>
     public string QrPrefix { get; set; } = "MB";
+    public bool ShowClientAppDownloadQr { get; set; }
+    public string ClientAppDownloadPageUrl { get; set; } = SalonCheckin.Services.ClientAppDownloadLink.DefaultPageUrl;
 }
 
 public sealed class PrinterSettings

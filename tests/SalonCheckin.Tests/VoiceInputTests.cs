@@ -1,0 +1,54 @@
+using SalonCheckin.AppointmentVisitFlow;
+using SalonCheckin.NameDetection;
+using SalonCheckin.VoiceSanitizer;
+using Xunit;
+
+namespace SalonCheckin.Tests;
+
+public class VoiceInputTests
+{
+    [Theory]
+    [InlineData("my phone number is 555-123-4567", "5551234567")]
+    [InlineData("five five five one two three four five six seven", "5551234567")]
+    [InlineData("991234567890", "1234567890")]
+    public void SpokenPhoneNumberBecomesTenDigits(string spoken, string digits)
+    {
+        Assert.Equal(digits, PhoneSanitizer.Sanitize(spoken));
+        Assert.True(PhoneSanitizer.IsValid(digits));
+        Assert.Equal("", PhoneSanitizer.SanitizeValid("555 1234"));
+    }
+
+    [Theory]
+    [InlineData("my name is maria garcia", "Maria Garcia")]
+    [InlineData("Hi, I'm John.", "John")]
+    [InlineData("soy ana", "Ana")]
+    [InlineData("what's your name", "")]
+    public void NameIsTakenOutOfASentence(string sentence, string name) =>
+        Assert.Equal(name, NameExtractor.Extract(sentence));
+
+    [Fact]
+    public void SpokenNameMatchesAKnownNameOnlyAboveTheThreshold()
+    {
+        var known = new[] { "Mary", "Maria", "Marco" };
+        var close = NameMatcher.FindBest("marry", known);
+        Assert.True(close.Accepted);
+        Assert.Equal("Mary", close.Name);
+
+        var far = NameMatcher.FindBest("Xavier", known);
+        Assert.False(far.Accepted);
+        Assert.Equal("Xavier", far.Name);
+    }
+
+    [Theory]
+    [InlineData("yes", AppointmentReply.Yes)]
+    [InlineData("I have a 3 o'clock appointment", AppointmentReply.Yes)]
+    [InlineData("No, I have an appointment", AppointmentReply.Yes)]
+    [InlineData("no tengo cita", AppointmentReply.No)]
+    [InlineData("walk-in", AppointmentReply.No)]
+    [InlineData("Do you have an appointment today?", AppointmentReply.Unknown)]
+    public void AppointmentQuestionIsAnsweredYesOrNo(string reply, AppointmentReply expected)
+    {
+        Assert.Equal(expected, AppointmentVisitReply.Parse(reply));
+        Assert.Equal(expected != AppointmentReply.Unknown, AppointmentVisitReply.TryApply(reply, out _));
+    }
+}

@@ -32,6 +32,8 @@ public sealed class SpeechGuard
 
     public void EndMuteForSpeech() => SalonCheckin.SpeechEngine.SpeechGuard.Instance.EndMuteForSpeech();
 
+    public void ForceClearMute() => SalonCheckin.SpeechEngine.SpeechGuard.Instance.ForceClearMute();
+
     public Task SpeakAsync(SpeechViewModel speech, string line, bool resumeListening = true) =>
         SalonCheckin.SpeechEngine.SpeechGuard.Instance.SpeakAsync(speech, line, resumeListening);
 

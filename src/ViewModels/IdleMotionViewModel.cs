@@ -1,0 +1,34 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using SalonCheckin.Services.Interfaces;
+using SalonCheckin.State;
+
+namespace SalonCheckin.ViewModels;
+
+public partial class IdleMotionViewModel : PageViewModelBase
+{
+    private readonly ISettingsService _settings;
+
+    [ObservableProperty]
+    private string _brand = string.Empty;
+
+    public IdleMotionViewModel(ISettingsService settings)
+    {
+        _settings = settings;
+        Title = "Welcome";
+        Subtitle = "Tap anywhere to check in";
+        Brand = settings.Current.SalonName;
+    }
+
+    /// <summary>The salon name is read again each time, so a rename in admin shows here.</summary>
+    public override void OnPageActivated() => Brand = _settings.Current.SalonName;
+
+    [RelayCommand]
+    private void Wake()
+    {
+        App?.RecordUserActivity();
+        // Recording the tap may already have woken the kiosk; only a page still idle moves on.
+        if (App is { CurrentState: AppState.Idle or AppState.MotionDetected } app)
+            app.TransitionTo(AppState.Greeting);
+    }
+}

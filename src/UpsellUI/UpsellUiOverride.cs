@@ -58,6 +58,13 @@ public sealed class UpsellUiOverride
 
     public void Start(IServiceProvider services, Window window)
     {
+        if (_started) return;
+        _app = services.GetService(typeof(AppStateViewModel)) as AppStateViewModel;
+        if (_app is null) return;
+        _window = window;
+        _app.PropertyChanged += OnAppPropertyChanged;
+        _window.LayoutUpdated += OnLayoutUpdated;
+        _started = true;
     }
 
     public void Stop()

@@ -49,7 +49,7 @@ public partial class TechnicianManagementViewModel : PageViewModelBase
         if (keepId is null)
         {
             Status = string.Empty;
-            _ = LoadPhoneAppStaffAsync();
+            LoadPhoneAppStaffCommand.Execute(null);
         }
     }
 

@@ -12,7 +12,6 @@ using SalonCheckin.Services.Interfaces;
 using SalonCheckin.Services.Onboarding;
 using SalonCheckin.Services.Subscription;
 using SalonCheckin.State;
-using CheckinSubscriptionDisplay = SalonCheckin.Services.Subscription.CheckinSubscriptionDisplayState;
 
 namespace SalonCheckin.ViewModels;
 
@@ -359,7 +358,7 @@ public partial class SalonInfoViewModel : PageViewModelBase
         {
             SubscriptionDetailText += " · View-only until renew.";
         }
-        else if (_workspace.Checkin == CheckinSubscriptionDisplayState.UpgradeRequired)
+        else if (_workspace.Checkin == FeatureAccessMode.Denied)
         {
             SubscriptionDetailText += " · Subscribe to unlock.";
         }

@@ -36,6 +36,9 @@ public sealed class KioskSettings
     public int LanPort { get; set; } = 5283;
     /// <summary>Optional PIN gate for LAN pull; empty = no PIN.</summary>
     public string LanPin { get; set; } = "";
+    /// <summary>Front-desk server the kiosk pushes to (found by beacon when blank), and its PIN.</summary>
+    public string? DeskLanUrl { get; set; }
+    public string? DeskLanPin { get; set; }
     public PcPowerSettings PcPower { get; set; } = new();
     /// <summary>
     /// Flags are stored here; their effect is applied outside these models.

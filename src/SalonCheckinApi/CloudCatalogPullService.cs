@@ -115,12 +115,12 @@ public sealed class CloudCatalogPullService
                     s.SalonId = profile.SalonId.Trim();
 
                 // Captured before Technicians is replaced, so locally stored photos survive a pull
-                // that publishes none. ToDictionary throws on two technicians sharing an id
-                // ignoring case; that exception is swallowed by the catch and the whole pull
-                // returns false.
+                // that publishes none. Keyed by the trimmed id, as it is looked up; of two
+                // technicians sharing an id the first one's photo is kept.
                 var photosById = s.Technicians
                     .Where(t => !string.IsNullOrWhiteSpace(t.Id) && !string.IsNullOrWhiteSpace(t.PhotoPath))
-                    .ToDictionary(t => t.Id, t => t.PhotoPath, StringComparer.OrdinalIgnoreCase);
+                    .GroupBy(t => t.Id.Trim(), StringComparer.OrdinalIgnoreCase)
+                    .ToDictionary(g => g.Key, g => g.First().PhotoPath, StringComparer.OrdinalIgnoreCase);
 
                 // The previous roster is kept so a technician published without work days keeps
                 // the local schedule and day-off flag.

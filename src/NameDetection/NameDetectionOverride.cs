@@ -14,6 +14,8 @@ using SalonCheckin.State;
 using SalonCheckin.TicketFlow;
 using SalonCheckin.VoiceSanitizer;
 using SalonCheckin.ViewModels;
+using NameSanitizer = SalonCheckin.SpeechEngine.Sanitizers.NameSanitizer;
+using PhoneSanitizer = SalonCheckin.VoiceSanitizer.PhoneSanitizer;
 using System;
 using System.Net.Http;
 using System.Threading.Tasks;

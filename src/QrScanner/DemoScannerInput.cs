@@ -21,10 +21,10 @@ public sealed class DemoScannerInput
         if (scanner == null) return null;
 
         return scanner.CreateDemoPayload(
-            clientId: "5551234567",
-            clientName: "Jane Doe",
-            serviceId: string.Empty,
-            ticketId: string.Empty);
+            phone: SimplePhoneNameQrDefaults.DemoPhone,
+            name: SimplePhoneNameQrDefaults.DemoName,
+            clientId: string.Empty,
+            signingSecret: (services.GetService(typeof(Configuration.QrCheckInOptions)) as Configuration.QrCheckInOptions)?.SigningSecret ?? string.Empty);
     }
 
     public bool TryEmit(IServiceProvider services)

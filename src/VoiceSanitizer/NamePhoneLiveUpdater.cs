@@ -10,6 +10,8 @@ using SalonCheckin.Services.Interfaces;
 using SalonCheckin.SpeechEngine;
 using SalonCheckin.State;
 using SalonCheckin.ViewModels;
+using NameExtractor = SalonCheckin.NameDetection.NameExtractor;
+using SpeechGuard = SalonCheckin.SpeechEngine.SpeechGuard;
 
 namespace SalonCheckin.VoiceSanitizer;
 
@@ -203,7 +205,7 @@ public sealed class NamePhoneLiveUpdater
         if (NameExtractor.LooksLikeKioskPrompt(text))
             return;
 
-        if (AudioFilter.IsTextEcho(text, speech?.LastSpoken) || !AudioFilter.ShouldAcceptRecognizedText(text, speech?.LastSpoken))
+        if (AudioFilter.IsTextEcho(text, speech?.LastSpoken) || !AudioFilter.ShouldAcceptRecognizedText(text, speech?.LastSpoken, false))
             return;
 
         // Phone-first final transcripts must not invent names

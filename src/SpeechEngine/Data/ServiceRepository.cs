@@ -83,7 +83,7 @@ public sealed class ServiceRepository
         EnsureStarted();
         // When settings define services, only they are used, inactive ones are dropped, and order
         // follows SortOrder. The catalog service is used only when settings provide no list.
-        if (_settings?.Current.Services is { } defs)
+        if (_settings?.Current.Services is { Count: > 0 } defs)
         {
             var cats = _settings.Current.Categories ?? new List<CategoryDefinition>();
             return defs

@@ -52,22 +52,15 @@ public sealed class SalonResponseEngine
     {
         var repo = ServiceRepository.Instance;
         var service = repo.GetServiceByName(intent.ServiceKey);
-        if (service is not null)
-        {
-            var name = repo.DisplayName(service, intent.Language);
-            return intent.Language == "es"
-                ? $"{name} cuesta {Money(service.Price)}."
-                : $"{name} is {Money(service.Price)}.";
-        }
-
-        if (string.IsNullOrWhiteSpace(intent.CategoryKey) || repo.GetCategoryPriceRange(intent.CategoryKey) is not { } range)
+        if (service is null)
         {
             return string.Empty;
         }
 
+        var name = repo.DisplayName(service, intent.Language);
         return intent.Language == "es"
-            ? $"{intent.CategoryKey}: de {Money(range.Min)} a {Money(range.Max)}."
-            : $"{intent.CategoryKey} runs from {Money(range.Min)} to {Money(range.Max)}.";
+            ? $"{name} cuesta {Money(service.Price)}."
+            : $"{name} is {Money(service.Price)}.";
     }
 
     public string AnswerTypes(SalonIntent intent)

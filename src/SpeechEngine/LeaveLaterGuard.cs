@@ -286,7 +286,7 @@ internal sealed class LeaveLaterGuard
         }
 
         return lower.Contains("yes", StringComparison.Ordinal)
-               || lower.Contains("leaving", StringComparison.Ordinal)
+               || (lower.Contains("leaving", StringComparison.Ordinal) && !lower.Contains("not leaving", StringComparison.Ordinal))
                || lower.Contains("i am leaving", StringComparison.Ordinal)
                || lower.Contains("that's right", StringComparison.Ordinal)
                || lower.Contains("come back later", StringComparison.Ordinal);

@@ -173,7 +173,7 @@ public partial class App : Application
 
             // The kiosk is already on a welcome screen in these states, so resetting again would
             // only restart it.
-            if (vm.CurrentState is SalonCheckin.State.AppState.WelcomeAdmin or SalonCheckin.State.AppState.Welcome)
+            if (vm.CurrentState is SalonCheckin.State.AppState.AdminLogin or SalonCheckin.State.AppState.Idle or SalonCheckin.State.AppState.Greeting or SalonCheckin.State.AppState.RouteChoice)
             {
                 return;
             }

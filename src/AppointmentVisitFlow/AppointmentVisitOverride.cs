@@ -162,8 +162,7 @@ public sealed class AppointmentVisitOverride
             switch (_app.CurrentState)
             {
                 case SalonCheckin.State.AppState.Idle:
-                case SalonCheckin.State.AppState.CheckInStart:
-                case SalonCheckin.State.AppState.LanguageSelection:
+                case SalonCheckin.State.AppState.Greeting:
                 case SalonCheckin.State.AppState.Reset:
                     ResetVisit();
                     return;

@@ -79,7 +79,7 @@ public sealed class CheckInFlowOverride
 
         var state = _app.CurrentState;
 
-        if (state is AppState.Ready or AppState.Resetting or AppState.Reset)
+        if (state is AppState.Idle or AppState.Reset)
         {
             _qrGreetingHandled = false;
             return;

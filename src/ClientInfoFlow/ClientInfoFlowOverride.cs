@@ -111,7 +111,7 @@ public sealed class ClientInfoFlowOverride
 
         // Returning to Ready or Reset starts a new check-in, so the phase, the handled customer
         // and any pending birthday prompt are dropped.
-        if (state is AppState.Ready or AppState.Resetting or AppState.Reset)
+        if (state is AppState.Idle or AppState.Reset)
         {
             ResetFlow();
             return;

@@ -95,7 +95,7 @@ public sealed class InputValidationOverride
 
         var state = _app.CurrentState;
 
-        if (state is AppState.Welcome or AppState.Greeting or AppState.Reset
+        if (state is AppState.Idle or AppState.Greeting or AppState.Reset
             or AppState.InputName or AppState.InputPhone)
         {
             // Capture states end any earlier redirect, so the gate may redirect again after the

@@ -145,7 +145,7 @@ public sealed class NameDetectionOverride
     /// printing.
     /// </summary>
     private static bool IsSessionAborted(AppStateViewModel app) =>
-        app.CurrentState is AppState.Welcome or AppState.Home or AppState.Reset or AppState.Printing;
+        app.CurrentState is AppState.Greeting or AppState.Idle or AppState.Reset or AppState.PrintTicket;
 
     /// <summary>
     /// Typed submit from the custom name panel — replace vanilla lookup.
@@ -397,7 +397,7 @@ public sealed class NameDetectionOverride
         }
 
         var state = _app.CurrentState;
-        if (state is AppState.Welcome or AppState.Home or AppState.Reset)
+        if (state is AppState.Greeting or AppState.Idle or AppState.Reset)
         {
             // Going back to the start screens ends this flow's session whatever route it was on.
             ResetSession();
@@ -427,7 +427,7 @@ public sealed class NameDetectionOverride
         // C# binds 'and' tighter than 'or', so the !PipelineComplete test applies only to
         // Confirmation; BirthdayEntry and ServiceSelection are caught even after the pipeline has
         // finished.
-        if (state is AppState.BirthdayEntry or AppState.ServiceSelection or AppState.Confirmation && !PipelineComplete)
+        if (state is AppState.ServiceSelection or AppState.Confirmation && !PipelineComplete)
         {
             dispatcher.BeginInvoke(new Func<Task>(BlockPrematureCategoriesAsync), DispatcherPriority.Send);
         }

@@ -130,7 +130,7 @@ public sealed class PhoneCheckInOverride
         var state = _app.CurrentState;
         // These states mean a new check-in is beginning, so leftover phase and customer id must
         // not carry over.
-        if (state is AppState.Welcome or AppState.InputName or AppState.InputPhone or AppState.Reset)
+        if (state is AppState.Idle or AppState.Greeting or AppState.InputName or AppState.InputPhone or AppState.Reset)
         {
             ResetFlow();
             return;

@@ -145,10 +145,8 @@ public sealed class PhoneDetectionOverride
     /// Complete only stops the birthday step here.
     /// </summary>
     private static bool IsSessionAborted(AppStateViewModel app) =>
-        app.CurrentState is AppState.Welcome
-            or AppState.Abandoned
-            or AppState.WalkInBusy
-            or AppState.Complete
+        app.CurrentState is AppState.Idle or AppState.Greeting
+            or AppState.PrintTicket
             or AppState.Reset;
 
     // ----- Phone -----
@@ -419,7 +417,7 @@ public sealed class PhoneDetectionOverride
         if (_app is null) return;
 
         var st = _app.CurrentState;
-        if (st is AppState.Welcome or AppState.Abandoned or AppState.WalkInBusy or AppState.Reset)
+        if (st is AppState.Idle or AppState.Greeting or AppState.Reset)
         {
             ResetSession();
             return;
@@ -441,7 +439,7 @@ public sealed class PhoneDetectionOverride
 
         // `&&` binds tighter than `or` patterns do not apply here. The `is` pattern is parsed
         // first, then combined with `&& !PipelineComplete`.
-        if (st is AppState.CategorySelection or AppState.ServiceSelection or AppState.StylistSelection
+        if (st is AppState.ServiceSelection or AppState.TechnicianSelection
                 or AppState.Confirmation
             && !PipelineComplete)
         {
@@ -509,7 +507,7 @@ public sealed class PhoneDetectionOverride
             // Birthday speech is also accepted on CustomerLookup and ProfileCreation, which can
             // briefly be current while the transition settles.
             if (app.CurrentState != AppState.InputBirthday &&
-                app.CurrentState is not (AppState.CustomerLookup or AppState.ProfileCreation)) return;
+                app.CurrentState is not AppState.CustomerLookup) return;
 
             if (IsSkip(text))
             {

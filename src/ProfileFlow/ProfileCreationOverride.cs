@@ -64,7 +64,7 @@ public sealed class ProfileCreationOverride
 
         var state = _app.CurrentState;
         // These states never trigger profile creation, even though they are not in the list below.
-        if (state is AppState.Welcome or AppState.VoiceExpansion or AppState.QrCapture or AppState.Reset)
+        if (state is AppState.Idle or AppState.Greeting or AppState.Reset)
             return;
 
         if (state is AppState.Listening or AppState.CustomerLookup or AppState.ServiceSelection)

@@ -66,10 +66,9 @@ public sealed class QrRegistrationCompletionHook
         {
             // Returning to these start-of-flow states clears the dedupe key so the next customer's
             // registration is sent even if the data matches.
-            case AppState.Welcome:
-            case AppState.WelcomeBackCountdown:
+            case AppState.Idle or AppState.Greeting:
             case AppState.Reset:
-            case AppState.RouteSelection:
+            case AppState.RouteChoice:
                 _lastSentKey = null;
                 return;
         }

@@ -73,7 +73,7 @@ public sealed class SalonCheckinEventPublisher
 
         // Start-of-flow states clear the last ticket so a repeated key from a new session is
         // posted again.
-        if (_app.CurrentState is AppState.Welcome or AppState.WelcomeBackCountdown or AppState.Reset)
+        if (_app.CurrentState is AppState.Idle or AppState.Greeting or AppState.Reset)
         {
             _lastPostedTicket = null;
             return;
@@ -83,10 +83,7 @@ public sealed class SalonCheckinEventPublisher
         {
             // Only these final states publish, and the post is queued at Background priority so
             // the session data is settled first.
-            case AppState.SuccessFinish:
-            case AppState.RegisteredUser:
-            case AppState.Complete:
-            case AppState.IncentiveDeclined:
+            case AppState.PrintTicket:
             {
                 var d = System.Windows.Application.Current?.Dispatcher;
                 if (d == null)

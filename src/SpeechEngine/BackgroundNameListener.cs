@@ -102,7 +102,7 @@ public sealed class BackgroundNameListener
 
         var intent = IntentRouter.ParseCheckInMethod(rawText);
         // Check-in method intents are passed back so the full pipeline can switch routes.
-        if (intent is CheckInMethodIntent.QrCode or CheckInMethodIntent.PhoneNumber or CheckInMethodIntent.Start)
+        if (intent is CheckInMethodIntent.Qr or CheckInMethodIntent.Phone or CheckInMethodIntent.Start)
             return false;
 
         if (!AudioFilter.ShouldAcceptRecognizedText(rawText, speech.LastSpoken, speech.IsSpeaking))
@@ -186,8 +186,8 @@ public sealed class BackgroundNameListener
         if (onName)
         {
             var route = app.Session.Route;
-            onName = route == RouteChoice.ByName || route == RouteChoice.Undecided
-                     || route == RouteChoice.Phone;
+            onName = route == RouteChoice.ByName || route == RouteChoice.None
+                     || route == RouteChoice.ByPhone;
         }
 
         return onName;

@@ -46,7 +46,7 @@ internal sealed class LeaveLaterGuard
         // there.
         return app.CurrentState is not (
             AppState.Greeting or AppState.RouteChoice or AppState.Listening
-            or AppState.MainMenu or AppState.Confirmation or AppState.QRScanDetected
+            or AppState.Idle or AppState.Confirmation or AppState.QRScanDetected
             or AppState.DailyCheckIns);
     }
 

@@ -223,17 +223,14 @@ public partial class SpeechViewModel : ObservableObject
     {
         var state = App.Services?.GetService(typeof(AppStateViewModel)) as AppStateViewModel;
         if (state?.CurrentState != AppState.InputName) return false;
-        return state.Session.Route == RouteChoice.Unknown ||
-               state.Session.Route == RouteChoice.LegacyWalkIn ||
-               state.Session.Route == RouteChoice.LegacyPreBook;
+        return state.Session.Route == RouteChoice.None;
     }
 
     private static bool IsRouteChoiceSurface()
     {
         var state = App.Services?.GetService(typeof(AppStateViewModel)) as AppStateViewModel;
         return state?.CurrentState is SalonCheckin.State.AppState.RouteChoice or
-                                      SalonCheckin.State.AppState.ConciergeIntake or
-                                      SalonCheckin.State.AppState.WalkInFastTrack;
+                                      SalonCheckin.State.AppState.Greeting;
     }
 
     public async Task SpeakAsync(string text, CancellationToken cancellationToken = default)

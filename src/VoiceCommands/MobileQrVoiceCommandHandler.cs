@@ -134,7 +134,7 @@ public sealed class MobileQrVoiceCommandHandler
             return;
 
         // QR activation is accepted only on the start, greeting and input-selection screens.
-        if (app.CurrentState is not (AppState.StartInteraction or AppState.VoiceGreeting or AppState.InputSelection))
+        if (app.CurrentState is not (AppState.Idle or AppState.Greeting or AppState.RouteChoice))
             return;
 
         // Debounce: a repeated recognition within 2.5 seconds of the last activation is ignored.

@@ -119,13 +119,7 @@ public sealed class NamePhoneLiveUpdater
             return;
 
         // Not during admin screens.
-        if (app.CurrentState is AppState.Admin or AppState.AdminPanel or AppState.AdminLogin)
-            return;
-
-        // These routes capture a name for something other than check-in, so speech must not fill
-        // it.
-        if (app.CurrentState == AppState.InputName &&
-            app.Session.Route is RouteChoice.RescheduleByName or RouteChoice.RescheduleByPhone or RouteChoice.BirthdayRequest)
+        if (app.IsAdminMode || app.CurrentState is AppState.AdminLogin)
             return;
 
         var dispatcher = Application.Current?.Dispatcher;
@@ -191,9 +185,6 @@ public sealed class NamePhoneLiveUpdater
     /// </summary>
     private void TryUpdateName(AppStateViewModel app, string text, bool isFinal)
     {
-        if (app.CurrentState == AppState.InputName && app.Session.Route is RouteChoice.RescheduleByName or RouteChoice.RescheduleByPhone or RouteChoice.BirthdayRequest)
-            return;
-
         // Echo / ambiguity guard
         var speech = _speech;
         // Skip while the kiosk is talking so its own prompt is not taken as the guest's name.

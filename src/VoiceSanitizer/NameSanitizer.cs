@@ -132,7 +132,7 @@ public sealed class NameSanitizer
         if (_applying || _app == null)
             return;
         // A null or empty property name means all properties changed, so it is handled too.
-        if (e.PropertyName is not (nameof(NamePageViewModel.FullName) or null or ""))
+        if (e.PropertyName is not (nameof(NameInputViewModel.FullName) or null or ""))
             return;
         switch (_app.CurrentState)
         {

@@ -385,7 +385,7 @@ public sealed class PhoneCheckInOverride
         var display = DisplayName(customer.Name);
         var line = afterBirthday
             ? VoicePhrases.ThanksAndPickServices(display)
-            : VoicePhrases.WelcomeToServices(display, isReturning: !isNew);
+            : VoicePhrases.WelcomeToServices(display, returning: !isNew);
 
         speech.Interrupt();
         app.Session.SkipVoice = true;

@@ -58,6 +58,13 @@ public sealed class UpsellUiOverride
 
     public void Start(IServiceProvider services, Window window)
     {
+        if (_started) return;
+        _app = services.GetService(typeof(AppStateViewModel)) as AppStateViewModel;
+        _window = window;
+        if (_app is null || _window is null) return;
+        _app.PropertyChanged += OnAppPropertyChanged;
+        _window.LayoutUpdated += OnLayoutUpdated;
+        _started = true;
     }
 
     public void Stop()

@@ -60,8 +60,8 @@ public sealed class UpsellUiOverride
     {
         if (_started) return;
         _app = services.GetService(typeof(AppStateViewModel)) as AppStateViewModel;
+        if (_app is null) return;
         _window = window;
-        if (_app is null || _window is null) return;
         _app.PropertyChanged += OnAppPropertyChanged;
         _window.LayoutUpdated += OnLayoutUpdated;
         _started = true;

@@ -186,8 +186,8 @@ public sealed class BackgroundNameListener
         if (onName)
         {
             var route = app.Session.Route;
-            onName = route == RouteChoice.ByName || route == RouteChoice.Undecided
-                     || route == RouteChoice.Phone;
+            onName = route == RouteChoice.ByName || route == RouteChoice.None
+                     || route == RouteChoice.ByPhone;
         }
 
         return onName;

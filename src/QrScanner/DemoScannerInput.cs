@@ -1,4 +1,5 @@
 using System;
+using SalonCheckin.Configuration;
 using SalonCheckin.Services.Interfaces;
 
 namespace SalonCheckin.QrScanner;
@@ -20,11 +21,12 @@ public sealed class DemoScannerInput
         var scanner = services.GetService(typeof(IQRScanService)) as IQRScanService;
         if (scanner == null) return null;
 
+        var options = services.GetService(typeof(QrCheckInOptions)) as QrCheckInOptions;
         return scanner.CreateDemoPayload(
-            clientId: "5551234567",
-            clientName: "Jane Doe",
-            serviceId: string.Empty,
-            ticketId: string.Empty);
+            phone: SimplePhoneNameQrDefaults.DemoPhone,
+            name: SimplePhoneNameQrDefaults.DemoName,
+            clientId: "demo-client",
+            signingSecret: options?.SigningSecret ?? string.Empty);
     }
 
     public bool TryEmit(IServiceProvider services)

@@ -122,7 +122,7 @@ public sealed class TechnicianService : ITechnicianService
             // call.
             var cloud = await _api.AssignTechnicianAsync(
                 service?.CategoryId, service?.SettingsId, service?.Name,
-                service?.Price ?? 0, service?.DurationMinutes ?? 0).ConfigureAwait(false);
+                service?.Price ?? 0, service?.DurationMinutes ?? 0, preferredTechnicianId: null).ConfigureAwait(false);
             if (cloud != null && cloud.Success && !string.IsNullOrWhiteSpace(cloud.TechnicianName))
             {
                 // Matches the cloud pick by name or by settings id; the pick is used only if that

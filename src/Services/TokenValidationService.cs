@@ -91,7 +91,7 @@ public sealed class TokenValidationService : ITokenValidationService
             }
         }
 
-        return await ResolveClientFromQrAsync(token, phone);
+        return await ResolveClientFromQrAsync(token, phone, _db, _options.SalonId);
     }
 
     // ── Legacy signed JSON ───────────────────────────────────────
@@ -133,7 +133,7 @@ public sealed class TokenValidationService : ITokenValidationService
             customer.SalonId = _options.SalonId;
         await _db.UpdateCustomerAsync(customer);
 
-        return TokenValidationResult.Ok(customer, token, fromServer: false);
+        return TokenValidationResult.Ok(customer, token, byServer: false);
     }
 
     // ── Verification ─────────────────────────────────────────────
@@ -186,7 +186,7 @@ public sealed class TokenValidationService : ITokenValidationService
             Signature = token.Signature
         };
 
-        var resolved = await ResolveClientFromQrAsync(merged, phone);
+        var resolved = await ResolveClientFromQrAsync(merged, phone, _db, _options.SalonId);
         if (!resolved.IsValid || resolved.Customer is null)
             return resolved;
 
@@ -197,7 +197,7 @@ public sealed class TokenValidationService : ITokenValidationService
             await _db.UpdateCustomerAsync(resolved.Customer);
         }
 
-        return TokenValidationResult.Ok(resolved.Customer, token, fromServer: true);
+        return TokenValidationResult.Ok(resolved.Customer, token, byServer: true);
     }
 
     private async Task<TokenValidationResult> ValidateLegacyWithServerAsync(CheckInQrToken token, CancellationToken ct)
@@ -262,7 +262,7 @@ public sealed class TokenValidationService : ITokenValidationService
             await _db.UpdateCustomerAsync(customer);
         }
 
-        return TokenValidationResult.Ok(customer, token, fromServer: true);
+        return TokenValidationResult.Ok(customer, token, byServer: true);
     }
 
     // ── QR identity → customer ──────────────────────────────────
@@ -271,11 +271,12 @@ public sealed class TokenValidationService : ITokenValidationService
     /// Resolve the QR's (phone + name + clientId) to a local <see cref="Customer"/>
     /// by looking the phone up in the local store; creates a new customer when none exists.
     /// </summary>
-    private async Task<TokenValidationResult> ResolveClientFromQrAsync(CheckInQrToken token, string phone)
+    internal static async Task<TokenValidationResult> ResolveClientFromQrAsync(
+        CheckInQrToken token, string phone, IDatabaseService db, string salonId)
     {
         var qrName = (token.Name ?? string.Empty).Trim();
 
-        var existing = await _db.GetCustomerByPhoneAsync(phone);
+        var existing = await db.GetCustomerByPhoneAsync(phone);
         if (existing is not null)
         {
             // Returning client. Promote a real QR name onto the row only when our record
@@ -288,23 +289,23 @@ public sealed class TokenValidationService : ITokenValidationService
             if (string.IsNullOrWhiteSpace(existing.ClientId) && !string.IsNullOrWhiteSpace(token.ClientId))
                 existing.ClientId = token.ClientId.Trim();
 
-            if (!string.Equals(existing.SalonId, _options.SalonId, StringComparison.OrdinalIgnoreCase))
-                existing.SalonId = _options.SalonId;
+            if (!string.Equals(existing.SalonId, salonId, StringComparison.OrdinalIgnoreCase))
+                existing.SalonId = salonId;
 
             if (!existing.Verified) existing.Verified = true;
             existing.LastVisitAt = DateTime.UtcNow;
 
-            await _db.UpdateCustomerAsync(existing);
-            return TokenValidationResult.Ok(existing, token, fromServer: false);
+            await db.UpdateCustomerAsync(existing);
+            return TokenValidationResult.Ok(existing, token, byServer: false);
         }
 
         // Brand-new client. Use the QR name (or a friendly "Guest" placeholder when absent),
         // never a machine-shaped "Customer N" or "qr{…}".
         var seedName = IsMissingOrPlaceholder(qrName) ? "Guest" : qrName;
-        var created = await _db.CreateCustomerFromQrAsync(
-            token.ClientId.Trim(), seedName, phone, _options.SalonId);
+        var created = await db.CreateCustomerFromQrAsync(
+            token.ClientId.Trim(), seedName, phone, salonId);
 
-        return TokenValidationResult.Ok(created, token, fromServer: false);
+        return TokenValidationResult.Ok(created, token, byServer: false);
     }
 
     /// <summary>
@@ -327,7 +328,7 @@ public sealed class TokenValidationService : ITokenValidationService
     private static string NormalizePhone(string? phone)
         => new((phone ?? string.Empty).Where(char.IsDigit).ToArray());
 
-    private static bool CryptographicEquals(string a, string b)
+    internal static bool CryptographicEquals(string a, string b)
     {
         if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
         var aBytes = Encoding.UTF8.GetBytes(a.ToLowerInvariant());

@@ -171,6 +171,13 @@ public static class TechnicianWorkSchedule
             return false;
 
         var trimmed = text.Trim();
+        // A bare hour such as "9" is 9:00 (TimeSpan would read it as nine days).
+        if (int.TryParse(trimmed, out var hour) && hour is >= 0 and < 24)
+        {
+            time = TimeSpan.FromHours(hour);
+            return true;
+        }
+
         // Tries an invariant "hh:mm" first; culture-specific forms like "7:00 PM" go through
         // DateTime parsing.
         if (TimeSpan.TryParse(trimmed, System.Globalization.CultureInfo.InvariantCulture, out time))

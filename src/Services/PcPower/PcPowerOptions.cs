@@ -31,6 +31,13 @@ public sealed class PcPowerOptions
 
     public static bool TryParseTime(string? text, out TimeSpan value)
     {
+        // A bare hour such as "9" is 9:00 (TimeSpan would read it as nine days).
+        if (int.TryParse(text, out var hour) && hour is >= 0 and < 24)
+        {
+            value = TimeSpan.FromHours(hour);
+            return true;
+        }
+
         if (TimeSpan.TryParse(text, out value))
             return true;
 

@@ -25,7 +25,7 @@ public sealed class PcPowerService : IPcPowerService
     private nint _wakeTimer;
 
     /// <summary>Scheduled power-offs at or before this salon time are done, skipped or missed.</summary>
-    private DateTime _handledThrough = DateTime.MinValue;
+    private DateTime _handledThrough;
     private DateTime? _postponedUntil;
     private DateTime? _testAt;
 
@@ -33,6 +33,7 @@ public sealed class PcPowerService : IPcPowerService
     {
         _settings = settings;
         _options = FromSettings(settings.Current);
+        _handledThrough = SalonClock.Now;
     }
 
     public event EventHandler? WarningChanged;

@@ -258,7 +258,11 @@ public sealed class ServiceCatalogService : IServiceCatalogService
     public async Task<ServiceItem?> FindBySpokenNameAsync(string spoken)
     {
         var all = await GetServicesAsync().ConfigureAwait(false);
-        var lower = spoken.Trim().ToLowerInvariant();
+        // Blank text matches nothing (every name contains the empty string), as for categories.
+        spoken = spoken.Trim();
+        if (spoken.Length == 0)
+            return null;
+        var lower = spoken.ToLowerInvariant();
 
         var exact = all.FirstOrDefault(s => s.Name.Equals(spoken, StringComparison.OrdinalIgnoreCase));
         if (exact != null)

@@ -56,7 +56,7 @@ public sealed partial class TicketService : ITicketService
             session.SelectedTechnician?.Name ?? string.Empty,
             session.EstimatedWaitMinutes,
             SalonClock.ToSalon(ticket.PrintedAt));
-        await PrintAsync(lines, session, onCompleted).ConfigureAwait(false);
+        await PrintAsync(lines, session, onCompleted);
     }
 
     public Task ReprintTicketAsync(CheckInRecord record, Action? onCompleted = null)
@@ -75,7 +75,8 @@ public sealed partial class TicketService : ITicketService
 
     /// <summary>
     /// Prints once, or twice when RetryOnFailure is set, and records the result in the printer
-    /// settings. The callback runs whether or not the print succeeded, so the visit can finish.
+    /// settings. The callback runs whether or not the print succeeded, so the visit can finish, and
+    /// on the caller's thread (the awaits keep its context).
     /// </summary>
     private async Task PrintAsync(TicketLines lines, CheckInSession? session, Action? onCompleted)
     {
@@ -88,7 +89,7 @@ public sealed partial class TicketService : ITicketService
             {
                 try
                 {
-                    await PrintOnceAsync(lines, session, printer).ConfigureAwait(false);
+                    await PrintOnceAsync(lines, session, printer);
                     RecordPrintResult("Success", string.Empty);
                     return;
                 }
@@ -96,7 +97,7 @@ public sealed partial class TicketService : ITicketService
                 {
                     lastError = ex;
                     if (attempt < attempts)
-                        await Task.Delay(400).ConfigureAwait(false);
+                        await Task.Delay(400);
                 }
             }
 
@@ -180,7 +181,7 @@ public sealed partial class TicketService : ITicketService
             }
         });
 
-        await done.Task.ConfigureAwait(false);
+        await done.Task;
     }
 
     /// <summary>Same layout and limits as the System Settings test print.</summary>

@@ -9,9 +9,10 @@ using SalonCheckin.ViewModels;
 namespace SalonCheckin.QrScanner;
 
 /// <summary>
-/// One entry point for scanned QR payloads: the live camera runs while a guest checks in by QR and
-/// each code it reads goes to <see cref="IQRScanService.SubmitRawPayload"/>. Keyboard-wedge (USB)
-/// scanners need nothing here: the main window already hands their text to the view-model.
+/// One entry point for scanned QR payloads: the live camera runs while a guest checks in by QR,
+/// each code it reads goes to <see cref="IQRScanService.SubmitRawPayload"/>, and every payload the
+/// QR service captures is handed to the view-model once. Keyboard-wedge (USB) scanners need nothing
+/// here: the main window already hands their text to the view-model.
 /// </summary>
 public sealed class UnifiedQrScanner
 {
@@ -36,7 +37,8 @@ public sealed class UnifiedQrScanner
 
         _qr = qr;
         _app = services.GetService<AppStateViewModel>();
-        _camera.PayloadCaptured += OnPayloadCaptured;
+        _camera.PayloadCaptured += OnCameraPayload;
+        _qr.QrPayloadCaptured += OnQrPayloadCaptured;
         if (_app is not null)
         {
             _app.PropertyChanged += OnAppPropertyChanged;
@@ -53,7 +55,8 @@ public sealed class UnifiedQrScanner
         }
 
         IsStarted = false;
-        _camera.PayloadCaptured -= OnPayloadCaptured;
+        _camera.PayloadCaptured -= OnCameraPayload;
+        _qr!.QrPayloadCaptured -= OnQrPayloadCaptured;
         if (_app is not null)
         {
             _app.PropertyChanged -= OnAppPropertyChanged;
@@ -73,17 +76,25 @@ public sealed class UnifiedQrScanner
         }
     }
 
-    private void OnPayloadCaptured(object? sender, string payload)
+    private void OnCameraPayload(object? sender, string payload) => _qr?.SubmitRawPayload(payload);
+
+    private void OnQrPayloadCaptured(object? sender, string payload)
     {
-        // Frames are decoded on the capture thread; the QR service's listeners drive the screens.
+        // The camera decodes on its capture thread; the view-model drives the screens.
+        var app = _app;
         var dispatcher = Application.Current?.Dispatcher;
+        if (app is null)
+        {
+            return;
+        }
+
         if (dispatcher is null || dispatcher.CheckAccess())
         {
-            _qr?.SubmitRawPayload(payload);
+            _ = app.HandleQrPayloadAsync(payload);
         }
         else
         {
-            dispatcher.BeginInvoke(() => _qr?.SubmitRawPayload(payload));
+            dispatcher.BeginInvoke(() => app.HandleQrPayloadAsync(payload));
         }
     }
 

@@ -20,7 +20,7 @@ internal enum SpeechOwner
 internal static class SpeechOwners
 {
     /// <summary>
-    /// A pending leave question takes any answer; then leaving, a QR request on the start screens,
+    /// A pending leave question takes any answer; then leaving, a QR request on the idle and start screens,
     /// a mid-flow question or edit; then the owner of the current step.
     /// </summary>
     public static SpeechOwner Pick(SpeechInputKind step, RouteChoice route, SalonIntentKind intent, bool leavePending, bool offerLeave, bool collectingBirthday)
@@ -30,7 +30,8 @@ internal static class SpeechOwners
             return SpeechOwner.LeaveLater;
         }
 
-        if (step is SpeechInputKind.CheckInMethod or SpeechInputKind.QrVoice
+        // Also on the idle screen (no step), where the QR command handler listens for itself too.
+        if (step is SpeechInputKind.CheckInMethod or SpeechInputKind.QrVoice or SpeechInputKind.None
             && intent is SalonIntentKind.SwitchToQr or SalonIntentKind.SwitchToMobile)
         {
             return SpeechOwner.MobileQr;

@@ -33,11 +33,18 @@ public sealed partial class BirthdayCollector
     private static string FilePath => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SalonCheckin", "ClientBirthdays.json");
 
-    public bool HasBirthday(int customerId, string phone)
+    public bool HasBirthday(int customerId, string phone) => TryGet(customerId, phone, out _, out _);
+
+    /// <summary>The stored birthday, found by customer id or by phone.</summary>
+    public bool TryGet(int customerId, string phone, out int month, out int day)
     {
+        month = day = 0;
         var map = Load();
-        return (customerId > 0 && map.ContainsKey(IdKey(customerId)))
-            || (PhoneDigits(phone) is { Length: >= 7 } digits && map.ContainsKey("phone:" + digits));
+        string? value = null;
+        var found = (customerId > 0 && map.TryGetValue(IdKey(customerId), out value))
+            || (PhoneDigits(phone) is { Length: >= 7 } digits && map.TryGetValue("phone:" + digits, out value));
+        var parts = found ? value!.Split('-') : [];
+        return parts.Length == 2 && int.TryParse(parts[0], out month) && int.TryParse(parts[1], out day);
     }
 
     /// <summary>Stored under the customer id and the phone ("M-D"); out-of-range dates are ignored.</summary>

@@ -4,8 +4,10 @@ using System.Windows.Controls;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using SalonCheckin.AppointmentVisitFlow;
+using SalonCheckin.BirthdayFlow;
 using SalonCheckin.Models;
 using SalonCheckin.Models.Settings;
+using SalonCheckin.SalonCheckinApi;
 using SalonCheckin.Services.Interfaces;
 using ZXing;
 using ZXing.Common;
@@ -57,6 +59,9 @@ public sealed partial class TicketService : ITicketService
             session.EstimatedWaitMinutes,
             SalonClock.ToSalon(ticket.PrintedAt));
         await PrintAsync(lines, session, onCompleted);
+        // Once the ticket is printed, the guest's birthday goes to the salon's marketing list.
+        if (session.Customer is { } c && BirthdayCollector.Instance.TryGet(c.Id, c.Phone, out var month, out var day))
+            BirthdayCloudPublisher.Instance.Queue(c.Phone, c.Name, month, day);
     }
 
     public Task ReprintTicketAsync(CheckInRecord record, Action? onCompleted = null)

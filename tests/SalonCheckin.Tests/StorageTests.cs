@@ -1,4 +1,3 @@
-using SalonCheckin.Models;
 using SalonCheckin.Models.Settings;
 using SalonCheckin.Services;
 using Xunit;
@@ -13,14 +12,17 @@ public class StorageTests
         var db = new DatabaseService();
         await db.InitializeAsync();
 
-        var created = await db.CreateCustomerAsync("Ana Lopez", "(555) 222-3344");
+        var customers = new CustomerService(db);
+
+        var created = await customers.GetOrCreateAsync("Ana Lopez", "(555) 222-3344");
         Assert.True(created.Id > 0);
 
-        var found = await db.GetCustomerByPhoneAsync("555.222.3344");
+        var found = await customers.LookupByPhoneAsync("5552223344");
         Assert.NotNull(found);
         Assert.Equal(created.Id, found!.Id);
         Assert.Equal("Ana Lopez", found.Name);
-        Assert.Null(await db.GetCustomerByPhoneAsync("5559990000"));
+        Assert.Equal(created.Id, (await customers.GetOrCreateAsync("Ana", "555.222.3344")).Id);
+        Assert.Null(await customers.LookupByPhoneAsync("5559990000"));
     }
 
     [Fact]

@@ -195,6 +195,7 @@ public partial class AppStateViewModel : ObservableObject
             if (!IsAdminMode && CurrentState != AppState.Idle)
                 StatusMessage = _speech.LastError;
         });
+        _qr.QrPayloadCaptured += (_, raw) => OnUi(() => Forget(HandleQrPayloadAsync(raw)));
         _toast.ToastRequested += message => OnUi(() => StatusMessage = message);
         var powerWarning = string.Empty;
         _power.WarningChanged += (_, _) => OnUi(() =>
@@ -212,7 +213,6 @@ public partial class AppStateViewModel : ObservableObject
         if (_firstRun.IsFirstRunSession)
         {
             IsAdminMode = true;
-            _speech.DisableTemporarily();
             TransitionTo(AppState.CloudRegister, false);
         }
         else
@@ -368,6 +368,8 @@ public partial class AppStateViewModel : ObservableObject
         if (Session.SelectedUpsells.Any(u => u.Id == upsell.Id))
             return;
         Session.SelectedUpsells.Add(upsell);
+        // The page lists what was added (its summary), whether tapped or spoken.
+        _upsells.AddFromVoice(upsell);
         StatusMessage = $"Added {upsell.Name}";
     }
 
@@ -453,11 +455,7 @@ public partial class AppStateViewModel : ObservableObject
 
     // ─── Admin ──────────────────────────────────────────────────────
 
-    public void OpenAdminLogin()
-    {
-        _speech.DisableTemporarily();
-        TransitionTo(AppState.AdminLogin);
-    }
+    public void OpenAdminLogin() => TransitionTo(AppState.AdminLogin);
 
     public void OpenSettingsDashboard()
     {
@@ -495,7 +493,6 @@ public partial class AppStateViewModel : ObservableObject
         if (string.IsNullOrWhiteSpace(name))
             return;
         _welcome.Title = name.Trim();
-        _idle.Title = name.Trim();
     }
 
     public void ApplyVoiceSettings() => _speech.ApplyVoiceSettings(_settings.Current.VoiceSettings);
@@ -525,22 +522,22 @@ public partial class AppStateViewModel : ObservableObject
     /// <summary>Keyboard-wedge scanners type the code; all typed text passes here.</summary>
     public void OnScannerTextInput(string text) => _scanBuffer.Append(text);
 
-    /// <summary>Enter ends a scan; text that is no QR code (e.g. a typed name) is ignored.</summary>
+    /// <summary>Enter ends a scan and hands it to the QR service, like the camera scanner does.</summary>
     public void OnScannerKeyDown(Key key)
     {
         if (key != Key.Enter)
             return;
-        var raw = _scanBuffer.ToString().Trim();
+        var raw = _scanBuffer.ToString();
         _scanBuffer.Clear();
-        if (raw.Length > 0)
-            _ = HandleQrPayloadAsync(raw);
+        _qr.SubmitRawPayload(raw);
     }
 
     /// <summary>
-    /// Decodes and validates a scanned code; a valid one identifies the guest on the QR route and
-    /// goes on to Listening, where the check-in flow takes the guest to the services.
+    /// Decodes and validates a scanned code (text that is no QR code, e.g. a typed name, is
+    /// ignored); a valid one identifies the guest on the QR route and goes on to Listening, where
+    /// the check-in flow takes the guest to the services.
     /// </summary>
-    public async Task HandleQrPayloadAsync(string raw)
+    private async Task HandleQrPayloadAsync(string raw)
     {
         if (_qrBusy || IsAdminMode)
             return;
@@ -607,6 +604,16 @@ public partial class AppStateViewModel : ObservableObject
 
         if (state is not (AppState.Listening or AppState.QRScanDetected or AppState.CustomerLookupByToken))
             IsQrOverlayVisible = false;
+        // The microphone is off on staff pages and back on for guests.
+        if (IsStaffState(state))
+        {
+            if (!_speech.IsTemporarilyDisabled)
+                _speech.DisableTemporarily();
+        }
+        else if (_speech.IsTemporarilyDisabled && state is not (AppState.Idle or AppState.Reset))
+        {
+            _speech.EnableSpeech();
+        }
         if (state is AppState.TechnicianManagement or AppState.ServiceManagement or AppState.CategoryManagement)
             _setupChildFromGuide = from == AppState.SetupGuide || (from == state && _setupChildFromGuide);
 
@@ -664,6 +671,9 @@ public partial class AppStateViewModel : ObservableObject
     private static bool HasPage(AppState state) =>
         state is not (AppState.Listening or AppState.CustomerLookup or AppState.QRScanDetected
             or AppState.CustomerLookupByToken or AppState.Reset);
+
+    /// <summary>AdminLogin and every state after it in the enum are staff pages.</summary>
+    private static bool IsStaffState(AppState state) => state >= AppState.AdminLogin;
 
     /// <summary>The appointment question holds the first confirmation while its module runs.</summary>
     private static bool HoldsConfirm()

@@ -195,7 +195,6 @@ public partial class AppStateViewModel : ObservableObject
             if (!IsAdminMode && CurrentState != AppState.Idle)
                 StatusMessage = _speech.LastError;
         });
-        _qr.QrPayloadCaptured += (_, raw) => OnUi(() => Forget(HandleQrPayloadAsync(raw)));
         _toast.ToastRequested += message => OnUi(() => StatusMessage = message);
         var powerWarning = string.Empty;
         _power.WarningChanged += (_, _) => OnUi(() =>
@@ -535,9 +534,10 @@ public partial class AppStateViewModel : ObservableObject
     /// <summary>
     /// Decodes and validates a scanned code (text that is no QR code, e.g. a typed name, is
     /// ignored); a valid one identifies the guest on the QR route and goes on to Listening, where
-    /// the check-in flow takes the guest to the services.
+    /// the check-in flow takes the guest to the services. The QR scanner module hands it every
+    /// payload the QR service captures (camera and keyboard-wedge alike).
     /// </summary>
-    private async Task HandleQrPayloadAsync(string raw)
+    public async Task HandleQrPayloadAsync(string raw)
     {
         if (_qrBusy || IsAdminMode)
             return;

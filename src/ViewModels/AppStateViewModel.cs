@@ -690,13 +690,14 @@ public partial class AppStateViewModel : ObservableObject
                 if (from != AppState.InputBirthday)
                     BirthdayPage.Reset();
                 break;
-            case AppState.ServiceSelection:
+            // Modules may enter these again while they show; a reload would undo the guest's picks.
+            case AppState.ServiceSelection when from != state:
                 Forget(_services.LoadAsync());
                 break;
-            case AppState.UpsellSelection:
+            case AppState.UpsellSelection when from != state:
                 _upsells.LoadForService(Session.SelectedService);
                 break;
-            case AppState.TechnicianSelection:
+            case AppState.TechnicianSelection when from != state:
                 Forget(_technicians.LoadAsync(Session.Customer?.PreferredTechnicianId, Session.SelectedService));
                 break;
             case AppState.Confirmation:

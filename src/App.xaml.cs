@@ -103,6 +103,20 @@ public partial class App : Application
         StartNoMotionTimer();
         StartCatalogPull();
         LanClientHost.Instance.Start(_services.GetRequiredService<ISettingsService>());
+        BirthdayCloudPublisher.Instance.Start(_services);
+        await CheckForUpdatesAsync(mainWindow);
+    }
+
+    /// <summary>The startup update check, bounded by its timeout; an available update is shown as a toast.</summary>
+    private async Task CheckForUpdatesAsync(Window owner)
+    {
+        var options = _services!.GetRequiredService<AppUpdateOptions>();
+        var result = await _services.GetRequiredService<IAppUpdateCheckService>().CheckForUpdatesAsync(
+            options.SideloadUpdateManifestUrl,
+            new System.Windows.Interop.WindowInteropHelper(owner).Handle,
+            TimeSpan.FromSeconds(options.StartupUpdateCheckTimeoutSeconds));
+        if (result.UpdateAvailable)
+            _services.GetRequiredService<IAppToastService>().Show($"{result.Message} {result.DownloadUrl}");
     }
 
     private void StartInactivityTimer()
@@ -274,6 +288,7 @@ public partial class App : Application
         services.AddSingleton<BillingPortalLauncher>();
         services.AddSingleton<DeviceIdentityService>();
         services.AddSingleton<IAppToastService, AppToastService>();
+        services.AddSingleton<ClientAppDownloadQrService>();
         services.AddSingleton<CloudRegistrationApiClient>(sp =>
             new CloudRegistrationApiClient(
                 new HttpClient { Timeout = TimeSpan.FromSeconds(30) },

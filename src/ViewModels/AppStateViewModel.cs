@@ -2,6 +2,7 @@ using System.Text;
 using System.Windows;
 using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using SalonCheckin.AppointmentVisitFlow;
 using SalonCheckin.BirthdayFlow;
 using SalonCheckin.Models;
@@ -72,6 +73,9 @@ public partial class AppStateViewModel : ObservableObject
 
     [ObservableProperty]
     private bool _isQrOverlayVisible;
+
+    [ObservableProperty]
+    private bool _isPowerWarningVisible;
 
     public AppStateViewModel(
         ISettingsService settings,
@@ -199,6 +203,7 @@ public partial class AppStateViewModel : ObservableObject
         var powerWarning = string.Empty;
         _power.WarningChanged += (_, _) => OnUi(() =>
         {
+            IsPowerWarningVisible = _power.IsWarningVisible;
             if (_power.IsWarningVisible)
                 StatusMessage = powerWarning = $"{_power.WarningTitle} {_power.WarningBody}".Trim();
             else if (StatusMessage == powerWarning)
@@ -240,6 +245,7 @@ public partial class AppStateViewModel : ObservableObject
     }
 
     /// <summary>Back to the page before; transient states are never in the history.</summary>
+    [RelayCommand]
     public void GoBack()
     {
         if (Redirected(GoBack))
@@ -485,6 +491,16 @@ public partial class AppStateViewModel : ObservableObject
     /// <summary>Back from staff, services or categories to the guide or the dashboard that opened them.</summary>
     public void ReturnFromSetupChild() =>
         TransitionTo(_setupChildFromGuide ? AppState.SetupGuide : AppState.SettingsDashboard, false);
+
+    // The scheduled power-off warning's choices.
+    [RelayCommand]
+    private void PostponePowerOff() => _power.Postpone();
+
+    [RelayCommand]
+    private void SkipPowerOffTonight() => _power.SkipTonight();
+
+    [RelayCommand]
+    private void PowerOffNow() => _power.TurnOffNow();
 
     public void ApplySalonBranding()
     {

@@ -104,6 +104,7 @@ public partial class App : Application
         StartCatalogPull();
         LanClientHost.Instance.Start(_services.GetRequiredService<ISettingsService>());
         BirthdayCloudPublisher.Instance.Start(_services);
+        SalonCheckinEventPublisher.Instance.Start(_services);
         await CheckForUpdatesAsync(mainWindow);
     }
 

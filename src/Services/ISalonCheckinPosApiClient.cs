@@ -14,11 +14,6 @@ public interface ISalonCheckinPosApiClient
         CancellationToken cancellationToken = default);
 
     /// <summary>
-    /// The full event as <c>CheckInOutbox</c> queues it; true once the POS accepts it.
-    /// </summary>
-    Task<bool> PostCheckInEventAsync(CheckInEventPayload payload, CancellationToken cancellationToken = default);
-
-    /// <summary>
     /// Passing null for the preferred technician leaves the choice to the turn assignment.
     /// </summary>
     Task<TurnAssignResult?> AssignTechnicianAsync(

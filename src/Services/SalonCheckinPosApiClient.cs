@@ -79,45 +79,6 @@ public sealed class SalonCheckinPosApiClient : ISalonCheckinPosApiClient
         }
     }
 
-    public async Task<bool> PostCheckInEventAsync(
-        CheckInEventPayload payload,
-        CancellationToken cancellationToken = default)
-    {
-        if (!IsEnabled)
-            return false;
-
-        var salonId = _options.SalonId.Trim();
-        var body = new
-        {
-            salonId,
-            customerId = payload.ClientId,
-            eventType = "CheckIn",
-            occurredAt = DateTime.UtcNow,
-            phone = payload.Phone,
-            name = payload.DisplayName,
-            ticketId = payload.TicketId,
-            technicianName = payload.TechnicianName,
-            serviceName = payload.ServiceName,
-            price = payload.Price,
-            ticketServices = payload.TicketServices
-        };
-
-        try
-        {
-            using var response = await _http
-                .PostAsJsonAsync(
-                    $"api/saloncheckin/{Uri.EscapeDataString(salonId)}/events/checkin",
-                    body,
-                    cancellationToken)
-                .ConfigureAwait(false);
-            return response.IsSuccessStatusCode;
-        }
-        catch (Exception ex) when (ex is not OperationCanceledException)
-        {
-            return false;
-        }
-    }
-
     /// <summary>
     /// Returns null for disabled, non-success, network or malformed JSON alike, so callers cannot
     /// tell "no technician" from "backend unreachable".

@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using SalonCheckin.Models;
 using SalonCheckin.Services;
 using SalonCheckin.Services.Interfaces;
+using SalonCheckin.Services.Subscription;
 using SalonCheckin.State;
 using SalonCheckin.VoiceSanitizer;
 using SalonCheckin.ViewModels;
@@ -129,6 +130,9 @@ public sealed class TicketFlowOverride
         // _busy stops overlapping state changes from issuing two tickets or saving two records for
         // one visitor.
         if (app is null || storage is null || _busy)
+            return;
+        // Tickets are issued only while the check-in subscription allows it.
+        if (!SubscriptionUiGate.AllowsMutation)
             return;
 
         // One ticket per check-in: never re-run once we have our own ticket on this record.

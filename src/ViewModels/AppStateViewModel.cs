@@ -12,6 +12,7 @@ using SalonCheckin.ServiceFlow;
 using SalonCheckin.Services;
 using SalonCheckin.Services.Interfaces;
 using SalonCheckin.Services.Onboarding;
+using SalonCheckin.Services.Subscription;
 using SalonCheckin.SpeechEngine;
 using SalonCheckin.State;
 using SalonCheckin.TicketFlow;
@@ -413,14 +414,8 @@ public partial class AppStateViewModel : ObservableObject
         if (_confirming)
             return;
 
-        var access = SalonCheckin.App.WorkspaceSubscription;
-        if (!access.AllowsCheckinMutation)
-        {
-            StatusMessage = string.IsNullOrWhiteSpace(access.ReadOnlyBannerText)
-                ? access.StatusSummary
-                : access.ReadOnlyBannerText;
+        if (!SubscriptionUiGate.EnsureMutation())
             return;
-        }
 
         _confirming = true;
         try

@@ -441,11 +441,13 @@ public partial class AppStateViewModel : ObservableObject
             TicketPage.ShowTicket(Session, _tickets.GenerateBarcodeImage(barcode));
             TransitionTo(AppState.PrintTicket);
 
-            await _tickets.PrintTicketAsync(ticket, Session, () => OnUi(() =>
+            // The return waits at Background priority, behind the check-in event publisher, and
+            // until the ticket service has handed the guest's birthday on; both read the visit.
+            await _tickets.PrintTicketAsync(ticket, Session, () => Application.Current?.Dispatcher.InvokeAsync(() =>
             {
                 if (_settings.Current.PrinterSettings.AutoReturnToWelcome && CurrentState == AppState.PrintTicket)
                     ResetToWelcomePage();
-            }));
+            }, System.Windows.Threading.DispatcherPriority.Background));
         }
         catch (Exception ex)
         {

@@ -218,6 +218,13 @@ public sealed class PhoneCheckInOverride
             return;
         }
 
+        // The phone detection flow takes its lookup at Background priority, so it may have started
+        // while this waited for the customer.
+        if (PhoneDetectionOverride.PipelineComplete || PhoneDetectionOverride.IsHandling)
+        {
+            return;
+        }
+
         // Returning to these states after the welcome for the same customer must not replay it.
         if (_phase == Phase.Done && _handledCustomerId == customer.Id)
         {

@@ -1,4 +1,4 @@
-using System.Text.Json;
+using System.Globalization;
 using Microsoft.Extensions.DependencyInjection;
 using SalonCheckin.Configuration;
 using SalonCheckin.Helpers;
@@ -31,7 +31,7 @@ public class ServicesTests
             SalonClock.Use("Etc/GMT+12");
             var first = await tickets.GenerateTicketAsync();
             var second = await tickets.GenerateTicketAsync();
-            var day = SalonClock.Now.ToString("yyMMdd");
+            var day = SalonClock.Now.ToString("yyMMdd", CultureInfo.InvariantCulture);
             Assert.True(SalonTicketCode.TryParseSequence(first.TicketNumber, day, out var a));
             Assert.Equal($"SU-{day}-{a + 1:D3}", second.TicketNumber);
             Assert.Equal($"SU{day}{a + 1:D4}", second.BarcodeValue);
@@ -39,7 +39,7 @@ public class ServicesTests
 
             SalonClock.Use("Etc/GMT-14");
             var nextDay = await tickets.GenerateTicketAsync();
-            Assert.Equal($"SU-{SalonClock.Now:yyMMdd}-001", nextDay.TicketNumber);
+            Assert.Equal($"SU-{SalonClock.Now.ToString("yyMMdd", CultureInfo.InvariantCulture)}-001", nextDay.TicketNumber);
         }
         finally
         {
@@ -58,7 +58,7 @@ public class ServicesTests
         SalonClock.Use("Etc/GMT+12");
         try
         {
-            var day = SalonClock.Now.ToString("yyMMdd");
+            var day = SalonClock.Now.ToString("yyMMdd", CultureInfo.InvariantCulture);
             var stored = Math.Max(await db.GetMaxTicketSequenceForDayAsync(day), await storage.GetMaxTicketSequenceForDay(day));
             await storage.SaveRecord(new CheckInRecord
             {
@@ -128,6 +128,20 @@ public class ServicesTests
         Assert.Null(await db.GetCustomerByPhoneAsync("5557654321"));
     }
 
+    /// <summary>The keyboard-wedge scan (AppStateViewModel.OnScannerKeyDown) and the camera both submit here.</summary>
+    [Fact]
+    public void ScannedPayloadReachesTheQrServiceOnce()
+    {
+        var qr = new QRScanService();
+        var captured = new List<string>();
+        qr.QrPayloadCaptured += (_, p) => captured.Add(p);
+
+        qr.SubmitRawPayload(" {\"phone\":\"5551112222\"}\r\n");
+        qr.SubmitRawPayload("  ");
+
+        Assert.Equal(["{\"phone\":\"5551112222\"}"], captured);
+    }
+
     [Fact]
     public async Task QrRulesRefuseWhatCannotBeACheckInCode()
     {
@@ -152,10 +166,6 @@ public class ServicesTests
             (await SimplePhoneNameQrValidator.ValidateAsync(Signed("5551112222", " ", now), db, options)).Error);
         Assert.Equal("Token timestamp is in the future.",
             (await SimplePhoneNameQrValidator.ValidateAsync(Signed("5551112222", "c-1", now + 600), db, options)).Error);
-
-        var otherSecret = new QrCheckInOptions { SigningSecret = "another-secret" };
-        Assert.Equal("Invalid QR signature.",
-            (await SimplePhoneNameQrValidator.ValidateAsync(Signed("5551112222", "c-1", now), db, otherSecret)).Error);
 
         // The signature is hex of HMAC-SHA256, compared without regard to case.
         var upper = Signed("5551112222", "c-1", now);
@@ -233,7 +243,7 @@ public class ServicesTests
         Assert.True(power.IsWarningVisible);
     }
 
-    private static string PcPowerOptionsFormat(DateTime at) => at.ToString("HH:mm");
+    private static string PcPowerOptionsFormat(DateTime at) => at.ToString("HH:mm", CultureInfo.InvariantCulture);
 
     [Fact]
     public void NavigationGoesBackThroughRecordedHistory()

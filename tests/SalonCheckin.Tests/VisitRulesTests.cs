@@ -67,4 +67,23 @@ public class VisitRulesTests
         Assert.Null(session.Customer);
         Assert.True(session.TryClaimCategoryWelcome());
     }
+
+    /// <summary>The idle timer (CheckInactivityTimeout) skips while the speech view-model holds a pause.</summary>
+    [Fact]
+    public void InactivityTimeoutWaitsUntilEveryPauseIsResumed()
+    {
+        var idle = new InactivityService();
+        idle.Pause();
+        idle.Pause();
+        idle.Resume();
+        Assert.True(idle.IsPaused);
+
+        // An unmatched resume does not leave the next pause without effect.
+        idle.Resume();
+        idle.Resume();
+        idle.Pause();
+        Assert.True(idle.IsPaused);
+        idle.ForceResume();
+        Assert.False(idle.IsPaused);
+    }
 }

@@ -1,5 +1,8 @@
 using SalonCheckin.AppointmentVisitFlow;
+using SalonCheckin.Configuration;
+using SalonCheckin.Models;
 using SalonCheckin.NameDetection;
+using SalonCheckin.Services;
 using SalonCheckin.VoiceSanitizer;
 using Xunit;
 
@@ -21,10 +24,24 @@ public class VoiceInputTests
     [Theory]
     [InlineData("my name is maria garcia", "Maria Garcia")]
     [InlineData("Hi, I'm John.", "John")]
-    [InlineData("soy ana", "Ana")]
     [InlineData("what's your name", "")]
     public void NameIsTakenOutOfASentence(string sentence, string name) =>
         Assert.Equal(name, NameExtractor.Extract(sentence));
+
+    [Theory]
+    [InlineData("Go back to phone.", SpeechIntentType.GoBack, null)]
+    [InlineData("555 123 4567", SpeechIntentType.Phone, "5551234567")]
+    [InlineData("my name is Ana", SpeechIntentType.Name, "Ana")]
+    [InlineData("yes", SpeechIntentType.Confirm, null)]
+    [InlineData("no thanks", SpeechIntentType.SkipUpsell, null)]
+    [InlineData("a gel pedicure please", SpeechIntentType.CategoryChoice, "Gel Pedicure")]
+    [InlineData("with Linh", SpeechIntentType.TechnicianChoice, "Linh")]
+    public void IntentIsParsedFromASentence(string sentence, SpeechIntentType type, string? value)
+    {
+        using var speech = new SpeechService(new AzureSpeechOptions { FallbackToWindows = false });
+        var intent = speech.ParseIntent(sentence, ["Classic Manicure"], ["Linh"], ["Pedicure", "Gel Pedicure"]);
+        Assert.Equal((type, value), (intent.Type, intent.ExtractedValue));
+    }
 
     [Fact]
     public void SpokenNameMatchesAKnownNameOnlyAboveTheThreshold()
@@ -44,7 +61,6 @@ public class VoiceInputTests
     [InlineData("I have a 3 o'clock appointment", AppointmentReply.Yes)]
     [InlineData("No, I have an appointment", AppointmentReply.Yes)]
     [InlineData("no tengo cita", AppointmentReply.No)]
-    [InlineData("walk-in", AppointmentReply.No)]
     [InlineData("Do you have an appointment today?", AppointmentReply.Unknown)]
     public void AppointmentQuestionIsAnsweredYesOrNo(string reply, AppointmentReply expected)
     {

@@ -4,7 +4,7 @@ namespace SalonCheckin.Services.Subscription;
 
 /// <summary>
 /// Test stand-in for the WPF billing modal launcher (src/Services/Subscription/BillingPortalLauncher.cs
-/// opens a window): it records the page the coordinator asks for.
+/// opens a window): no test opens a billing page, so it does nothing.
 /// </summary>
 public sealed class BillingPortalLauncher
 {
@@ -12,9 +12,11 @@ public sealed class BillingPortalLauncher
     {
     }
 
-    public List<string?> Opened { get; } = new();
+    public void Open(string? billingPortalUrl = null)
+    {
+    }
 
-    public void Open(string? billingPortalUrl = null) => Opened.Add(billingPortalUrl);
-
-    public void OpenSmsPurchase() => Opened.Add("sms");
+    public void OpenSmsPurchase()
+    {
+    }
 }

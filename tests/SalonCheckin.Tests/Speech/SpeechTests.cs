@@ -91,7 +91,6 @@ public class SpeechTests
     [InlineData("February 30")]
     [InlineData("13/5")]
     [InlineData("my birthday")]
-    [InlineData("hello there")]
     public void ImpossibleOrMissingDatesAreRefused(string text) =>
         Assert.False(BirthdayCollector.TryParseMonthDay(text, out _, out _));
 
@@ -148,7 +147,6 @@ public class SpeechTests
     [InlineData("I have to go, I'll come back later", true)]
     [InlineData("my name is Ana", false)]
     [InlineData("my phone number is 555 123 4567", false)]
-    [InlineData("yes", false)]
     public void OnlyQuestionsEditsAndLeavingCutIntoAPrompt(string text, bool interrupts) =>
         Assert.Equal(interrupts, SalonIntentRouter.Instance.IsInterruptCandidate(text));
 

@@ -1182,6 +1182,17 @@ public sealed class SpeechService : ISpeechService, IDisposable
             return Intent(SpeechIntentType.ChangeService, raw, confidence: 0.90);
         if (ContainsAny(lower, "change my technician", "change technician", "different technician", "change tech"))
             return Intent(SpeechIntentType.ChangeTechnician, raw, confidence: 0.90);
+        // A cued number comes before the phone route, which "my phone" would otherwise take.
+        var phoneCue = Regex.Match(raw, @"phone(?:\s+number)?\s+is\s+(.+)", RegexOptions.IgnoreCase);
+        if (phoneCue.Success)
+        {
+            var afterCue = DigitsOnly(phoneCue.Groups[1].Value);
+            // A cued number is accepted from 7 digits up, with no upper limit. An uncued utterance
+            // must contain 7 to 15 digits in total.
+            if (afterCue.Length >= 7)
+                return Intent(SpeechIntentType.Phone, raw, afterCue, 0.93);
+        }
+
         if (ContainsAny(lower, "by phone", "use phone", "with phone", "phone check in", "phone check-in", "my phone") ||
             Regex.IsMatch(lower, @"\bphone\b"))
             return Intent(SpeechIntentType.RouteByPhone, raw, confidence: 0.88);
@@ -1195,16 +1206,6 @@ public sealed class SpeechService : ISpeechService, IDisposable
             Regex.IsMatch(lower, @"^(my\s+)?name$") ||
             (Regex.IsMatch(lower, @"\bname\b") && !NameExtractor.IsUsable(CleanName(raw))))
             return Intent(SpeechIntentType.RouteByName, raw, confidence: 0.88);
-
-        var phoneCue = Regex.Match(raw, @"phone(?:\s+number)?\s+is\s+(.+)", RegexOptions.IgnoreCase);
-        if (phoneCue.Success)
-        {
-            var afterCue = DigitsOnly(phoneCue.Groups[1].Value);
-            // A cued number is accepted from 7 digits up, with no upper limit. An uncued utterance
-            // must contain 7 to 15 digits in total.
-            if (afterCue.Length >= 7)
-                return Intent(SpeechIntentType.Phone, raw, afterCue, 0.93);
-        }
 
         var digits = DigitsOnly(raw);
         if (digits.Length is >= 7 and <= 15)

@@ -31,6 +31,8 @@ public class VoiceInputTests
     [Theory]
     [InlineData("Go back to phone.", SpeechIntentType.GoBack, null)]
     [InlineData("555 123 4567", SpeechIntentType.Phone, "5551234567")]
+    [InlineData("my phone number is 555 123 4567", SpeechIntentType.Phone, "5551234567")]
+    [InlineData("by phone", SpeechIntentType.RouteByPhone, null)]
     [InlineData("my name is Ana", SpeechIntentType.Name, "Ana")]
     [InlineData("yes", SpeechIntentType.Confirm, null)]
     [InlineData("no thanks", SpeechIntentType.SkipUpsell, null)]

@@ -18,6 +18,9 @@ public static class AppointmentVisitReply
         if (LooksLikeKioskPrompt(n))
             return AppointmentReply.Unknown;
 
+        // "I don't know" answers neither way.
+        if (ContainsAny(n, "dont know", "do not know"))
+            return AppointmentReply.Unknown;
         if (LooksLikeNoAppointment(n))
             return AppointmentReply.No;
         if (LooksLikeHasAppointment(n))
@@ -93,9 +96,6 @@ public static class AppointmentVisitReply
     static bool IsBareNo(string n) =>
         n is "no" or "nope" or "nah" or "naw" or "negative" or "no thanks" or "no thank you";
 
-    /// <summary>
-    /// Compared after Normalize, so "sí" never matches here; it becomes "s ".
-    /// </summary>
     static bool IsBareYes(string n) =>
         n is "yes" or "yep" or "yup" or "yeah" or "sure" or "okay" or "i do" or "ya" or "ok"
             or "si" or "sí" or "correct" or "right" or "i have" or "yes please"
@@ -119,7 +119,7 @@ public static class AppointmentVisitReply
         // Apostrophes are removed rather than spaced so "don't" becomes "dont", the form the
         // phrase lists use.
         s = s.Replace("'", "").Replace("’", "").Replace("`", "");
-        s = Regex.Replace(s, @"[^a-z0-9\s]", " ");
+        s = Regex.Replace(s, @"[^\p{L}0-9\s]", " ");
         s = Regex.Replace(s, @"\s+", " ").Trim();
         s = s.Replace(" an appointment", " appointment")
              .Replace(" the appointment", " appointment")

@@ -106,7 +106,7 @@ public static class ClientNameGuard
         if (inc.Length <= ex.Length)
             return false;
         return inc.StartsWith(ex, StringComparison.OrdinalIgnoreCase)
-            || inc.Contains(ex, StringComparison.OrdinalIgnoreCase);
+            || $" {inc} ".Contains($" {ex} ", StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>

@@ -18,6 +18,7 @@ using NameSanitizer = SalonCheckin.SpeechEngine.Sanitizers.NameSanitizer;
 using PhoneSanitizer = SalonCheckin.VoiceSanitizer.PhoneSanitizer;
 using System;
 using System.Net.Http;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -426,9 +427,7 @@ public sealed class NameDetectionOverride
             return;
         }
 
-        // C# binds 'and' tighter than 'or', so the !PipelineComplete test applies only to
-        // Confirmation; BirthdayEntry and ServiceSelection are caught even after the pipeline has
-        // finished.
+        // The 'or' pattern binds before '&&', so !PipelineComplete applies to both states.
         if (state is AppState.ServiceSelection or AppState.Confirmation && !PipelineComplete)
         {
             dispatcher.BeginInvoke(new Func<Task>(BlockPrematureCategoriesAsync), DispatcherPriority.Send);
@@ -1076,7 +1075,7 @@ public sealed class NameDetectionOverride
     {
         var t = text.Trim().ToLowerInvariant();
         return t is "yes" or "yep" or "yup" or "yeah" or "sure" or "okay" or "correct" or "right" or "ok"
-            || t.Contains("yes", StringComparison.Ordinal)
+            || Regex.IsMatch(t, @"\byes\b")
             || t.Contains("that's right", StringComparison.Ordinal)
             || t.Contains("that is correct", StringComparison.Ordinal);
     }
@@ -1094,7 +1093,7 @@ public sealed class NameDetectionOverride
         return t is "no" or "nope" or "nah" or "wrong"
             || t.Contains("incorrect", StringComparison.Ordinal)
             || t.Contains("try again", StringComparison.Ordinal)
-            || (t.StartsWith("no", StringComparison.Ordinal) && !t.Contains("number", StringComparison.Ordinal));
+            || (Regex.IsMatch(t, @"^no(t|pe)?\b") && !t.Contains("number", StringComparison.Ordinal));
     }
 
     private enum Phase

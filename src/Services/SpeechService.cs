@@ -349,8 +349,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
         }
 
         var text = e.Result.Text?.Trim() ?? string.Empty;
-        // Fillers and bare yes/no words from IsNoiseOnly are discarded here. As a result,
-        // ParseIntent's Confirm branch never sees a plain "yes" from this recognizer.
+        // Fillers from IsNoiseOnly are discarded here.
         if (string.IsNullOrWhiteSpace(text) || text.Length < 2 || IsNoiseOnly(text))
         {
             EndClientUtterance();
@@ -814,8 +813,8 @@ public sealed class SpeechService : ISpeechService, IDisposable
     {
         var t = text.Trim().ToLowerInvariant();
         if (t.Length == 0) return true;
-        return t is "uh" or "um" or "ah" or "eh" or "mm" or "ok" or "no" or "sí" or "si" or
-            "uhm" or "hmm" or "yes" or "okay" or "yeah" or "pues" or "este" or "bueno";
+        return t is "uh" or "um" or "ah" or "eh" or "mm" or
+            "uhm" or "hmm" or "pues" or "este" or "bueno";
     }
 
     private async Task EnsureListeningAsync(bool allowWhileSpeaking)
@@ -1197,9 +1196,9 @@ public sealed class SpeechService : ISpeechService, IDisposable
             Regex.IsMatch(lower, @"\bphone\b"))
             return Intent(SpeechIntentType.RouteByPhone, raw, confidence: 0.88);
 
-        // Cued names ("my name is …") are strict — reject noise.
+        // Cued names ("my name is …") are strict — reject noise. A skip phrase ("I'm good") is no name.
         var cuedName = TryExtractCuedName(raw);
-        if (!string.IsNullOrWhiteSpace(cuedName))
+        if (!string.IsNullOrWhiteSpace(cuedName) && !IsSkipIntent(lower))
             return Intent(SpeechIntentType.Name, raw, cuedName, 0.93);
 
         if (ContainsAny(lower, "by name", "use name", "with name", "name check in", "name check-in") ||
@@ -1211,7 +1210,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
         if (digits.Length is >= 7 and <= 15)
             return Intent(SpeechIntentType.Phone, raw, digits, 0.85);
 
-        if (ContainsAny(lower, "confirm", "yes", "that's right", "that is correct", "looks good"))
+        if (ContainsAny(lower, "confirm", "that's right", "that is correct", "looks good") || Regex.IsMatch(lower, @"\byes\b"))
             return Intent(SpeechIntentType.Confirm, raw, confidence: 0.88);
         if (ContainsAny(lower, "cancel", "never mind"))
             return Intent(SpeechIntentType.Cancel, raw, confidence: 0.85);
@@ -1227,13 +1226,14 @@ public sealed class SpeechService : ISpeechService, IDisposable
         {
             // Longer names are tried first, so "gel pedicure" wins over "pedicure". The
             // needle.Contains(lower) test also lets a short utterance match a longer category
-            // name.
+            // name. A longer service said in full ("deluxe pedicure") is left to the services.
             foreach (var category in categoryNames.OrderByDescending(c => c.Length))
             {
                 var needle = category.ToLowerInvariant();
-                if (lower.Equals(needle, StringComparison.Ordinal) ||
+                if ((lower.Equals(needle, StringComparison.Ordinal) ||
                     lower.Contains(needle) ||
-                    needle.Contains(lower))
+                    needle.Contains(lower)) &&
+                    serviceNames?.Any(s => s.Length > needle.Length && lower.Contains(s.ToLowerInvariant())) != true)
                 {
                     return Intent(SpeechIntentType.CategoryChoice, raw, category, 0.92);
                 }
@@ -1285,11 +1285,11 @@ public sealed class SpeechService : ISpeechService, IDisposable
 
         var candidateName = CleanName(raw);
         // This is the fallback name guess. It is rejected when the text contains any digit or a
-        // greeting substring, and the "hi" test also matches inside words such as "this".
+        // greeting word.
         if (NameExtractor.IsUsable(candidateName) &&
             !NameExtractor.LooksLikeKioskPrompt(raw) &&
             digits.Length == 0 &&
-            !ContainsAny(lower, "hello", "hi", "hey"))
+            !Regex.IsMatch(lower, @"\b(hello|hi|hey)\b"))
         {
             return Intent(SpeechIntentType.Name, raw, candidateName, 0.78);
         }

@@ -128,8 +128,8 @@ internal static class SpokenNavPhrases
 
         var t = s.Trim().ToLowerInvariant()
             .Replace("wanna", "want to", StringComparison.Ordinal)
-            .Replace("i'm", "i am", StringComparison.Ordinal)
-            .Replace("im ", "i am ", StringComparison.Ordinal);
+            .Replace("i'm", "i am", StringComparison.Ordinal);
+        t = Regex.Replace(t, @"\bim ", "i am ");
 
         return Regex.Replace(t, @"[^a-z0-9\s]", " ").Trim();
     }

@@ -70,6 +70,10 @@ public static class PhoneSanitizer
                 }
             }
 
+            // A lone "o" is zero only beside another digit ("five o five"), not a stray letter.
+            if (t == "o" && !IsDigitToken(tokens, i - 1) && !IsDigitToken(tokens, i + 1))
+                continue;
+
             // Any token that is not a digit word keeps only its digit characters, so "5551234" and
             // "x12" both contribute digits.
             if (WordDigits.TryGetValue(t, out var digitName))
@@ -95,6 +99,9 @@ public static class PhoneSanitizer
 
         return digits;
     }
+
+    private static bool IsDigitToken(string[] tokens, int i) =>
+        i >= 0 && i < tokens.Length && tokens[i] != "o" && (WordDigits.ContainsKey(tokens[i]) || tokens[i].All(char.IsDigit));
 
     public static bool IsValid(string? raw)
     {

@@ -22,6 +22,8 @@ public class StorageTests
         Assert.Equal(created.Id, found!.Id);
         Assert.Equal("Ana Lopez", found.Name);
         Assert.Equal(created.Id, (await customers.GetOrCreateAsync("Ana", "555.222.3344")).Id);
+        // A longer name refines the stored one only when it holds it as whole words.
+        Assert.Equal("Ana Lopez", (await customers.GetOrCreateAsync("Dana Lopez", "5552223344")).Name);
         Assert.Null(await customers.LookupByPhoneAsync("5559990000"));
     }
 

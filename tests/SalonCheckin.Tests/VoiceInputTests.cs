@@ -13,12 +13,15 @@ public class VoiceInputTests
     [Theory]
     [InlineData("my phone number is 555-123-4567", "5551234567")]
     [InlineData("five five five one two three four five six seven", "5551234567")]
+    [InlineData("five five five o one two three four five six", "5550123456")]
     [InlineData("991234567890", "1234567890")]
     public void SpokenPhoneNumberBecomesTenDigits(string spoken, string digits)
     {
         Assert.Equal(digits, PhoneSanitizer.Sanitize(spoken));
         Assert.True(PhoneSanitizer.IsValid(digits));
         Assert.Equal("", PhoneSanitizer.SanitizeValid("555 1234"));
+        // A lone "o" is zero only inside a run of digits.
+        Assert.Equal("", PhoneSanitizer.Sanitize("a o b"));
     }
 
     [Theory]
@@ -35,13 +38,18 @@ public class VoiceInputTests
     [InlineData("by phone", SpeechIntentType.RouteByPhone, null)]
     [InlineData("my name is Ana", SpeechIntentType.Name, "Ana")]
     [InlineData("yes", SpeechIntentType.Confirm, null)]
+    [InlineData("Yesenia", SpeechIntentType.Name, "Yesenia")]
+    [InlineData("Shirley", SpeechIntentType.Name, "Shirley")]
     [InlineData("no thanks", SpeechIntentType.SkipUpsell, null)]
+    [InlineData("I'm good", SpeechIntentType.SkipUpsell, null)]
     [InlineData("a gel pedicure please", SpeechIntentType.CategoryChoice, "Gel Pedicure")]
+    [InlineData("pedicure", SpeechIntentType.CategoryChoice, "Gel Pedicure")]
+    [InlineData("I'd like a deluxe pedicure", SpeechIntentType.ServiceChoice, "Deluxe Pedicure")]
     [InlineData("with Linh", SpeechIntentType.TechnicianChoice, "Linh")]
     public void IntentIsParsedFromASentence(string sentence, SpeechIntentType type, string? value)
     {
         using var speech = new SpeechService(new AzureSpeechOptions { FallbackToWindows = false });
-        var intent = speech.ParseIntent(sentence, ["Classic Manicure"], ["Linh"], ["Pedicure", "Gel Pedicure"]);
+        var intent = speech.ParseIntent(sentence, ["Classic Manicure", "Deluxe Pedicure"], ["Linh"], ["Pedicure", "Gel Pedicure"]);
         Assert.Equal((type, value), (intent.Type, intent.ExtractedValue));
     }
 
@@ -62,7 +70,9 @@ public class VoiceInputTests
     [InlineData("yes", AppointmentReply.Yes)]
     [InlineData("I have a 3 o'clock appointment", AppointmentReply.Yes)]
     [InlineData("No, I have an appointment", AppointmentReply.Yes)]
+    [InlineData("sí", AppointmentReply.Yes)]
     [InlineData("no tengo cita", AppointmentReply.No)]
+    [InlineData("I don't know", AppointmentReply.Unknown)]
     [InlineData("Do you have an appointment today?", AppointmentReply.Unknown)]
     public void AppointmentQuestionIsAnsweredYesOrNo(string reply, AppointmentReply expected)
     {

@@ -1,4 +1,5 @@
 using System.Text;
+using System.Text.RegularExpressions;
 
 namespace SalonCheckin.SpeechEngine.Language;
 
@@ -39,10 +40,9 @@ public sealed class LanguageDetector
         }
 
         var t = Normalize(text);
-        // Markers are counted as substrings, so "si" also hits inside English words like "size".
-        // After Normalize, "cumpleaños" and "teléfono" no longer match; only their unaccented
-        // forms do.
-        var spanishScore = SpanishMarkers.Count(m => t.Contains(m, StringComparison.Ordinal));
+        // Spanish markers count as whole words, so "si" does not hit inside "size". After
+        // Normalize, "cumpleaños" and "teléfono" no longer match; only their unaccented forms do.
+        var spanishScore = SpanishMarkers.Count(m => Regex.IsMatch(t, $@"\b{Regex.Escape(m)}\b"));
         var englishScore = EnglishMarkers.Count(m => t.Contains(m, StringComparison.Ordinal));
 
         // Accents are checked on the raw text, because Normalize splits them off and drops the

@@ -30,8 +30,11 @@ public class SpeechTests
 
         SpeechRecognizer.LastCreated!.Hear("my name is Ana");
         SpeechRecognizer.LastCreated!.Hear(prompt);
+        // A bare "yes" answers the kiosk's yes/no questions: it is no filler.
+        SpeechRecognizer.LastCreated!.Hear("yes");
+        SpeechRecognizer.LastCreated!.Hear("um");
 
-        Assert.Equal(new[] { "my name is Ana", prompt }, raised);
+        Assert.Equal(new[] { "my name is Ana", prompt, "yes" }, raised);
         // The gate every recognized sentence passes before routing (SpeechViewModel).
         Assert.True(AudioFilter.ShouldAcceptRecognizedText(raised[0], prompt, false));
         Assert.False(AudioFilter.ShouldAcceptRecognizedText(raised[1], prompt, false));
@@ -130,6 +133,8 @@ public class SpeechTests
         var price = SalonIntentRouter.Instance.Classify("How much is a gel manicure?");
         Assert.Equal(SalonIntentKind.ServicePrice, price.Kind);
         Assert.Equal("Gel Manicure is $35.", answers.AnswerPrice(price));
+        // Spanish markers count as whole words: "size" holds no "si".
+        Assert.Equal("en", SalonIntentRouter.Instance.Classify("what size is it").Language);
         // A category word is answered with the first service of that kind.
         Assert.Equal("Deluxe Pedicure is $52.50.", answers.AnswerPrice(SalonIntentRouter.Instance.Classify("how much is a pedicure")));
         Assert.Equal("Gel Manicure includes shaping, cuticle care and gel polish.",
@@ -145,6 +150,7 @@ public class SpeechTests
     [InlineData("how much is a pedicure", true)]
     [InlineData("I need to change my phone number", true)]
     [InlineData("I have to go, I'll come back later", true)]
+    [InlineData("I saw him leaving", false)]
     [InlineData("my name is Ana", false)]
     [InlineData("my phone number is 555 123 4567", false)]
     public void OnlyQuestionsEditsAndLeavingCutIntoAPrompt(string text, bool interrupts) =>

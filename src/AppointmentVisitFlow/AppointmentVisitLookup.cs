@@ -113,7 +113,7 @@ internal sealed class AppointmentVisitLookup
         {
             AppointmentId = dto.AppointmentId ?? string.Empty,
             LocalId = dto.LocalId ?? string.Empty,
-            StartTime = dto.StartTime,
+            StartTime = SalonCheckin.Services.SalonClock.ToSalon(dto.StartTime),
             DurationMinutes = dto.DurationMinutes,
             ServiceName = dto.ServiceName ?? string.Empty,
             TechnicianName = dto.TechnicianName ?? string.Empty,

@@ -219,11 +219,9 @@ public sealed class AppointmentVisitOverride
             return;
 
         await DetectAsync();
-        var name = _app.Session.Customer?.Name ?? _app.Session.NameInput;
+        var name = _app.Session.Customer?.Name is { Length: > 0 } known ? known : _app.Session.NameInput;
         if (ActiveMatch is not null)
         {
-            TreatAsAppointment = true;
-            await ApplyMatchToSessionAsync(ActiveMatch);
             Page.ShowFound(name, ActiveMatch);
         }
         else
@@ -250,7 +248,7 @@ public sealed class AppointmentVisitOverride
     {
         if (_app is null)
             return;
-        var name = _app.Session.Customer?.Name ?? _app.Session.NameInput;
+        var name = _app.Session.Customer?.Name is { Length: > 0 } known ? known : _app.Session.NameInput;
         if (ActiveMatch is not null) Page.ShowFound(name, ActiveMatch);
         else Page.ShowAsk(name);
         _app.StatusMessage = Page.Prompt;
@@ -380,7 +378,7 @@ public sealed class AppointmentVisitOverride
     {
         if (_app is null)
             return string.Empty;
-        var raw = _app.Session.Customer?.Phone ?? _app.Session.PhoneInput ?? string.Empty;
+        var raw = _app.Session.Customer?.Phone is { Length: > 0 } known ? known : _app.Session.PhoneInput ?? string.Empty;
         // Digits only, so "(555) 123-4567" becomes "5551234567" (10 digits).
         return new string(raw.Where(char.IsDigit).ToArray());
     }
@@ -436,7 +434,7 @@ public sealed class AppointmentVisitOverride
         if (start == default)
             return match;
 
-        var now = DateTime.Now;
+        var now = SalonCheckin.Services.SalonClock.Now;
         // With 15 minutes grace and a 10:00 start: before 10:00 no hint, 10:00–10:14 the hold
         // hint, from 10:15 the released hint.
         var grace = policy.LateGraceMinutes > 0 ? policy.LateGraceMinutes : 15;

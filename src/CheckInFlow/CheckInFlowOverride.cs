@@ -136,8 +136,7 @@ public sealed class CheckInFlowOverride
         try
         {
             // The 2.5 s wait gives other flows time to claim the welcome first.
-            // ConfigureAwait(false) means the code after it may not run on the UI thread.
-            await Task.Delay(2500).ConfigureAwait(false);
+            await Task.Delay(2500).ConfigureAwait(true);
 
             // If a newer greeting was scheduled during the delay, this one gives up.
             if (generation != System.Threading.Volatile.Read(ref _suppressGeneration))
@@ -160,7 +159,7 @@ public sealed class CheckInFlowOverride
             app.Session.SkipVoice = true;
             try
             {
-                await speech.SpeakAsync(line).ConfigureAwait(false);
+                await speech.SpeakAsync(line).ConfigureAwait(true);
             }
             catch (OperationCanceledException) { }
             finally

@@ -396,7 +396,8 @@ public sealed class ClientInfoFlowOverride
         {
             await speech.SpeakAsync(line).ConfigureAwait(true);
             if (!string.IsNullOrWhiteSpace(followUp)
-                && !line.Contains("choose your services", StringComparison.OrdinalIgnoreCase))
+                && !line.Contains("pick", StringComparison.OrdinalIgnoreCase)
+                && !line.Contains("choose", StringComparison.OrdinalIgnoreCase))
             {
                 app.StatusMessage = followUp;
                 await speech.SpeakAsync(followUp).ConfigureAwait(true);

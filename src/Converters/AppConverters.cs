@@ -52,7 +52,7 @@ public sealed class PhotoPathConverter : IValueConverter
             // Decoding at 240 px wide bounds memory for large photos. Height is scaled to keep the
             // aspect ratio.
             img.DecodePixelWidth = 240;
-            img.UriSource = new Uri(path, UriKind.Absolute);
+            img.UriSource = new Uri(Path.GetFullPath(path), UriKind.Absolute);
             img.EndInit();
             img.Freeze();
             return img;

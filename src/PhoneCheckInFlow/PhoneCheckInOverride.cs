@@ -284,14 +284,14 @@ public sealed class PhoneCheckInOverride
 
             if (!hasName)
             {
-                _phase = Phase.CollectName;
-                _isNewAccount = true;
                 app.StatusMessage = "What's your name?";
                 app.NamePage.Clear();
                 app.Session.NameInput = string.Empty;
                 // This transition raises PropertyChanged, which ResetFlow handles for InputName,
-                // so the phase is set again just below.
+                // so the phase is set after it.
                 app.TransitionTo(AppState.InputName, skipVoice: false);
+                _phase = Phase.CollectName;
+                _isNewAccount = true;
                 try
                 {
                     await speech.SpeakAsync("What's your name?").ConfigureAwait(true);

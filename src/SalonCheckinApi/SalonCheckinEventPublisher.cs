@@ -126,13 +126,11 @@ public sealed class SalonCheckinEventPublisher
                 ? phone
                 : ticket!;
 
-        // The key is recorded before the gate check, so a post skipped while another request is in
-        // flight is not retried for this key.
-        _lastPostedTicket = ticket;
-
         // Allows only one request in flight at a time; the finally block reopens the gate.
         if (Interlocked.CompareExchange(ref _publishGate, 1, 0) != 0)
             return;
+
+        _lastPostedTicket = ticket;
 
         _ = Task.Run(async () =>
         {

@@ -48,7 +48,7 @@ public static class ServiceSaver
             CustomerName = string.IsNullOrWhiteSpace(customerName) ? "Walk-in" : customerName,
             CustomerPhone = customerPhone,
             SelectedService = selectedService?.Name ?? string.Empty,
-            Category = selectedService?.CategoryName ?? (selectedService is not null ? UpsellService.InferServiceCategory(selectedService) : string.Empty),
+            Category = selectedService is not null ? UpsellService.InferServiceCategory(selectedService) : string.Empty,
             SelectedUpsells = selectedUpsells.Select(u => u.Name).ToList(),
             SelectedTechnician = app.Session.SelectedTechnician?.Name ?? string.Empty,
             TotalPrice = servicePrice + upsellTotal,

@@ -382,7 +382,7 @@ public sealed class MotionService : IMotionService
                 ? "Check-in — getting started…"
                 : _absenceStartedUtc is null
                     ? $"Check-in — presence {peakOccupancy:0.0}%. Step away to cancel."
-                    : $"Stepped away — returning to start in {Math.Max(0, _settings.MotionAbsenceSeconds - (DateTime.UtcNow - _absenceStartedUtc.Value).TotalSeconds):0}s…";
+                    : $"Stepped away — returning to start in {Math.Max(0, Math.Max(2, _settings.MotionAbsenceSeconds) - (DateTime.UtcNow - _absenceStartedUtc.Value).TotalSeconds):0}s…";
         }
         else if (_detector?.HasBaseline != true)
         {

@@ -600,9 +600,10 @@ public sealed class ServiceCatalogService : IServiceCatalogService
     private static int StableInt(string id, int fallback)
     {
         // Folds each character into a running hash that starts at 17 and multiplies by 31, letting
-        // int arithmetic wrap on overflow. Example: id "ab" gives (17*31+97)*31+98 = 19432. A zero
-        // hash falls back to the 1-based position among active services.
-        var hash = Math.Abs(id.Aggregate(17, (h, c) => h * 31 + c));
+        // int arithmetic wrap on overflow. Example: id "ab" gives (17*31+97)*31+98 = 19442. A zero
+        // hash falls back to the 1-based position among active services; int.MinValue, which has
+        // no positive counterpart, is taken as int.MaxValue.
+        var hash = Math.Abs(Math.Max(id.Aggregate(17, (h, c) => h * 31 + c), -int.MaxValue));
         return hash != 0 ? hash : fallback;
     }
 }

@@ -233,6 +233,7 @@ public sealed class SettingsService : ISettingsService
     public static KioskSettings CreateDefaultSettings() => new()
     {
         AdminPin       = "1234",
+        LanPin         = "1234",
         SalonName      = "My Salon",
         SalonId        = "",
         SalonPhone     = "",

@@ -302,8 +302,8 @@ public sealed class TechnicianService : ITechnicianService
     private static int StableInt(string id, int fallback)
     {
         // Hash is h*31+c from seed 17 with wraparound, so equal ids always give equal values.
-        // Math.Abs throws OverflowException if the hash is int.MinValue.
-        var hash = Math.Abs(id.Aggregate(17, (h, c) => unchecked(h * 31 + c)));
+        // int.MinValue, which has no positive counterpart, is taken as int.MaxValue.
+        var hash = Math.Abs(Math.Max(id.Aggregate(17, (h, c) => unchecked(h * 31 + c)), -int.MaxValue));
         return hash != 0 ? hash : fallback;
     }
 }

@@ -641,7 +641,8 @@ public partial class CloudRegisterViewModel : PageViewModelBase
                     username,
                     phone,
                     pass,
-                    SalonName)
+                    SalonName,
+                    token)
                 .ConfigureAwait(true);
 
             // A 409 from registration does not stop the flow. It goes on to log in with the same

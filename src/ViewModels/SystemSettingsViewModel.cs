@@ -245,11 +245,11 @@ public partial class SystemSettingsViewModel : PageViewModelBase
     [RelayCommand]
     private void SavePin()
     {
-        // The length check runs on the untrimmed input while the trimmed value is stored, so a PIN
-        // padded with spaces can pass with fewer than four real characters.
-        if (string.IsNullOrWhiteSpace(AdminPin) || AdminPin.Length < 4)
+        // The admin pad types 4–6 digits, so only such a PIN can be entered there.
+        var pin = (AdminPin ?? string.Empty).Trim();
+        if (pin.Length is < 4 or > 6 || !pin.All(char.IsAsciiDigit))
         {
-            Status = "PIN must be at least 4 digits.";
+            Status = "PIN must be 4 to 6 digits.";
             return;
         }
 
@@ -259,7 +259,7 @@ public partial class SystemSettingsViewModel : PageViewModelBase
             return;
         }
 
-        _settings.UpdateSetting(s => s.AdminPin = AdminPin.Trim());
+        _settings.UpdateSetting(s => s.AdminPin = pin);
         AdminPin = string.Empty;
         ConfirmPin = string.Empty;
         Status = "Admin PIN saved.";

@@ -76,6 +76,8 @@ public partial class TicketPrintViewModel : PageViewModelBase
         TotalPrice = string.Empty;
         BarcodeImage = null;
         HasUpsells = false;
+        HasAppointment = false;
+        AppointmentDetail = string.Empty;
         StatusText = "Preparing ticket…";
     }
 }

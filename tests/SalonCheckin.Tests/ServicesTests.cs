@@ -293,7 +293,8 @@ public class ServicesTests
                 s.Technicians = new List<TechnicianDefinition>
                 {
                     new() { Id = "t-anna", Name = "Anna", Active = true },
-                    new() { Id = "t-ben", Name = "Ben", Active = true }
+                    // This id hashes to int.MinValue.
+                    new() { Id = "aczhhmsm", Name = "Ben", Active = true }
                 };
             });
             var storage = new CheckInStorageService();
@@ -342,7 +343,8 @@ public class ServicesTests
             {
                 new() { Id = "s1", Name = "Classic Manicure", CategoryId = "mani", Price = 20, DurationMinutes = 30 },
                 new() { Id = "s2", Name = "Gel Manicure", CategoryId = "mani", Price = 35, DurationMinutes = 45 },
-                new() { Id = "s3", Name = "Deluxe Pedicure", CategoryId = "pedi", Price = 50, DurationMinutes = 60 }
+                // This id hashes to int.MinValue.
+                new() { Id = "aczhhmsm", Name = "Deluxe Pedicure", CategoryId = "pedi", Price = 50, DurationMinutes = 60 }
             };
         });
         var catalog = new ServiceCatalogService(settings);

@@ -38,5 +38,9 @@ public class StorageTests
         Assert.Equal("Sunny Nails", reloaded.SalonName);
         Assert.Contains(reloaded.Categories, c => c.Name == "Pedicure");
         Assert.Contains(reloaded.Categories, c => c.Name == "Waxing");
+
+        // A first run gates the LAN with the admin PIN, as every later load does.
+        var fresh = SettingsService.CreateDefaultSettings();
+        Assert.Equal(fresh.AdminPin, fresh.LanPin);
     }
 }

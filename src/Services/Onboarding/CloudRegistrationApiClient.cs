@@ -37,8 +37,8 @@ public sealed class CloudRegistrationApiClient
     }
 
     public Task<(bool Ok, int Status, string? Body)> RegisterStoreOwnerAsync(
-        string storeId, string username, string phone, string passcode, string salonName) =>
-        PostAsync($"{Salon(storeId)}/owner", new { storeId, username, phone, passcode, salonName });
+        string storeId, string username, string phone, string passcode, string salonName, string verificationToken) =>
+        PostAsync($"{Salon(storeId)}/owner", new { storeId, username, phone, passcode, salonName, verificationToken });
 
     /// <summary>The reply body holding the session token; null when the credentials are refused or no reply came.</summary>
     public async Task<string?> LoginAsync(string storeId, string username, string passcode)

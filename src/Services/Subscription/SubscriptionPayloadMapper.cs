@@ -19,7 +19,7 @@ public static class SubscriptionPayloadMapper
         // Malformed JSON throws here rather than returning false; only a blank payload or a null
         // profile gets the quiet false.
         using var document = JsonDocument.Parse(payload);
-        return Apply(profile, ResolvePayloadRoot(document.RootElement));
+        return Apply(profile, document.RootElement);
     }
 
     public static bool Apply(CheckinSubscriptionProfile profile, JsonElement root)
@@ -198,7 +198,7 @@ public static class SubscriptionPayloadMapper
         }
 
         using var document = JsonDocument.Parse(payload);
-        return ScorePayloadAccess(ResolvePayloadRoot(document.RootElement));
+        return ScorePayloadAccess(document.RootElement);
     }
 
     /// <summary>

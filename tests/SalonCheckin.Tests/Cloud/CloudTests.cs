@@ -191,6 +191,9 @@ public class SubscriptionSyncTests
 
         Assert.Equal(FeatureAccessMode.Full, access.Checkin);
         Assert.Equal("pro", coordinator.CurrentProfile.Plan);
+        // Text is unwrapped one level, as the element is: a "payload" field inside is not a wrapper.
+        Assert.Equal(100, SubscriptionPayloadMapper.ScorePayloadAccess(
+            $$"""{"data":{"status":"active","currentPeriodEndUtc":"{{Future}}","payload":{"status":"expired"} } }"""));
     }
 
     [Fact]
@@ -296,6 +299,7 @@ public class CloudRegistrationTests
             "/api/saloncheckin/SUNNY01/activation/otp" => (200, """{"challengeId":"ch-42"}"""),
             "/api/saloncheckin/SUNNY01/login" when body.Contains("\"passcode\":\"1357\"") => (200, """{"accessToken":"tok-1"}"""),
             "/api/saloncheckin/SUNNY01/login" => (401, """{"error":"bad credentials"}"""),
+            "/api/saloncheckin/SUNNY01/owner" => (201, "{}"),
             _ => (404, "{}")
         });
         var api = Client(cloud.BaseUrl);
@@ -311,6 +315,11 @@ public class CloudRegistrationTests
         var login = await api.LoginAsync("SUNNY01", "owner", "1357");
         Assert.Equal("tok-1", CloudRegistrationApiClient.ReadJsonString(login, "token", "accessToken", "verificationToken"));
         Assert.Null(await api.LoginAsync("SUNNY01", "owner", "0000"));
+
+        // The owner is registered with the token the SMS code earned.
+        Assert.True((await api.RegisterStoreOwnerAsync("SUNNY01", "owner", "5552223344", "1357", "Sunny", "vt-9")).Ok);
+        var owner = JsonDocument.Parse(cloud.Requests.Single(r => r.Request.EndsWith("/owner")).Body).RootElement;
+        Assert.Equal("vt-9", owner.GetProperty("verificationToken").GetString());
     }
 
     [Fact]
@@ -325,7 +334,7 @@ public class CloudRegistrationTests
         var closed = $"http://127.0.0.1:{LocalCloudServer.FreePort()}/";
         Assert.Equal((false, 0, (string?)null), await Client(closed).RequestActivationOtpAsync("SUNNY01", "d", "5552223344"));
         Assert.Null(await Client(closed).VerifyActivationOtpAsync("ch-1", "1234"));
-        Assert.Equal((false, 0, (string?)null), await Client("").RegisterStoreOwnerAsync("S", "u", "p", "1234", "Salon"));
+        Assert.Equal((false, 0, (string?)null), await Client("").RegisterStoreOwnerAsync("S", "u", "p", "1234", "Salon", "vt-1"));
     }
 
     [Fact]

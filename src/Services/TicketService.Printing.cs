@@ -94,7 +94,8 @@ public sealed partial class TicketService : ITicketService
             {
                 try
                 {
-                    await PrintOnceAsync(lines, session, printer);
+                    await WriteToPrinterAsync(() => BuildTicketVisual(lines, session, printer),
+                        printer.DefaultPrinter?.Trim(), printer.UseAsyncPrinting);
                     RecordPrintResult("Success", string.Empty);
                     return;
                 }
@@ -123,56 +124,91 @@ public sealed partial class TicketService : ITicketService
             p.LastPrintTimestamp = DateTime.Now.ToString("O");
         });
 
-    private async Task PrintOnceAsync(TicketLines lines, CheckInSession? session, PrinterSettings printer)
+    /// <summary>
+    /// Lays out the visual <paramref name="build"/> makes and writes it to the named printer (the
+    /// default printer when blank). System Settings' test print goes through here too.
+    /// </summary>
+    internal static async Task WriteToPrinterAsync(Func<UIElement> build, string? printerName, bool useAsyncPrinting)
     {
-        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        // RunContinuationsAsynchronously keeps the awaiting caller from resuming inline inside the
+        // WritingCompleted or WritingCancelled handler, so the retry loop never runs inside the
+        // writer's own callback on the dispatcher thread.
+        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        // Building the visual and writing XPS both touch WPF objects, so the whole attempt runs on
+        // the application dispatcher; failures are routed into tcs rather than thrown, so the
+        // outer await always observes them through tcs.Task.
         await Application.Current.Dispatcher.InvokeAsync(() =>
         {
             try
             {
-                var visual = BuildTicketVisual(lines, session, printer);
+                var visual = build();
+                // A detached visual has no layout until it is measured and arranged; the infinite
+                // size lets the StackPanel take its natural height for the fixed ticket width.
                 visual.Measure(new Size(double.PositiveInfinity, double.PositiveInfinity));
                 visual.Arrange(new Rect(visual.DesiredSize));
                 visual.UpdateLayout();
 
                 var server = new LocalPrintServer();
-                var queue = string.IsNullOrWhiteSpace(printer.DefaultPrinter)
+                var queue = string.IsNullOrWhiteSpace(printerName)
                     ? LocalPrintServer.GetDefaultPrintQueue()
-                    : new PrintQueue(server, printer.DefaultPrinter.Trim());
+                    : new PrintQueue(server, printerName);
                 var writer = PrintQueue.CreateXpsDocumentWriter(queue);
 
-                // The queue must stay alive until the write has finished.
+                // The print server and queue must stay alive until the asynchronous write
+                // finishes, so disposal happens in the completion or cancel handler, not at the
+                // end of this lambda.
                 void Cleanup()
                 {
                     try { queue.Dispose(); } catch { }
                     try { server.Dispose(); } catch { }
                 }
 
-                if (printer.UseAsyncPrinting)
+                if (useAsyncPrinting)
                 {
+                    // Completion is signalled only by these events; tcs.Task stays pending until
+                    // one of them fires, so the printer's completion drives how long the await
+                    // lasts.
                     writer.WritingCompleted += (_, e) =>
                     {
-                        if (e.Error != null)
-                            done.TrySetException(e.Error);
-                        else if (e.Cancelled)
-                            done.TrySetException(new OperationCanceledException("Print cancelled."));
-                        else
-                            done.TrySetResult();
-                        Cleanup();
+                        try
+                        {
+                            if (e.Error != null)
+                                tcs.TrySetException(e.Error);
+                            else if (e.Cancelled)
+                                tcs.TrySetException(new OperationCanceledException("Print cancelled."));
+                            else
+                                tcs.TrySetResult();
+                        }
+                        finally
+                        {
+                            Cleanup();
+                        }
                     };
+                    // Completion and cancellation may both fire; TrySetException and TrySetResult
+                    // ignore the second call, and Cleanup swallows errors from a second dispose.
                     writer.WritingCancelled += (_, _) =>
                     {
-                        done.TrySetException(new OperationCanceledException("Print cancelled."));
-                        Cleanup();
+                        try
+                        {
+                            tcs.TrySetException(new OperationCanceledException("Print cancelled."));
+                        }
+                        finally
+                        {
+                            Cleanup();
+                        }
                     };
+                    // The writer lambda returns immediately here; success or failure arrives later
+                    // through the handlers above.
                     writer.WriteAsync(visual);
                 }
                 else
                 {
                     try
                     {
+                        // The synchronous write blocks the dispatcher thread until the document is
+                        // handed to the queue.
                         writer.Write(visual);
-                        done.TrySetResult();
+                        tcs.TrySetResult();
                     }
                     finally
                     {
@@ -182,11 +218,11 @@ public sealed partial class TicketService : ITicketService
             }
             catch (Exception ex)
             {
-                done.TrySetException(ex);
+                tcs.TrySetException(ex);
             }
         });
 
-        await done.Task;
+        await tcs.Task;
     }
 
     /// <summary>Same layout and limits as the System Settings test print.</summary>

@@ -499,7 +499,7 @@ public partial class SystemSettingsViewModel : PageViewModelBase
             {
                 try
                 {
-                    await RunPrintAttemptAsync();
+                    await TicketService.WriteToPrinterAsync(BuildTestTicketVisual, SelectedPrinter, UseAsyncPrinting);
                     RecordPrintResult("Success", string.Empty);
                     Status = attempt > 1 ? $"Test print succeeded on retry ({attempt}/{attempts})." : "Test print succeeded.";
                     return;
@@ -528,101 +528,6 @@ public partial class SystemSettingsViewModel : PageViewModelBase
 
     [RelayCommand] private void ExitAdmin() => App?.ExitAdmin();
     [RelayCommand] private void Back() => App?.TransitionTo(AppState.SettingsDashboard);
-
-    private async Task RunPrintAttemptAsync()
-    {
-        // RunContinuationsAsynchronously keeps the awaiting caller from resuming inline inside the
-        // WritingCompleted or WritingCancelled handler, so the retry loop never runs inside the
-        // writer's own callback on the dispatcher thread.
-        var tcs = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        // Building the visual and writing XPS both touch WPF objects, so the whole attempt runs on
-        // the application dispatcher; failures are routed into tcs rather than thrown, so the
-        // outer await always observes them through tcs.Task.
-        await System.Windows.Application.Current.Dispatcher.InvokeAsync(() =>
-        {
-            try
-            {
-                var visual = BuildTestTicketVisual();
-                // A detached visual has no layout until it is measured and arranged; the infinite
-                // size lets the StackPanel take its natural height for the fixed ticket width.
-                visual.Measure(new System.Windows.Size(double.PositiveInfinity, double.PositiveInfinity));
-                visual.Arrange(new System.Windows.Rect(visual.DesiredSize));
-                visual.UpdateLayout();
-
-                var server = new System.Printing.LocalPrintServer();
-                var queue = new System.Printing.PrintQueue(server, SelectedPrinter);
-                var writer = System.Printing.PrintQueue.CreateXpsDocumentWriter(queue);
-
-                // The print server and queue must stay alive until the asynchronous write
-                // finishes, so disposal happens in the completion or cancel handler, not at the
-                // end of this lambda.
-                void Cleanup()
-                {
-                    try { queue.Dispose(); } catch { }
-                    try { server.Dispose(); } catch { }
-                }
-
-                if (UseAsyncPrinting)
-                {
-                    // Completion is signalled only by these events; tcs.Task stays pending until
-                    // one of them fires, so the printer's completion drives how long the await
-                    // lasts.
-                    writer.WritingCompleted += (_, e) =>
-                    {
-                        try
-                        {
-                            if (e.Error != null)
-                                tcs.TrySetException(e.Error);
-                            else if (e.Cancelled)
-                                tcs.TrySetException(new OperationCanceledException("Print cancelled."));
-                            else
-                                tcs.TrySetResult();
-                        }
-                        finally
-                        {
-                            Cleanup();
-                        }
-                    };
-                    // Completion and cancellation may both fire; TrySetException and TrySetResult
-                    // ignore the second call, and Cleanup swallows errors from a second dispose.
-                    writer.WritingCancelled += (_, _) =>
-                    {
-                        try
-                        {
-                            tcs.TrySetException(new OperationCanceledException("Print cancelled."));
-                        }
-                        finally
-                        {
-                            Cleanup();
-                        }
-                    };
-                    // The writer lambda returns immediately here; success or failure arrives later
-                    // through the handlers above.
-                    writer.WriteAsync(visual);
-                }
-                else
-                {
-                    try
-                    {
-                        // The synchronous write blocks the dispatcher thread until the document is
-                        // handed to the queue.
-                        writer.Write(visual);
-                        tcs.TrySetResult();
-                    }
-                    finally
-                    {
-                        Cleanup();
-                    }
-                }
-            }
-            catch (Exception ex)
-            {
-                tcs.TrySetException(ex);
-            }
-        });
-
-        await tcs.Task;
-    }
 
     private System.Windows.UIElement BuildTestTicketVisual()
     {

@@ -48,7 +48,17 @@ public sealed class TokenValidationService : ITokenValidationService
 
         if (!token.IsLegacySigned)
             return TokenValidationResult.Fail("QR code missing phone or valid check-in data.", token);
-        if (!VerifySignature(token))
+        if (RejectBadSignatureOrAge(token, _options) is { } rejected)
+            return rejected;
+
+        return await ValidateLegacyAsync(token, cancellationToken);
+    }
+
+    /// <summary>The signature and age checks every signed QR token passes; null when it passes them.</summary>
+    internal static TokenValidationResult? RejectBadSignatureOrAge(CheckInQrToken token, QrCheckInOptions options)
+    {
+        var expected = QRScanService.ComputeHmac(token.PayloadToSign, options.SigningSecret);
+        if (!CryptographicEquals(expected, token.Signature))
             return TokenValidationResult.Fail("Invalid QR signature.", token);
 
         var ts = token.ResolvedTimestampUnix;
@@ -58,10 +68,10 @@ public sealed class TokenValidationService : ITokenValidationService
         var age = DateTimeOffset.UtcNow - DateTimeOffset.FromUnixTimeSeconds(ts);
         if (age < TimeSpan.FromMinutes(-2))
             return TokenValidationResult.Fail("Token timestamp is in the future.", token);
-        if (age > TimeSpan.FromMinutes(_options.TokenMaxAgeMinutes))
+        if (age > TimeSpan.FromMinutes(options.TokenMaxAgeMinutes))
             return TokenValidationResult.Fail("QR code expired. Please refresh it in the mobile app.", token);
 
-        return await ValidateLegacyAsync(token, cancellationToken);
+        return null;
     }
 
     // ── Enhanced (phone/name/clientId) ───────────────────────────
@@ -134,14 +144,6 @@ public sealed class TokenValidationService : ITokenValidationService
         await _db.UpdateCustomerAsync(customer);
 
         return TokenValidationResult.Ok(customer, token, byServer: false);
-    }
-
-    // ── Verification ─────────────────────────────────────────────
-
-    private bool VerifySignature(CheckInQrToken token)
-    {
-        var expected = QRScanService.ComputeHmac(token.PayloadToSign, _options.SigningSecret);
-        return CryptographicEquals(expected, token.Signature);
     }
 
     // ── Server round-trips ─────────────────────────────────────
@@ -325,10 +327,10 @@ public sealed class TokenValidationService : ITokenValidationService
 
     // ── Helpers ──────────────────────────────────────────────────
 
-    private static string NormalizePhone(string? phone)
+    internal static string NormalizePhone(string? phone)
         => new((phone ?? string.Empty).Where(char.IsDigit).ToArray());
 
-    internal static bool CryptographicEquals(string a, string b)
+    private static bool CryptographicEquals(string a, string b)
     {
         if (string.IsNullOrEmpty(a) || string.IsNullOrEmpty(b)) return false;
         var aBytes = Encoding.UTF8.GetBytes(a.ToLowerInvariant());

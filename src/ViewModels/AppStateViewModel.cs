@@ -860,11 +860,8 @@ public partial class AppStateViewModel : ObservableObject
 
     private static void OnUi(Action action)
     {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher is null || dispatcher.CheckAccess())
+        if (!Redirected(action))
             action();
-        else
-            dispatcher.Invoke(action);
     }
 
     /// <summary>

@@ -1,5 +1,4 @@
 using System.Windows;
-using CommunityToolkit.Mvvm.ComponentModel;
 using SalonCheckin.Services.Interfaces;
 using SalonCheckin.State;
 
@@ -9,16 +8,10 @@ namespace SalonCheckin.ViewModels;
 /// Joins the camera's motion events to the kiosk: arrival wakes the idle screen, a guest who
 /// walks away mid-visit sends the kiosk back to the start.
 /// </summary>
-public partial class MotionViewModel : ObservableObject
+public class MotionViewModel
 {
     private readonly IMotionService _motion;
     private AppStateViewModel? _app;
-
-    [ObservableProperty]
-    private string _status = string.Empty;
-
-    [ObservableProperty]
-    private bool _isCameraActive;
 
     public MotionViewModel(IMotionService motion)
     {
@@ -36,11 +29,7 @@ public partial class MotionViewModel : ObservableObject
             if (!app.IsAdminMode && app.CurrentState is not (AppState.Idle or AppState.Reset))
                 app.ResetToWelcomePage();
         });
-        _motion.StatusChanged += (_, status) => OnUi(() => Status = status);
-        _motion.CameraStateChanged += (_, active) => OnUi(() => IsCameraActive = active);
         _motion.Start();
-        Status = _motion.Status;
-        IsCameraActive = _motion.IsCameraActive;
     }
 
     private static void OnUi(Action action)

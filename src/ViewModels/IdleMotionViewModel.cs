@@ -17,7 +17,6 @@ public partial class IdleMotionViewModel : PageViewModelBase
         _settings = settings;
         Title = "Welcome";
         Subtitle = "Tap anywhere to check in";
-        Brand = settings.Current.SalonName;
     }
 
     /// <summary>The salon name is read again each time, so a rename in admin shows here.</summary>

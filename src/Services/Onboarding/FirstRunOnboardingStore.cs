@@ -24,9 +24,11 @@ public sealed class FirstRunOnboardingStore
         _filePath = Path.Combine(
             Path.GetDirectoryName(settings.SettingsFilePath) ?? string.Empty,
             "Onboarding.json");
-        _state = Load() ?? new State { AccountLinked = !string.IsNullOrWhiteSpace(settings.Current.SalonId) };
+        var saved = Load();
+        _state = saved ?? new State { AccountLinked = !string.IsNullOrWhiteSpace(settings.Current.SalonId) };
         IsFirstRunSession = !_state.AccountLinked;
-        Save();
+        if (saved is null)
+            Save();
     }
 
     /// <summary>True once an account was created or linked; catalog pulls wait for it.</summary>

@@ -33,31 +33,17 @@ public sealed class CheckinSubscriptionCoordinator
     public async Task SyncAsync(string salonId)
     {
         var id = (salonId ?? string.Empty).Trim();
-        if (id.Length == 0)
-        {
-            CurrentProfile = new CheckinSubscriptionProfile();
-            _access.ApplyDenied();
-            return;
-        }
-
-        var json = await _api.GetCheckinSubscriptionJsonAsync(id).ConfigureAwait(true);
+        var json = id.Length == 0 ? null : await _api.GetCheckinSubscriptionJsonAsync(id).ConfigureAwait(true);
         var synced = json is null ? null : TryMap(json, id);
         if (synced is not null)
-        {
             _store.Save(synced);
-            Use(synced);
-            return;
-        }
 
-        var cached = LoadCached(id);
-        if (cached is not null)
-        {
-            Use(cached);
-            return;
-        }
-
-        CurrentProfile = new CheckinSubscriptionProfile();
-        _access.ApplyDenied();
+        var profile = synced ?? LoadCached(id);
+        CurrentProfile = profile ?? new CheckinSubscriptionProfile();
+        if (profile is null)
+            _access.ApplyDenied();
+        else
+            _access.Apply(profile);
     }
 
     /// <summary>The cached profile of this salon while it is fresh enough to trust offline.</summary>
@@ -80,12 +66,6 @@ public sealed class CheckinSubscriptionCoordinator
     public void OpenBillingPortal(string? url) => _billing.Open(url);
 
     public void OpenSmsPurchasePortal() => _billing.OpenSmsPurchase();
-
-    private void Use(CheckinSubscriptionProfile profile)
-    {
-        CurrentProfile = profile;
-        _access.Apply(profile);
-    }
 
     /// <summary>
     /// Maps the reply; of several subscriptions the one granting the most access wins. A reply for

@@ -2,12 +2,14 @@ using System.Globalization;
 using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using SalonCheckin.SalonCheckinApi;
 
 namespace SalonCheckin.BirthdayFlow;
 
 /// <summary>
 /// Optional birthday (month and day) for a known guest: asks by voice or on the birthday page and
-/// keeps the answers in ClientBirthdays.json, where the desk app's client list reads them.
+/// keeps the answers in ClientBirthdays.json, where the desk app's client list (LanClientStore) reads
+/// them under the same phone key.
 /// </summary>
 public sealed partial class BirthdayCollector
 {
@@ -42,7 +44,7 @@ public sealed partial class BirthdayCollector
         var map = Load();
         string? value = null;
         var found = (customerId > 0 && map.TryGetValue(IdKey(customerId), out value))
-            || (PhoneDigits(phone) is { Length: >= 7 } digits && map.TryGetValue("phone:" + digits, out value));
+            || (LanClientStore.PhoneKey(phone) is { Length: >= 7 } digits && map.TryGetValue("phone:" + digits, out value));
         var parts = found ? value!.Split('-') : [];
         return parts.Length == 2 && int.TryParse(parts[0], out month) && int.TryParse(parts[1], out day);
     }
@@ -64,7 +66,7 @@ public sealed partial class BirthdayCollector
                 map[IdKey(id)] = value;
             }
 
-            if (PhoneDigits(phone) is { Length: >= 7 } digits)
+            if (LanClientStore.PhoneKey(phone) is { Length: >= 7 } digits)
             {
                 map["phone:" + digits] = value;
             }
@@ -167,17 +169,6 @@ public sealed partial class BirthdayCollector
         month is >= 1 and <= 12 && day >= 1 && day <= DateTime.DaysInMonth(2000, month);
 
     private static string IdKey(int id) => "id:" + id.ToString(CultureInfo.InvariantCulture);
-
-    private static string PhoneDigits(string? phone)
-    {
-        var digits = new string((phone ?? string.Empty).Where(char.IsDigit).ToArray());
-        if (digits.Length == 11 && digits[0] == '1')
-        {
-            digits = digits[1..];
-        }
-
-        return digits.Length >= 10 ? digits[^10..] : digits;
-    }
 
     private static string StripAccents(string s) =>
         new(s.Normalize(NormalizationForm.FormD).Where(c => CharUnicodeInfo.GetUnicodeCategory(c) != UnicodeCategory.NonSpacingMark).ToArray());

@@ -244,7 +244,7 @@ LEFT JOIN Technicians t ON t.Id = i.TechnicianId";
     /// Example: "+1 (555) 123-4567" gives "5551234567". Shorter inputs come back as all their
     /// digits.
     /// </summary>
-    private static string PhoneKey(string? phone)
+    internal static string PhoneKey(string? phone)
     {
         string digits = new((phone ?? string.Empty).Where(char.IsDigit).ToArray());
         if (digits.Length == 11 && digits[0] == '1') digits = digits[1..];

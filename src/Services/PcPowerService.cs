@@ -131,10 +131,10 @@ public sealed class PcPowerService : IPcPowerService
     {
         lock (_sync)
         {
-            var due = DueUnlocked(SalonClock.Now);
+            var now = SalonClock.Now;
+            var due = DueUnlocked(now);
             if (due is null)
                 return;
-            var now = SalonClock.Now;
             var from = due.Value > now ? due.Value : now;
             if (_testAt is not null)
                 _testAt = from.AddMinutes(_options.PostponeMinutes);

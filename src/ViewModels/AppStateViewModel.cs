@@ -266,7 +266,6 @@ public partial class AppStateViewModel : ObservableObject
         if (Redirected(ResetToWelcomePage))
             return;
 
-        IsQrOverlayVisible = false;
         _scanBuffer.Clear();
         TransitionTo(AppState.Reset, false);
         Session.Reset();

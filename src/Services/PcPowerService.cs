@@ -186,20 +186,6 @@ public sealed class PcPowerService : IPcPowerService
     public void OpenAssignedAccessSettings() =>
         OpenShell("ms-settings:assignedaccess", "https://learn.microsoft.com/windows/configuration/assigned-access/");
 
-    /// <summary>The next scheduled power-off (salon time) after what is already handled.</summary>
-    internal DateTime? NextScheduled(DateTime now)
-    {
-        lock (_sync)
-            return NextScheduledUnlocked(now);
-    }
-
-    /// <summary>When the PC will actually power off: a test, a postponement, or the schedule.</summary>
-    internal DateTime? Due(DateTime now)
-    {
-        lock (_sync)
-            return DueUnlocked(now);
-    }
-
     internal void Tick(DateTime now)
     {
         DateTime? due;

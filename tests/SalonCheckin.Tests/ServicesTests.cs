@@ -6,6 +6,7 @@ using SalonCheckin.Models;
 using SalonCheckin.Models.Settings;
 using SalonCheckin.QrScanner;
 using SalonCheckin.Services;
+using SalonCheckin.Services.PcPower;
 using SalonCheckin.Services.Interfaces;
 using SalonCheckin.State;
 using Xunit;
@@ -189,24 +190,24 @@ public class ServicesTests
         });
         var power = new PcPowerService(settings);
 
-        Assert.Equal(offAt, power.NextScheduled(now));
         power.Tick(offAt.AddMinutes(-10));
         Assert.False(power.IsWarningVisible);
         power.Tick(offAt.AddMinutes(-4));
         Assert.True(power.IsWarningVisible);
-        Assert.Contains("sleep", power.WarningBody);
+        Assert.Contains("sleep at " + PcPowerOptions.FormatAmPm(offAt.TimeOfDay), power.WarningBody);
 
         power.SkipTonight();
         Assert.False(power.IsWarningVisible);
-        Assert.Equal(offAt.AddDays(1), power.NextScheduled(now));
         power.Tick(offAt.AddMinutes(-4));
         Assert.False(power.IsWarningVisible);
+        power.Tick(offAt.AddDays(1).AddMinutes(-4));
+        Assert.True(power.IsWarningVisible);
     }
 
     [Fact]
     public void PcPowerRules()
     {
-        static SalonCheckin.Services.PcPower.PcPowerOptions From(PcPowerSettings p) =>
+        static PcPowerOptions From(PcPowerSettings p) =>
             PcPowerService.FromSettings(new KioskSettings { PcPower = p });
 
         Assert.Equal(new TimeSpan(21, 30, 0), From(new PcPowerSettings { ScheduledShutdownTime = "9:30 PM" }).ShutdownTime);
@@ -221,7 +222,8 @@ public class ServicesTests
         var settings = new SettingsService();
         settings.UpdateSetting(s => s.PcPower = new PcPowerSettings());
         var off = new PcPowerService(settings);
-        Assert.Null(off.NextScheduled(SalonClock.Now));
+        off.Tick(SalonClock.Now.Date.AddHours(21).AddMinutes(-1));
+        Assert.False(off.IsWarningVisible);
 
         // Postponing moves the power-off and hides the warning until shortly before the new time.
         var now = SalonClock.Now;
@@ -236,11 +238,11 @@ public class ServicesTests
         power.Tick(offAt.AddMinutes(-1));
         Assert.Contains("shut down", power.WarningBody);
         power.Postpone();
-        Assert.Equal(offAt.AddMinutes(15), power.Due(now));
         power.Tick(offAt.AddMinutes(-1));
         Assert.False(power.IsWarningVisible);
         power.Tick(offAt.AddMinutes(12));
         Assert.True(power.IsWarningVisible);
+        Assert.Contains(PcPowerOptions.FormatAmPm(offAt.AddMinutes(15).TimeOfDay), power.WarningBody);
     }
 
     private static string PcPowerOptionsFormat(DateTime at) => at.ToString("HH:mm", CultureInfo.InvariantCulture);

@@ -1059,11 +1059,12 @@ public sealed class SpeechService : ISpeechService, IDisposable
         return Regex.IsMatch(lower, @"\bback\b");
     }
 
+    // A phrase starts at a word, so the name "Kim Goodwin" holds no "im good".
     private static bool IsSkipIntent(string lower) =>
-        ContainsAny(lower,
+        new[] {
             "skip", "no thanks", "no thank you", "no upgrades", "no upgrade", "without upgrades",
             "continue without", "nothing else", "that's all", "thats all", "i'm good", "im good",
-            "no add-ons", "no add ons") ||
+            "no add-ons", "no add ons" }.Any(p => Regex.IsMatch(lower, @"\b" + Regex.Escape(p))) ||
         lower is "continue" or "next" or "done";
 
     private static bool IsUpsellIntent(string lower, out string? upsellValue)

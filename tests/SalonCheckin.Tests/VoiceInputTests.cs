@@ -42,6 +42,7 @@ public class VoiceInputTests
     [InlineData("Shirley", SpeechIntentType.Name, "Shirley")]
     [InlineData("no thanks", SpeechIntentType.SkipUpsell, null)]
     [InlineData("I'm good", SpeechIntentType.SkipUpsell, null)]
+    [InlineData("my name is Kim Goodwin", SpeechIntentType.Name, "Kim Goodwin")]
     [InlineData("a gel pedicure please", SpeechIntentType.CategoryChoice, "Gel Pedicure")]
     [InlineData("pedicure", SpeechIntentType.CategoryChoice, "Gel Pedicure")]
     [InlineData("I'd like a deluxe pedicure", SpeechIntentType.ServiceChoice, "Deluxe Pedicure")]

@@ -1225,10 +1225,12 @@ public sealed class SpeechService : ISpeechService, IDisposable
 
         if (categoryNames != null)
         {
-            // Longer names are tried first, so "gel pedicure" wins over "pedicure". The
-            // needle.Contains(lower) test also lets a short utterance match a longer category
-            // name. A longer service said in full ("deluxe pedicure") is left to the services.
-            foreach (var category in categoryNames.OrderByDescending(c => c.Length))
+            // A name said exactly comes first, then longer names, so "gel pedicure" wins over
+            // "pedicure". The needle.Contains(lower) test also lets a short utterance match a longer
+            // category name. A longer service said in full ("deluxe pedicure") is left to the services.
+            foreach (var category in categoryNames
+                         .OrderByDescending(c => c.Equals(lower, StringComparison.OrdinalIgnoreCase))
+                         .ThenByDescending(c => c.Length))
             {
                 var needle = category.ToLowerInvariant();
                 if ((lower.Equals(needle, StringComparison.Ordinal) ||

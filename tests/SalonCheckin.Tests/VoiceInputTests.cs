@@ -44,7 +44,7 @@ public class VoiceInputTests
     [InlineData("I'm good", SpeechIntentType.SkipUpsell, null)]
     [InlineData("my name is Kim Goodwin", SpeechIntentType.Name, "Kim Goodwin")]
     [InlineData("a gel pedicure please", SpeechIntentType.CategoryChoice, "Gel Pedicure")]
-    [InlineData("pedicure", SpeechIntentType.CategoryChoice, "Gel Pedicure")]
+    [InlineData("pedicure", SpeechIntentType.CategoryChoice, "Pedicure")]
     [InlineData("I'd like a deluxe pedicure", SpeechIntentType.ServiceChoice, "Deluxe Pedicure")]
     [InlineData("with Linh", SpeechIntentType.TechnicianChoice, "Linh")]
     public void IntentIsParsedFromASentence(string sentence, SpeechIntentType type, string? value)

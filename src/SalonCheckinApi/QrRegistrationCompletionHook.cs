@@ -66,9 +66,10 @@ public sealed class QrRegistrationCompletionHook
         {
             // Returning to these start-of-flow states clears the dedupe key so the next customer's
             // registration is sent even if the data matches.
-            case AppState.Idle or AppState.Greeting:
+            case AppState.Welcome:
+            case AppState.WelcomeBackCountdown:
             case AppState.Reset:
-            case AppState.RouteChoice:
+            case AppState.RouteSelection:
                 _lastSentKey = null;
                 return;
         }

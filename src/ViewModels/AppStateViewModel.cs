@@ -830,16 +830,14 @@ public partial class AppStateViewModel : ObservableObject
 
     private async Task SelectSpokenServiceAsync(string spoken)
     {
-        var service = _services.Services.FirstOrDefault(s => s.Name.Equals(spoken.Trim(), StringComparison.OrdinalIgnoreCase))
-                      ?? await _catalog.FindBySpokenNameAsync(spoken);
+        var service = await _catalog.FindBySpokenNameAsync(spoken);
         if (service is not null && CurrentState == AppState.ServiceSelection)
             SelectService(service);
     }
 
     private async Task SelectSpokenTechnicianAsync(string spoken)
     {
-        var card = _technicians.Technicians.FirstOrDefault(c => c.Name.Equals(spoken.Trim(), StringComparison.OrdinalIgnoreCase));
-        var technician = card?.Technician ?? await _technicianService.FindBySpokenNameAsync(spoken);
+        var technician = await _technicianService.FindBySpokenNameAsync(spoken);
         if (technician is not null && CurrentState == AppState.TechnicianSelection)
             SelectTechnician(technician);
     }

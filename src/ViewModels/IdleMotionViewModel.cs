@@ -1,7 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using SalonCheckin.Services.Interfaces;
-using SalonCheckin.State;
 
 namespace SalonCheckin.ViewModels;
 
@@ -23,11 +22,5 @@ public partial class IdleMotionViewModel : PageViewModelBase
     public override void OnPageActivated() => Brand = _settings.Current.SalonName;
 
     [RelayCommand]
-    private void Wake()
-    {
-        App?.RecordUserActivity();
-        // Recording the tap may already have woken the kiosk; only a page still idle moves on.
-        if (App is { CurrentState: AppState.Idle or AppState.MotionDetected } app)
-            app.TransitionTo(AppState.Greeting);
-    }
+    private void Wake() => App?.WakeUp();
 }

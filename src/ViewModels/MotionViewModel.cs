@@ -1,4 +1,3 @@
-using System.Windows;
 using SalonCheckin.Services.Interfaces;
 using SalonCheckin.State;
 
@@ -23,21 +22,12 @@ public class MotionViewModel
         if (_app is not null)
             return;
         _app = app;
-        _motion.MotionDetected += (_, _) => OnUi(app.WakeUp);
-        _motion.MotionStopped += (_, _) => OnUi(() =>
+        _motion.MotionDetected += (_, _) => app.WakeUp();
+        _motion.MotionStopped += (_, _) =>
         {
             if (!app.IsAdminMode && app.CurrentState is not (AppState.Idle or AppState.Reset))
                 app.ResetToWelcomePage();
-        });
+        };
         _motion.Start();
-    }
-
-    private static void OnUi(Action action)
-    {
-        var dispatcher = Application.Current?.Dispatcher;
-        if (dispatcher is null || dispatcher.CheckAccess())
-            action();
-        else
-            dispatcher.BeginInvoke(action);
     }
 }

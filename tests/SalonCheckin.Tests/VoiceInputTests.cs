@@ -19,6 +19,11 @@ public class VoiceInputTests
     {
         Assert.Equal(digits, PhoneSanitizer.Sanitize(spoken));
         Assert.True(PhoneSanitizer.IsValid(digits));
+    }
+
+    [Fact]
+    public void ShortNumbersAndLoneWordsAreNoPhoneNumber()
+    {
         Assert.Equal("", PhoneSanitizer.SanitizeValid("555 1234"));
         // A lone "o" is zero only inside a run of digits.
         Assert.Equal("", PhoneSanitizer.Sanitize("a o b"));

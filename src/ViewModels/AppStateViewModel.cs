@@ -378,15 +378,9 @@ public partial class AppStateViewModel : ObservableObject
         StatusMessage = $"Added {upsell.Name}";
     }
 
-    /// <summary>Skip and Continue both go on; add-ons taken by voice are kept.</summary>
+    /// <summary>Skip and Continue both go on with the add-ons picked so far.</summary>
     public void SkipUpsells()
     {
-        foreach (var upsell in _upsells.SelectedUpsells)
-        {
-            if (Session.SelectedUpsells.All(u => u.Id != upsell.Id))
-                Session.SelectedUpsells.Add(upsell);
-        }
-
         TransitionTo(AppState.TechnicianSelection);
     }
 
@@ -802,7 +796,7 @@ public partial class AppStateViewModel : ObservableObject
                 break;
             case SpeechIntentType.UpsellChoice when CurrentState == AppState.UpsellSelection:
                 if (UpsellService.FindBySpokenName(value.Length > 0 ? value : intent.RawText) is { } upsell)
-                    _upsells.AddFromVoice(upsell);
+                    AddUpsell(upsell);
                 break;
             case SpeechIntentType.SkipUpsell when CurrentState == AppState.UpsellSelection:
                 SkipUpsells();

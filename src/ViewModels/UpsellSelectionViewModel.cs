@@ -29,8 +29,11 @@ public partial class UpsellSelectionViewModel : PageViewModelBase
     public void LoadForService(ServiceItem? service)
     {
         Upsells.Clear();
+        // The page shows the visit's add-ons, also when the guest comes back to change them.
         SelectedUpsells.Clear();
-        SelectedSummary = "No upgrades selected";
+        foreach (var u in App?.Session.SelectedUpsells ?? [])
+            SelectedUpsells.Add(u);
+        RefreshSummary();
 
         if (service is null)
             return;
@@ -49,7 +52,7 @@ public partial class UpsellSelectionViewModel : PageViewModelBase
     private void Add(UpsellService? upsell)
     {
         if (upsell is null) return;
-        // Tap adds go through App. Only voice adds update SelectedUpsells here.
+        // Tapped and spoken adds both go through App, which lists them here.
         App?.AddUpsell(upsell);
     }
 

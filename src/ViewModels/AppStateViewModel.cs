@@ -391,10 +391,11 @@ public partial class AppStateViewModel : ObservableObject
         TransitionTo(AppState.Confirmation);
     }
 
+    /// <summary>"No preference" keeps the technician Smart Turn assigned on the page, if any.</summary>
     public void SkipTechnician()
     {
-        Session.SelectedTechnician = null;
-        Session.EstimatedWaitMinutes = 0;
+        Session.SelectedTechnician = _technicians.SmartPick;
+        Session.EstimatedWaitMinutes = _technicians.SmartPick?.EstimatedWaitMinutes ?? 0;
         TransitionTo(AppState.Confirmation);
     }
 

@@ -693,6 +693,10 @@ public partial class AppStateViewModel : ObservableObject
     {
         switch (state)
         {
+            // The next guest sees the salon name as last saved or pulled from the cloud.
+            case AppState.Greeting:
+                ApplySalonBranding();
+                break;
             case AppState.InputBirthday:
                 if (from != AppState.InputBirthday)
                     BirthdayPage.Reset();

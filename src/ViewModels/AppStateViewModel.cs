@@ -78,6 +78,9 @@ public partial class AppStateViewModel : ObservableObject
     [ObservableProperty]
     private bool _isPowerWarningVisible;
 
+    [ObservableProperty]
+    private string _powerWarningText = string.Empty;
+
     public AppStateViewModel(
         ISettingsService settings,
         INavigationService navigation,
@@ -201,14 +204,10 @@ public partial class AppStateViewModel : ObservableObject
                 StatusMessage = _speech.LastError;
         });
         _toast.ToastRequested += message => OnUi(() => StatusMessage = message);
-        var powerWarning = string.Empty;
         _power.WarningChanged += (_, _) => OnUi(() =>
         {
             IsPowerWarningVisible = _power.IsWarningVisible;
-            if (_power.IsWarningVisible)
-                StatusMessage = powerWarning = $"{_power.WarningTitle} {_power.WarningBody}".Trim();
-            else if (StatusMessage == powerWarning)
-                StatusMessage = string.Empty;
+            PowerWarningText = $"{_power.WarningTitle} {_power.WarningBody}".Trim();
         });
         _power.Start();
         _motionWiring.Start(this);

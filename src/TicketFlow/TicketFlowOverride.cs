@@ -25,6 +25,7 @@ public sealed class TicketFlowOverride
     private ISettingsService? _settings;
     private bool _started;
     private bool _busy;
+    private Task _issuing = Task.CompletedTask;
 
     private string? _activeRecordId;
     private string? _activeTicketNumber;
@@ -123,7 +124,10 @@ public sealed class TicketFlowOverride
         }
     }
 
-    public async Task EnsureTicketAsync()
+    /// <summary>Issues the visit's ticket; while one is being issued, returns that issue to wait for.</summary>
+    public Task EnsureTicketAsync() => _busy ? _issuing : _issuing = IssueTicketAsync();
+
+    private async Task IssueTicketAsync()
     {
         var app = _app;
         var storage = _storage;

@@ -218,15 +218,15 @@ public sealed class AppointmentVisitOverride
         if (_app is null)
             return;
 
-        await DetectAsync();
+        // The page asks this guest while the lookup runs; an answer given meanwhile stands.
         var name = _app.Session.Customer?.Name is { Length: > 0 } known ? known : _app.Session.NameInput;
+        Page.ShowAsk(name);
+        await DetectAsync();
+        if (_screenDone)
+            return;
         if (ActiveMatch is not null)
         {
             Page.ShowFound(name, ActiveMatch);
-        }
-        else
-        {
-            Page.ShowAsk(name);
         }
 
         _app.StatusMessage = Page.Prompt;
@@ -312,6 +312,9 @@ public sealed class AppointmentVisitOverride
             if (match is not null)
             {
                 var policy = await _lookup.GetPolicyAsync(salonId, ct);
+                // A booking found after the guest answered does not apply.
+                if (_screenDone)
+                    return ActiveMatch;
                 ActiveMatch = WithPolicyHint(match, policy);
                 TreatAsAppointment = true;
             }

@@ -268,7 +268,11 @@ public partial class DailyCheckInsViewModel : PageViewModelBase
             // The null argument is passed straight to the ticket service; what it selects is
             // decided there.
             await _tickets.ReprintTicketAsync(record, null);
-            DailyStatus = "Reprinted " + record.TicketNumber + ".";
+            // The ticket service records a printer failure instead of throwing it.
+            var printer = _settings.Current.PrinterSettings;
+            DailyStatus = printer.LastPrintStatus == "Failed"
+                ? "Reprint failed: " + printer.LastPrintError
+                : "Reprinted " + record.TicketNumber + ".";
         }
         catch (Exception ex)
         {

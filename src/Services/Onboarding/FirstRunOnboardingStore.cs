@@ -26,7 +26,6 @@ public sealed class FirstRunOnboardingStore
             "Onboarding.json");
         var saved = Load();
         _state = saved ?? new State { AccountLinked = !string.IsNullOrWhiteSpace(settings.Current.SalonId) };
-        IsFirstRunSession = !_state.AccountLinked;
         if (saved is null)
             Save();
     }
@@ -34,8 +33,8 @@ public sealed class FirstRunOnboardingStore
     /// <summary>True once an account was created or linked; catalog pulls wait for it.</summary>
     public bool IsOnboardingFinished => Read(s => s.AccountLinked);
 
-    /// <summary>No account was linked when the program started.</summary>
-    public bool IsFirstRunSession { get; }
+    /// <summary>No account is linked yet.</summary>
+    public bool IsFirstRunSession => !IsOnboardingFinished;
 
     public bool NeedsSetupGuideBanner => Read(s => s.SetupGuideBegun && !s.SetupGuideDismissed);
 

@@ -368,6 +368,7 @@ public class OnboardingStoreTests
         Assert.False(new FirstRunOnboardingStore(fresh).IsOnboardingFinished);
 
         store.BeginSetupGuide();
+        Assert.False(store.IsFirstRunSession);
         store.MarkDeskLanTested();
         store.MarkDeskPrinterTested();
         var reloaded = new FirstRunOnboardingStore(fresh);

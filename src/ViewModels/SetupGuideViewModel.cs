@@ -616,8 +616,7 @@ public partial class SetupGuideViewModel : PageViewModelBase
     [RelayCommand]
     private void FinishLater()
     {
-        // This hides the guide without marking any step done, so progress is kept.
-        _firstRun.DismissSetupGuide();
+        // This leaves the guide without marking any step done; the dashboard banner stays to reopen it.
         _toast.Show("You can finish setup anytime from Settings.");
         App?.ExitAdmin();
     }

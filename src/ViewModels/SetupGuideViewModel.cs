@@ -536,8 +536,9 @@ public partial class SetupGuideViewModel : PageViewModelBase
         try
         {
             SaveDeskWiring();
-            // The test print goes through the system settings page, so its selected printer has to
-            // match first.
+            // The test print goes through the system settings page, which saves its printer
+            // options: it loads the saved ones first, and its selected printer has to match.
+            _system.Load();
             _system.SelectedPrinter = ReceiptPrinterName;
             await _system.PrintTestCommand.ExecuteAsync(null);
             // Success is read from the settings page's status text. A status without "succeeded"

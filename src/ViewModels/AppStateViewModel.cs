@@ -78,6 +78,9 @@ public partial class AppStateViewModel : ObservableObject
     [ObservableProperty]
     private bool _isPowerWarningVisible;
 
+    [ObservableProperty]
+    private string _powerWarningText = string.Empty;
+
     public AppStateViewModel(
         ISettingsService settings,
         INavigationService navigation,
@@ -201,14 +204,10 @@ public partial class AppStateViewModel : ObservableObject
                 StatusMessage = _speech.LastError;
         });
         _toast.ToastRequested += message => OnUi(() => StatusMessage = message);
-        var powerWarning = string.Empty;
         _power.WarningChanged += (_, _) => OnUi(() =>
         {
             IsPowerWarningVisible = _power.IsWarningVisible;
-            if (_power.IsWarningVisible)
-                StatusMessage = powerWarning = $"{_power.WarningTitle} {_power.WarningBody}".Trim();
-            else if (StatusMessage == powerWarning)
-                StatusMessage = string.Empty;
+            PowerWarningText = $"{_power.WarningTitle} {_power.WarningBody}".Trim();
         });
         _power.Start();
         _motionWiring.Start(this);
@@ -378,15 +377,9 @@ public partial class AppStateViewModel : ObservableObject
         StatusMessage = $"Added {upsell.Name}";
     }
 
-    /// <summary>Skip and Continue both go on; add-ons taken by voice are kept.</summary>
+    /// <summary>Skip and Continue both go on with the add-ons picked so far.</summary>
     public void SkipUpsells()
     {
-        foreach (var upsell in _upsells.SelectedUpsells)
-        {
-            if (Session.SelectedUpsells.All(u => u.Id != upsell.Id))
-                Session.SelectedUpsells.Add(upsell);
-        }
-
         TransitionTo(AppState.TechnicianSelection);
     }
 
@@ -397,10 +390,11 @@ public partial class AppStateViewModel : ObservableObject
         TransitionTo(AppState.Confirmation);
     }
 
+    /// <summary>"No preference" keeps the technician Smart Turn assigned on the page, if any.</summary>
     public void SkipTechnician()
     {
-        Session.SelectedTechnician = null;
-        Session.EstimatedWaitMinutes = 0;
+        Session.SelectedTechnician = _technicians.SmartPick;
+        Session.EstimatedWaitMinutes = _technicians.SmartPick?.EstimatedWaitMinutes ?? 0;
         TransitionTo(AppState.Confirmation);
     }
 
@@ -698,6 +692,10 @@ public partial class AppStateViewModel : ObservableObject
     {
         switch (state)
         {
+            // The next guest sees the salon name as last saved or pulled from the cloud.
+            case AppState.Greeting:
+                ApplySalonBranding();
+                break;
             case AppState.InputBirthday:
                 if (from != AppState.InputBirthday)
                     BirthdayPage.Reset();
@@ -802,7 +800,7 @@ public partial class AppStateViewModel : ObservableObject
                 break;
             case SpeechIntentType.UpsellChoice when CurrentState == AppState.UpsellSelection:
                 if (UpsellService.FindBySpokenName(value.Length > 0 ? value : intent.RawText) is { } upsell)
-                    _upsells.AddFromVoice(upsell);
+                    AddUpsell(upsell);
                 break;
             case SpeechIntentType.SkipUpsell when CurrentState == AppState.UpsellSelection:
                 SkipUpsells();

@@ -86,32 +86,40 @@ public sealed partial class TicketService : ITicketService
     private async Task PrintAsync(TicketLines lines, CheckInSession? session, Action? onCompleted)
     {
         var printer = _settings.Current.PrinterSettings ?? new PrinterSettings();
-        var attempts = printer.RetryOnFailure ? 2 : 1;
-        Exception? lastError = null;
         try
         {
-            for (var attempt = 1; attempt <= attempts; attempt++)
-            {
-                try
-                {
-                    await WriteToPrinterAsync(() => BuildTicketVisual(lines, session, printer),
-                        printer.DefaultPrinter?.Trim(), printer.UseAsyncPrinting);
-                    RecordPrintResult("Success", string.Empty);
-                    return;
-                }
-                catch (Exception ex)
-                {
-                    lastError = ex;
-                    if (attempt < attempts)
-                        await Task.Delay(400);
-                }
-            }
-
-            RecordPrintResult("Failed", lastError?.Message ?? "Unknown print error");
+            await WriteWithRetryAsync(() => BuildTicketVisual(lines, session, printer),
+                printer.DefaultPrinter?.Trim(), printer.UseAsyncPrinting, printer.RetryOnFailure);
+            RecordPrintResult("Success", string.Empty);
+        }
+        catch (Exception ex)
+        {
+            RecordPrintResult("Failed", ex.Message);
         }
         finally
         {
             onCompleted?.Invoke();
+        }
+    }
+
+    /// <summary>
+    /// Writes the visual once, or with retry on, once more after a 400 ms pause; returns the attempt
+    /// that printed and throws the last error. System Settings' test print goes through here too.
+    /// </summary>
+    internal static async Task<int> WriteWithRetryAsync(Func<UIElement> build, string? printerName, bool useAsyncPrinting, bool retryOnFailure)
+    {
+        var attempts = retryOnFailure ? 2 : 1;
+        for (var attempt = 1; ; attempt++)
+        {
+            try
+            {
+                await WriteToPrinterAsync(build, printerName, useAsyncPrinting);
+                return attempt;
+            }
+            catch when (attempt < attempts)
+            {
+                await Task.Delay(400);
+            }
         }
     }
 

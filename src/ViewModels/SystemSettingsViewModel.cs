@@ -494,28 +494,17 @@ public partial class SystemSettingsViewModel : PageViewModelBase
             // With retry on, a failed attempt is tried once more after a 400 ms pause; only the
             // last error is recorded.
             var attempts = RetryOnFailure ? 2 : 1;
-            Exception? lastError = null;
-            for (var attempt = 1; attempt <= attempts; attempt++)
+            try
             {
-                try
-                {
-                    await TicketService.WriteToPrinterAsync(BuildTestTicketVisual, SelectedPrinter, UseAsyncPrinting);
-                    RecordPrintResult("Success", string.Empty);
-                    Status = attempt > 1 ? $"Test print succeeded on retry ({attempt}/{attempts})." : "Test print succeeded.";
-                    return;
-                }
-                catch (Exception ex)
-                {
-                    lastError = ex;
-                    if (attempt < attempts)
-                    {
-                        await Task.Delay(400);
-                    }
-                }
+                var attempt = await TicketService.WriteWithRetryAsync(BuildTestTicketVisual, SelectedPrinter, UseAsyncPrinting, RetryOnFailure);
+                RecordPrintResult("Success", string.Empty);
+                Status = attempt > 1 ? $"Test print succeeded on retry ({attempt}/{attempts})." : "Test print succeeded.";
             }
-
-            RecordPrintResult("Failed", lastError?.Message ?? "Unknown print error");
-            Status = "Test print failed: " + LastPrintError;
+            catch (Exception ex)
+            {
+                RecordPrintResult("Failed", ex.Message);
+                Status = "Test print failed: " + LastPrintError;
+            }
         }
         finally
         {

@@ -788,8 +788,15 @@ public partial class AppStateViewModel : ObservableObject
             case SpeechIntentType.Name when CurrentState == AppState.InputName && value.Length > 0:
                 NamePage.SetName(value);
                 break;
+            // A number said on the welcome page chooses the phone route with it.
+            case SpeechIntentType.Phone when IntentRouter.IsWelcomeOrMethodPage(this) && value.Length > 0:
+                ChoosePhoneRoute();
+                HandleIntent(intent);
+                break;
+            // A number said on the phone page goes on as if typed and Continue pressed.
             case SpeechIntentType.Phone when CurrentState == AppState.InputPhone && value.Length > 0:
                 PhonePage.SetPhone(value);
+                PhonePage.SubmitCommand.Execute(null);
                 break;
             case SpeechIntentType.CategoryChoice when CurrentState == AppState.ServiceSelection:
                 Forget(_services.TryOpenCategoryFromSpeechAsync(value.Length > 0 ? value : intent.RawText));

@@ -8,6 +8,7 @@ using SalonCheckin.BirthdayFlow;
 using SalonCheckin.Helpers;
 using SalonCheckin.Models;
 using SalonCheckin.NameDetection;
+using SalonCheckin.PhoneDetection;
 using SalonCheckin.Services.Interfaces;
 using SalonCheckin.State;
 using SalonCheckin.VoiceSanitizer;
@@ -82,8 +83,10 @@ public sealed class ProfileCreationOverride
         // Captured locally because Stop can null _app while this runs.
         var app = _app;
         if (app is null) return;
-        // Steps aside while name detection is handling the session.
+        // Steps aside while name detection is handling the session, and on the phone route until
+        // the phone pipeline (lookup, then the name) is done.
         if (NameDetectionOverride.IsHandling) return;
+        if (app.Session.Route == RouteChoice.ByPhone && !PhoneDetectionOverride.PipelineComplete) return;
         // Name walk-in without a phone: no phone-first profile creation.
         if (IsNameWalkIn(app)) return;
 

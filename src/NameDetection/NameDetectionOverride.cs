@@ -302,7 +302,7 @@ public sealed class NameDetectionOverride
             if (!NameExtractor.IsUsable(typed))
             {
                 app.StatusMessage = "What's your name?";
-                app.TransitionTo(AppState.InputName);
+                app.TransitionTo(AppState.InputName, skipVoice: true);
                 await SpeakGuardedAsync(speech, "What's your name? You can say it, or type it.", resumeListening: true).ConfigureAwait(true);
                 IsHandling = false;
                 return;
@@ -330,7 +330,7 @@ public sealed class NameDetectionOverride
                 }
 
                 app.Session.NameInput = string.Empty;
-                app.TransitionTo(AppState.InputName);
+                app.TransitionTo(AppState.InputName, skipVoice: true);
 
                 var confirm = "I couldn't find that name. Is the spelling right? Just say yes or no.";
                 // When the typed text is exactly the candidate, the prompt reads the name back

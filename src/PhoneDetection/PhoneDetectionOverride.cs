@@ -172,7 +172,7 @@ public sealed class PhoneDetectionOverride
         if (!PhoneSanitizer.IsValid(digits))
         {
             app.StatusMessage = "I need all ten digits of your phone number. Could you say it again?";
-            app.TransitionTo(AppState.InputPhone);
+            app.TransitionTo(AppState.InputPhone, skipVoice: true);
             await SpeakAsync(speech, "I need all ten digits of your phone number. Could you say it again?");
             speech.StartListening();
             IsHandling = false;
@@ -263,7 +263,7 @@ public sealed class PhoneDetectionOverride
         if (!NameExtractor.IsUsable(name))
         {
             app.StatusMessage = NeedNamePrompt;
-            app.TransitionTo(AppState.InputName);
+            app.TransitionTo(AppState.InputName, skipVoice: true);
             await SpeakAsync(speech, NeedNamePrompt);
             speech.StartListening();
             return;

@@ -308,6 +308,14 @@ public sealed class NameDetectionOverride
                 return;
             }
 
+            // Continue pressed again with the same name while the spelling question waits is the
+            // guest's yes.
+            if (_phase == Phase.ConfirmName && string.Equals(typed, _pendingName, StringComparison.OrdinalIgnoreCase))
+            {
+                await HandleConfirmSpeechAsync(app, speech, "yes").ConfigureAwait(true);
+                return;
+            }
+
             var names = NameJsonStore.Instance.GetNames();
             var match = NameMatcher.FindBest(typed, names);
             if (match.Accepted)
@@ -317,8 +325,8 @@ public sealed class NameDetectionOverride
             }
             else
             {
-                // An unmatched name becomes the best candidate, which the guest must confirm by
-                // voice with yes or no.
+                // An unmatched name becomes the best candidate, which the guest confirms with yes or
+                // no, or by pressing Continue again with it.
                 _pendingName = match.Name;
                 _phase = Phase.ConfirmName;
                 var phraseKeyboard = app.NamePage.FullName?.Trim() ?? string.Empty;

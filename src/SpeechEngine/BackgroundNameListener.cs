@@ -147,10 +147,12 @@ public sealed class BackgroundNameListener
             _lastRejectedUtc = DateTime.UtcNow;
             if (NameExtractor.IsUsable(spoken) && !NameExtractor.LooksLikeKioskPrompt(rawText))
             {
-                // An unmatched but usable name still fills the name field so the visitor can
-                // confirm or edit it.
+                // An unmatched but usable name fills the name field and goes to the name flow as a
+                // typed one does, which asks whether the spelling is right.
                 app.NamePage.SetName(spoken);
                 app.Session.NameInput = spoken;
+                NameDetectionOverride.Instance.EnsureStarted(App.Services);
+                await NameDetectionOverride.Instance.HandleNameSubmitAsync(spoken).ConfigureAwait(true);
             }
 
             return true;

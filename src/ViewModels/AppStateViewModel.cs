@@ -348,9 +348,6 @@ public partial class AppStateViewModel : ObservableObject
         TransitionTo(AppState.ServiceSelection);
     }
 
-    public void GoBackFromBirthday() =>
-        TransitionTo(Session.Route == RouteChoice.ByName ? AppState.InputName : AppState.InputPhone, false);
-
     public void SelectService(ServiceItem service)
     {
         Session.SelectedService = service;

@@ -106,7 +106,7 @@ public partial class BirthdayInputViewModel : PageViewModelBase
     }
 
     [RelayCommand]
-    private void Back() => App?.GoBackFromBirthday();
+    private void Back() => App?.GoBack();
 
     /// <summary>
     /// Marks whichever chip's <see cref="MonthChip.Month"/> equals

@@ -302,9 +302,17 @@ public sealed class NameDetectionOverride
             if (!NameExtractor.IsUsable(typed))
             {
                 app.StatusMessage = "What's your name?";
-                app.TransitionTo(AppState.InputName);
+                app.TransitionTo(AppState.InputName, skipVoice: true);
                 await SpeakGuardedAsync(speech, "What's your name? You can say it, or type it.", resumeListening: true).ConfigureAwait(true);
                 IsHandling = false;
+                return;
+            }
+
+            // Continue pressed again with the same name while the spelling question waits is the
+            // guest's yes.
+            if (_phase == Phase.ConfirmName && string.Equals(typed, _pendingName, StringComparison.OrdinalIgnoreCase))
+            {
+                await HandleConfirmSpeechAsync(app, speech, "yes").ConfigureAwait(true);
                 return;
             }
 
@@ -317,8 +325,8 @@ public sealed class NameDetectionOverride
             }
             else
             {
-                // An unmatched name becomes the best candidate, which the guest must confirm by
-                // voice with yes or no.
+                // An unmatched name becomes the best candidate, which the guest confirms with yes or
+                // no, or by pressing Continue again with it.
                 _pendingName = match.Name;
                 _phase = Phase.ConfirmName;
                 var phraseKeyboard = app.NamePage.FullName?.Trim() ?? string.Empty;
@@ -330,7 +338,7 @@ public sealed class NameDetectionOverride
                 }
 
                 app.Session.NameInput = string.Empty;
-                app.TransitionTo(AppState.InputName);
+                app.TransitionTo(AppState.InputName, skipVoice: true);
 
                 var confirm = "I couldn't find that name. Is the spelling right? Just say yes or no.";
                 // When the typed text is exactly the candidate, the prompt reads the name back

@@ -94,8 +94,14 @@ public sealed class SmartSpeechEngine
                     ? await leave.HandleReplyAsync(text).ConfigureAwait(true)
                     : await leave.OfferAsync().ConfigureAwait(true);
             case SpeechOwner.MobileQr:
-                MobileQrVoiceCommandHandler.Instance.EnsureStarted(_services);
-                await MobileQrVoiceCommandHandler.Instance.ActivateFromEngineAsync().ConfigureAwait(true);
+                // Taken either way, but acted on only where the handler's own state guard lets it
+                // (not while a ticket prints, say).
+                if (MobileQrVoiceCommandHandler.AcceptsQrAt(app.CurrentState))
+                {
+                    MobileQrVoiceCommandHandler.Instance.EnsureStarted(_services);
+                    await MobileQrVoiceCommandHandler.Instance.ActivateFromEngineAsync().ConfigureAwait(true);
+                }
+
                 return true;
             case SpeechOwner.Interrupt:
                 return await InterruptHandler.Instance.HandleAsync(intent, app, speech, _services!).ConfigureAwait(true);

@@ -30,7 +30,7 @@ internal static class SpeechOwners
             return SpeechOwner.LeaveLater;
         }
 
-        // Also on the idle screen (no step), where the QR command handler listens for itself too.
+        // Also with no step (the idle screen, but the ticket too); the QR handler acts only where its guard lets it.
         if (step is SpeechInputKind.CheckInMethod or SpeechInputKind.QrVoice or SpeechInputKind.None
             && intent is SalonIntentKind.SwitchToQr or SalonIntentKind.SwitchToMobile)
         {

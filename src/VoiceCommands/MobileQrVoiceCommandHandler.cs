@@ -133,8 +133,7 @@ public sealed class MobileQrVoiceCommandHandler
         if (app is null)
             return;
 
-        // QR activation is accepted only on the start, greeting and input-selection screens.
-        if (app.CurrentState is not (AppState.Idle or AppState.Greeting or AppState.RouteChoice))
+        if (!AcceptsQrAt(app.CurrentState))
             return;
 
         // Debounce: a repeated recognition within 2.5 seconds of the last activation is ignored.
@@ -161,6 +160,9 @@ public sealed class MobileQrVoiceCommandHandler
             }
         });
     }
+
+    /// <summary>QR activation is accepted only on the start, greeting and input-selection screens.</summary>
+    internal static bool AcceptsQrAt(AppState state) => state is AppState.Idle or AppState.Greeting or AppState.RouteChoice;
 
     private async Task ActivateQrFromVoiceAsync()
     {

@@ -1,5 +1,6 @@
 using System.Text.RegularExpressions;
 using SalonCheckin.SpeechEngine.Language;
+using SalonCheckin.VoiceCommands;
 
 namespace SalonCheckin.SpeechEngine;
 
@@ -52,6 +53,7 @@ public sealed class SalonIntentRouter
 
         var t = " " + Regex.Replace(text.Trim().ToLowerInvariant(), @"[^\p{L}\p{N}' ]+", " ") + " ";
         var lang = LanguageDetector.Instance.Detect(text);
+        var method = IntentRouter.ParseCheckInMethod(text);
         var kind = SalonIntentKind.None;
 
         if (Has(t, RepeatCues))
@@ -70,19 +72,20 @@ public sealed class SalonIntentRouter
         {
             kind = SalonIntentKind.EditPhone;
         }
-        else if (Has(t, " qr ", "q r ", "barcode", "scan my code", "scan my qr"))
-        {
-            kind = SalonIntentKind.SwitchToQr;
-        }
-        else if (Has(t, " mobile", " celular", " my app"))
+        // Route words mean here what the QR command handler and the check-in-method parser make of them.
+        else if (MobileQrVoiceCommandHandler.IsQrVoiceCommand(text))
         {
             kind = SalonIntentKind.SwitchToMobile;
         }
-        else if (Has(t, SwitchCues) && Has(t, " phone", " telefono", " teléfono") && !Has(t, PriceCues))
+        else if (method == CheckInMethodIntent.Qr)
+        {
+            kind = SalonIntentKind.SwitchToQr;
+        }
+        else if (Has(t, SwitchCues) && method == CheckInMethodIntent.Phone && !Has(t, PriceCues))
         {
             kind = SalonIntentKind.SwitchToPhone;
         }
-        else if (Has(t, SwitchCues) && Has(t, " name ", " nombre ") && !Has(t, "name is", "llamo"))
+        else if (Has(t, SwitchCues) && method == CheckInMethodIntent.Name && !Has(t, "name is", "llamo"))
         {
             kind = SalonIntentKind.SwitchToName;
         }

@@ -47,6 +47,7 @@ public class SpeechTests
     [InlineData(SpeechInputKind.ConfirmYesNo, RouteChoice.ByName, "yes", "NameDetection")]
     [InlineData(SpeechInputKind.AppointmentYesNo, RouteChoice.ByPhone, "no", "Appointment")]
     [InlineData(SpeechInputKind.CheckInMethod, RouteChoice.None, "scan my QR", "MobileQr")]
+    [InlineData(SpeechInputKind.CheckInMethod, RouteChoice.None, "can you scan this code", "MobileQr")]
     [InlineData(SpeechInputKind.None, RouteChoice.None, "check in with my mobile", "MobileQr")]
     [InlineData(SpeechInputKind.Service, RouteChoice.ByPhone, "how much is a pedicure", "Interrupt")]
     [InlineData(SpeechInputKind.Service, RouteChoice.ByPhone, "gel manicure", "None")]

@@ -52,6 +52,17 @@ public sealed class SalonResponseEngine
     {
         var repo = ServiceRepository.Instance;
         var service = repo.GetServiceByName(intent.ServiceKey);
+        // A category named without a service is answered with that category's price range.
+        var category = string.Equals(service?.Name, intent.ServiceKey, StringComparison.OrdinalIgnoreCase) ? null
+            : repo.GetAllServices().FirstOrDefault(s => string.Equals(s.CategoryName, intent.CategoryKey, StringComparison.OrdinalIgnoreCase))?.CategoryName;
+        if (category is not null && repo.GetCategoryPriceRange(category) is { } range)
+        {
+            var es = intent.Language == "es";
+            var prices = range.Min == range.Max ? Money(range.Min)
+                : es ? $"de {Money(range.Min)} a {Money(range.Max)}" : $"{Money(range.Min)} to {Money(range.Max)}";
+            return es ? $"{category} cuesta {prices}." : $"{category} is {prices}.";
+        }
+
         if (service is null)
         {
             return string.Empty;

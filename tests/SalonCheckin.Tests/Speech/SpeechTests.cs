@@ -136,8 +136,8 @@ public class SpeechTests
         Assert.Equal("Gel Manicure is $35.", answers.AnswerPrice(price));
         // Spanish markers count as whole words: "size" holds no "si".
         Assert.Equal("en", SalonIntentRouter.Instance.Classify("what size is it").Language);
-        // A category word is answered with the first service of that kind.
-        Assert.Equal("Deluxe Pedicure is $52.50.", answers.AnswerPrice(SalonIntentRouter.Instance.Classify("how much is a pedicure")));
+        // A category named without a service is answered with that category's price range.
+        Assert.Equal("Pedicure is $30 to $52.50.", answers.AnswerPrice(SalonIntentRouter.Instance.Classify("how much is a pedicure")));
         Assert.Equal("Gel Manicure includes shaping, cuticle care and gel polish.",
             answers.AnswerIncludes(SalonIntentRouter.Instance.Classify("what does the gel manicure include")));
         Assert.Equal("We offer Deluxe Pedicure, Classic Pedicure.",

@@ -786,7 +786,9 @@ public partial class AppStateViewModel : ObservableObject
             // A number said on the welcome page chooses the phone route with it.
             case SpeechIntentType.Phone when IntentRouter.IsWelcomeOrMethodPage(this) && value.Length > 0:
                 ChoosePhoneRoute();
-                HandleIntent(intent);
+                // Only once on the phone page, so a handler that moves elsewhere can't loop this.
+                if (CurrentState == AppState.InputPhone)
+                    HandleIntent(intent);
                 break;
             // A number said on the phone page goes on as if typed and Continue pressed.
             case SpeechIntentType.Phone when CurrentState == AppState.InputPhone && value.Length > 0:

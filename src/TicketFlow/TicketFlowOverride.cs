@@ -26,6 +26,8 @@ public sealed class TicketFlowOverride
     private bool _started;
     private bool _busy;
     private Task _issuing = Task.CompletedTask;
+    /// <summary>Counts ClearActive calls, so an issue still awaiting for the visitor before writes nothing.</summary>
+    private int _visit;
 
     private string? _activeRecordId;
     private string? _activeTicketNumber;
@@ -66,6 +68,7 @@ public sealed class TicketFlowOverride
 
     public void ClearActive()
     {
+        _visit++;
         _activeRecordId = null;
         _activeTicketNumber = null;
     }
@@ -170,6 +173,7 @@ public sealed class TicketFlowOverride
             return;
 
         _busy = true;
+        var visit = _visit;
         try
         {
             // Keep ticket from Language (does not consume a second sequence).
@@ -182,6 +186,7 @@ public sealed class TicketFlowOverride
             else if (_tickets is not null)
             {
                 var issued = await _tickets.GenerateTicketAsync().ConfigureAwait(false);
+                if (visit != _visit) return;
                 app.Session.Ticket = issued;
                 _activeTicketNumber = issued.TicketNumber;
             }
@@ -204,6 +209,7 @@ public sealed class TicketFlowOverride
                 // Looks for an existing record for today that already carries this ticket number,
                 // ignoring case, so a restarted flow binds to it instead of saving a duplicate.
                 var today = await storage.LoadRecords(SalonClock.Today).ConfigureAwait(false);
+                if (visit != _visit) return;
                 var existing = today.FirstOrDefault(r =>
                     string.Equals(r.TicketNumber, _activeTicketNumber, StringComparison.OrdinalIgnoreCase));
                 if (existing is not null)
@@ -232,6 +238,7 @@ public sealed class TicketFlowOverride
             };
 
             await storage.SaveRecord(record).ConfigureAwait(false);
+            if (visit != _visit) return;
             _activeRecordId = record.Id;
 
             var dispatcher = Application.Current?.Dispatcher;

@@ -351,9 +351,10 @@ public sealed class UpsellUiOverride
         // to fall back on.
         var parent = VisualTreeHelper.GetParent(continueBtn) as Panel
                   ?? VisualTreeHelper.GetParent(skipBtn) as Panel;
-        // A button whose visual parent is not a Panel cannot be removed through Children, so the
-        // layout is left as it is.
-        if (parent is null) return;
+        // A button whose visual parent is not a Panel cannot be removed through Children, so with
+        // either one outside a Panel the layout is left as it is.
+        if (parent is null || VisualTreeHelper.GetParent(continueBtn) is not Panel
+            || VisualTreeHelper.GetParent(skipBtn) is not Panel) return;
 
         var actions = new StackPanel
         {

@@ -267,7 +267,8 @@ public sealed class InputValidationOverride
         bool hasPhone,
         bool byNameWalkIn = false)
     {
-        // _busy is released in finally, so a faulted speech call cannot lock the gate.
+        // _busy is released and voice and listening restored in finally, so a faulted speech call
+        // or transition cannot lock the gate or leave the kiosk's voice off.
         _busy = true;
         _gateActive = true;
         try
@@ -314,13 +315,12 @@ public sealed class InputValidationOverride
                     app.TransitionTo(AppState.InputPhone);
                 }
             }
-
-            app.Session.SkipVoice = false;
-            speech.StartListening();
         }
         finally
         {
             _busy = false;
+            app.Session.SkipVoice = false;
+            speech.StartListening();
         }
     }
 

@@ -47,7 +47,7 @@ public static class AppointmentVisitReply
                 "have no appointment", "have no appt", "no appointment", "no appt", "no booking",
                 "no reservation", "no cita", "without appointment", "without an appointment",
                 "without appt", "not have appointment", "not have an appointment",
-                "i dont", "i do not", "i dont have", "i do not have", "no i dont", "no i do not",
+                "i dont have", "i do not have", "no i dont", "no i do not",
                 "no i do not have", "no i dont have", "no thanks", "no thank you",
                 "nope i dont", "not me", "not mine", "thats not me", "that is not me",
                 "thats not mine", "that is not mine", "wrong person", "walk in", "walkin",
@@ -55,6 +55,12 @@ public static class AppointmentVisitReply
         {
             return true;
         }
+
+        // A bare "I don't" answers no only ahead of any "I have": in "I have an appointment but I
+        // don't remember the time" it is about something else.
+        var have = n.IndexOf("i have", StringComparison.Ordinal);
+        if (ContainsAny(have < 0 ? n : n[..have], "i dont", "i do not"))
+            return true;
 
         // STT often drops the auxiliary: "I don't appointment" style lines.
         if (ContainsWord(n, "no") || ContainsWord(n, "nope"))
@@ -74,7 +80,7 @@ public static class AppointmentVisitReply
                 "i have one today", "i am booked", "im booked", "i booked", "yes i have",
                 "yeah i have", "yep i have", "yup i have", "yes i do", "yeah i do",
                 "i have an appt", "i have appt", "thats me", "that is me", "thats mine",
-                "that is mine", "this is me", "thats my appointment", "that is my appointment",
+                "that is mine", "this is me", "thats appointment", "that is appointment",
                 "tengo cita", "tengo una cita", "si tengo", "si tengo cita"))
         {
             return true;

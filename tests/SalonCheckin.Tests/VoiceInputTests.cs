@@ -78,6 +78,11 @@ public class VoiceInputTests
     [InlineData("No, I have an appointment", AppointmentReply.Yes)]
     [InlineData("sí", AppointmentReply.Yes)]
     [InlineData("no tengo cita", AppointmentReply.No)]
+    [InlineData("That's my appointment", AppointmentReply.Yes)]
+    [InlineData("yes, that is my appointment", AppointmentReply.Yes)]
+    [InlineData("I have an appointment but I don't remember the time", AppointmentReply.Yes)]
+    [InlineData("I don't think I have an appointment", AppointmentReply.No)]
+    [InlineData("I don't", AppointmentReply.No)]
     [InlineData("I don't know", AppointmentReply.Unknown)]
     [InlineData("Do you have an appointment today?", AppointmentReply.Unknown)]
     public void AppointmentQuestionIsAnsweredYesOrNo(string reply, AppointmentReply expected)

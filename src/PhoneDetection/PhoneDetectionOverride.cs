@@ -238,11 +238,11 @@ public sealed class PhoneDetectionOverride
         IsHandling = true;
 
         // The fallback order is the spoken or typed text, then the name page field, then the
-        // session's earlier name input.
+        // session's earlier name input unless that is a stored placeholder such as "Guest".
         var name = NameExtractor.Extract(rawName);
         if (!NameExtractor.IsUsable(name))
             name = NameExtractor.Extract(app.NamePage.FullName);
-        if (!NameExtractor.IsUsable(name))
+        if (!NameExtractor.IsUsable(name) && !IsPlaceholderName(app.Session.NameInput))
             name = NameExtractor.Extract(app.Session.NameInput);
 
         // Both the extracted name and the raw input are checked, because extraction could drop the

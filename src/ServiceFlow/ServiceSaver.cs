@@ -110,7 +110,7 @@ public static class ServiceSaver
     {
         if (PhoneSanitizer.IsValid(app.Session.PhoneInput))
             return PhoneSanitizer.SanitizeValid(app.Session.PhoneInput);
-        if (app.Session.Customer is not null)
+        if (!string.IsNullOrWhiteSpace(app.Session.Customer?.Phone))
             return new string((app.Session.Customer.Phone ?? string.Empty).Where(char.IsDigit).ToArray());
         return new string((app.Session.PhoneInput ?? string.Empty).Where(char.IsDigit).ToArray());
     }

@@ -4,7 +4,11 @@ public sealed class QrCheckInOptions
 {
     public bool Enabled { get; set; } = true;
     public string SalonId { get; set; } = "sample-salon";
-    public string SigningSecret { get; set; } = "SalonCheckin-Dev-Signing-Secret-ChangeMe";
+    /// <summary>
+    /// Shared with the app that signs the QR codes; set in appsettings.json. While it is blank,
+    /// every signed code is refused.
+    /// </summary>
+    public string SigningSecret { get; set; } = "";
     /// <summary>
     /// Token age is in minutes; the request timeout is in seconds.
     /// </summary>

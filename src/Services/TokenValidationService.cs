@@ -58,7 +58,7 @@ public sealed class TokenValidationService : ITokenValidationService
     internal static TokenValidationResult? RejectBadSignatureOrAge(CheckInQrToken token, QrCheckInOptions options)
     {
         var expected = QRScanService.ComputeHmac(token.PayloadToSign, options.SigningSecret);
-        if (!CryptographicEquals(expected, token.Signature))
+        if (string.IsNullOrWhiteSpace(options.SigningSecret) || !CryptographicEquals(expected, token.Signature))
             return TokenValidationResult.Fail("Invalid QR signature.", token);
 
         var ts = token.ResolvedTimestampUnix;

@@ -80,7 +80,7 @@ public class ServicesTests
     [Fact]
     public async Task SignedDemoQrFindsOrCreatesTheCustomerAndTamperedOrExpiredCodesAreRefused()
     {
-        var options = new QrCheckInOptions { SalonId = "sunny-1" };
+        var options = new QrCheckInOptions { SalonId = "sunny-1", SigningSecret = "sunny-secret" };
         var db = new DatabaseService();
         await db.InitializeAsync();
         var services = new ServiceCollection()
@@ -161,6 +161,10 @@ public class ServicesTests
         }
 
         var now = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
+        // A configuration without a signing secret leaves it blank: no signed code passes.
+        Assert.Equal("Invalid QR signature.",
+            (await SimplePhoneNameQrValidator.ValidateAsync(Signed("5551112222", "c-1", now), db, options)).Error);
+        options.SigningSecret = "sunny-secret";
         Assert.Equal("Invalid phone in QR token.",
             (await SimplePhoneNameQrValidator.ValidateAsync(Signed("55512", "c-1", now), db, options)).Error);
         Assert.Equal("Invalid client id in QR token.",

@@ -645,8 +645,8 @@ public partial class CloudRegisterViewModel : PageViewModelBase
                     token)
                 .ConfigureAwait(true);
 
-            // A 409 from registration does not stop the flow. It goes on to log in with the same
-            // credentials.
+            // A 409 from registration does not stop the flow yet. It goes on to log in with the same
+            // credentials, and stops there unless they open that existing account.
             if (!registerOk && registerStatus != 409)
             {
                 StatusMessage = registerStatus switch
@@ -661,8 +661,14 @@ public partial class CloudRegisterViewModel : PageViewModelBase
             }
 
             var loginJson = await _api.LoginAsync(storeId, username, pass).ConfigureAwait(true);
-            // If login returns no token, the phone verification token is used for the session and
-            // device registration.
+            if (!registerOk && string.IsNullOrWhiteSpace(loginJson))
+            {
+                StatusMessage = "This Salon ID already exists. Switch to Link account and use the phone on file.";
+                return;
+            }
+
+            // For a new account, if login returns no token, the phone verification token is used for
+            // the session and device registration.
             var sessionToken = CloudRegistrationApiClient.ReadJsonString(loginJson, "token", "accessToken")
                                ?? token;
 

@@ -408,6 +408,7 @@ public partial class App : Application
         // template or binding. Every other exception is still shown but then left unhandled, so
         // WPF terminates the process after the dialog closes.
         e.Handled =
+            e.Exception is System.Windows.Markup.XamlParseException ||
             original is System.Windows.Markup.XamlParseException ||
             original.GetType().Name.Contains("Xaml", StringComparison.OrdinalIgnoreCase);
     }

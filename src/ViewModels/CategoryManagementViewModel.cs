@@ -69,7 +69,8 @@ public partial class CategoryManagementViewModel : PageViewModelBase
         {
             Name = "New Category",
             Icon = "◆",
-            SortOrder = Categories.Count + 1,
+            // After the highest order in use, which a deleted category may have left above the count.
+            SortOrder = Categories.Select(c => c.SortOrder).DefaultIfEmpty().Max() + 1,
             Active = true
         };
         _settings.UpdateCategory(cat);
@@ -91,15 +92,16 @@ public partial class CategoryManagementViewModel : PageViewModelBase
             // Load replaces Selected, so the id is captured first to reselect the same category
             // afterwards.
             var keepId = Selected.Id;
-            Selected.Name = EditName.Trim();
-            Selected.Icon = string.IsNullOrWhiteSpace(EditIcon) ? "◆" : EditIcon.Trim();
-            // The name and icon are already assigned to Selected at this point, but nothing is
-            // saved when the trimmed name is empty.
-            if (Selected.Name.Length == 0)
+            // Checked before Selected is touched, so a refused save leaves no edits for a later
+            // Toggle Active to store.
+            if (EditName.Trim().Length == 0)
             {
                 Status = "Name is required.";
                 return;
             }
+
+            Selected.Name = EditName.Trim();
+            Selected.Icon = string.IsNullOrWhiteSpace(EditIcon) ? "◆" : EditIcon.Trim();
 
             _settings.UpdateCategory(Clone(Selected));
             Load(keepId);

@@ -177,6 +177,14 @@ public partial class ServiceManagementViewModel : PageViewModelBase
             // The Id is captured first because Load replaces Selected with a new copy.
             string serviceId = Selected.Id;
 
+            // Checked before Selected is touched, so a refused save leaves no edits for a later
+            // Toggle Active to store.
+            if (string.IsNullOrWhiteSpace(EditName))
+            {
+                Status = "Name is required.";
+                return;
+            }
+
             Selected.Name = EditName.Trim();
             Selected.Description = EditDescription.Trim();
             Selected.Price = price;
@@ -184,12 +192,6 @@ public partial class ServiceManagementViewModel : PageViewModelBase
             Selected.CategoryId = EditCategory?.Id ?? Selected.CategoryId;
             Selected.IncludedUpsells = IncludedPicks.Where(p => p.IsSelected).Select(p => p.Id).ToList();
             Selected.RecommendedUpsells = RecommendedPicks.Where(p => p.IsSelected).Select(p => p.Id).ToList();
-
-            if (string.IsNullOrWhiteSpace(Selected.Name))
-            {
-                Status = "Name is required.";
-                return;
-            }
 
             // A clone is handed over so the stored record and this list never share list
             // instances.

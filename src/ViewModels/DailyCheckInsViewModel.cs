@@ -386,8 +386,8 @@ public partial class DailyCheckInsViewModel : PageViewModelBase
         if (confirm != System.Windows.MessageBoxResult.Yes)
             return;
 
-        // Status is changed before the storage call, and stays "Cancelled" in memory even if the
-        // update throws.
+        // Status is changed before the storage call, and set back if the update throws.
+        var previousStatus = record.Status;
         record.Status = "Cancelled";
         try
         {
@@ -399,6 +399,7 @@ public partial class DailyCheckInsViewModel : PageViewModelBase
         }
         catch (Exception ex)
         {
+            record.Status = previousStatus;
             DailyStatus = "Cancel failed: " + ex.Message;
         }
     }

@@ -245,14 +245,16 @@ public partial class SetupGuideViewModel : PageViewModelBase
         try
         {
             using var server = new LocalPrintServer();
-            foreach (var queue in server.GetPrintQueues(
-                         new[]
-                         {
-                             EnumeratedPrintQueueTypes.Local,
-                             EnumeratedPrintQueueTypes.Connections,
-                         }))
+            using var queues = server.GetPrintQueues(
+                new[]
+                {
+                    EnumeratedPrintQueueTypes.Local,
+                    EnumeratedPrintQueueTypes.Connections,
+                });
+            foreach (var queue in queues)
             {
                 var name = queue.FullName;
+                queue.Dispose();
                 // A queue can be listed both as Local and as a Connection, so names are
                 // de-duplicated.
                 if (!string.IsNullOrWhiteSpace(name) && !InstalledPrinters.Contains(name))
@@ -297,12 +299,12 @@ public partial class SetupGuideViewModel : PageViewModelBase
             return;
         }
 
-        // Match the saved camera by DirectShow enumeration index first, then by name (ignoring
-        // case), and otherwise use the first camera. An index can point at a different device
-        // after cameras are plugged or unplugged.
-        var match = Cameras.FirstOrDefault(c => c.Index == _motionOptions.MotionCameraIndex)
-                    ?? Cameras.FirstOrDefault(c =>
+        // Match the saved camera by name (ignoring case) first, as the motion detector does, then by
+        // DirectShow enumeration index, and otherwise use the first camera. An index can point at a
+        // different device after cameras are plugged or unplugged.
+        var match = Cameras.FirstOrDefault(c =>
                         string.Equals(c.Name, _motionOptions.MotionCameraName, StringComparison.OrdinalIgnoreCase))
+                    ?? Cameras.FirstOrDefault(c => c.Index == _motionOptions.MotionCameraIndex)
                     ?? Cameras[0];
         SelectedCamera = match;
     }
@@ -410,8 +412,9 @@ public partial class SetupGuideViewModel : PageViewModelBase
     {
         _firstRun.MarkStaffDone();
         RefreshDoneFlags();
-        StatusMessage = "Staff step marked complete.";
+        // The step moves first: moving it clears StatusMessage.
         CurrentStep = 2;
+        StatusMessage = "Staff step marked complete.";
     }
 
     [RelayCommand]
@@ -426,8 +429,8 @@ public partial class SetupGuideViewModel : PageViewModelBase
     {
         _firstRun.MarkServicesDone();
         RefreshDoneFlags();
-        StatusMessage = "Services step marked complete.";
         CurrentStep = 3;
+        StatusMessage = "Services step marked complete.";
     }
 
     [RelayCommand]
@@ -629,8 +632,8 @@ public partial class SetupGuideViewModel : PageViewModelBase
         // finishing.
         if (!_firstRun.ProfileDone)
         {
-            StatusMessage = "Save your salon profile (step 1) before finishing.";
             CurrentStep = 0;
+            StatusMessage = "Save your salon profile (step 1) before finishing.";
             return;
         }
 
@@ -647,8 +650,8 @@ public partial class SetupGuideViewModel : PageViewModelBase
         // Finishing is blocked until the store reports desk wiring ready.
         if (!_firstRun.IsDeskWiringReady)
         {
-            StatusMessage = "Test LAN, printer, and camera — or tap “Skip desk wiring” first.";
             CurrentStep = 3;
+            StatusMessage = "Test LAN, printer, and camera — or tap “Skip desk wiring” first.";
             // Refresh here so the auto-marked staff and services flags show.
             RefreshDoneFlags();
             return;

@@ -433,7 +433,7 @@ public partial class SystemSettingsViewModel : PageViewModelBase
         try
         {
             using var server = new System.Printing.LocalPrintServer();
-            var queues = server.GetPrintQueues(new[]
+            using var queues = server.GetPrintQueues(new[]
             {
                 System.Printing.EnumeratedPrintQueueTypes.Local,
                 System.Printing.EnumeratedPrintQueueTypes.Connections
@@ -441,6 +441,7 @@ public partial class SystemSettingsViewModel : PageViewModelBase
             foreach (var queue in queues)
             {
                 var name = queue.FullName;
+                queue.Dispose();
                 if (string.IsNullOrWhiteSpace(name)) continue;
                 // Local and connection queues can report the same full name, so duplicates are
                 // skipped.

@@ -9,10 +9,10 @@ public static class ConfigurationLoader
         basePath ??= AppContext.BaseDirectory;
 
         // Environment variables are added after the JSON file, so they override it. The file may
-        // be absent.
+        // be absent. It is not watched: the options are bound from it once.
         return new ConfigurationBuilder()
             .SetBasePath(basePath)
-            .AddJsonFile("appsettings.json", optional: true, reloadOnChange: true)
+            .AddJsonFile("appsettings.json", optional: true, reloadOnChange: false)
             .AddEnvironmentVariables()
             .Build();
     }

@@ -111,7 +111,7 @@ public sealed class MotionDetector : IDisposable
             }
 
             // Clears any leftover device or processor before a new camera is opened.
-            StopCaptureUnsafe();
+            StopCaptureUnsafe()?.WaitForStop();
 
             var devices = new FilterInfoCollection(FilterCategory.VideoInputDevice);
             if (devices.Count == 0)
@@ -158,13 +158,17 @@ public sealed class MotionDetector : IDisposable
     /// </summary>
     public void Stop()
     {
+        VideoCaptureDevice? stopping;
         lock (_gate)
         {
-            StopCaptureUnsafe();
+            stopping = StopCaptureUnsafe();
             IsRunning = false;
             _openedCameraIndex = -1;
             _openedCameraName = "";
         }
+
+        // Waited for outside the lock: the capture thread may be handling a frame and waiting for it.
+        stopping?.WaitForStop();
     }
 
     /// <summary>
@@ -457,8 +461,12 @@ public sealed class MotionDetector : IDisposable
         return changed / (double)current.Length;
     }
 
-    private void StopCaptureUnsafe()
+    /// <summary>
+    /// Returns the device signalled to stop, which the caller waits for.
+    /// </summary>
+    private VideoCaptureDevice? StopCaptureUnsafe()
     {
+        VideoCaptureDevice? stopping = null;
         if (_videoSource is not null)
         {
             // Unsubscribes before stopping so no further frames reach the handler during shutdown.
@@ -466,13 +474,14 @@ public sealed class MotionDetector : IDisposable
             if (_videoSource.IsRunning)
             {
                 _videoSource.SignalToStop();
-                _videoSource.WaitForStop();
+                stopping = _videoSource;
             }
 
             _videoSource = null;
         }
 
         _motionProcessor = null;
+        return stopping;
     }
 
     private void ThrowIfDisposed() => ObjectDisposedException.ThrowIf(_disposed, this);

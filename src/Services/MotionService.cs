@@ -552,7 +552,10 @@ public sealed class MotionService : IMotionService
         if (_armedForArrival) return;
         _armedForArrival = true;
         _motionApproachLatched = false;
-        _idleOccupancyLevel = e.OccupancyLevel;
+        // The quiet-frame average stays the idle reference; only without one does an unoccupied
+        // frame seed it, since an occupied frame shows the client rather than the empty scene.
+        if (_idleOccupancyLevel <= 0 && !e.IsOccupied)
+            _idleOccupancyLevel = e.OccupancyLevel;
         _detector?.ResetMotionLatch();
         SetStatus($"Ready — step up to check in ({_detector?.OpenedCameraName ?? "camera"}).");
     }

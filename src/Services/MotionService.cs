@@ -436,11 +436,12 @@ public sealed class MotionService : IMotionService
         if (!DetectClientApproach(e))
         {
             // The approach latch and streak clear only when occupancy falls below half the arrival
-            // delta above idle, so jitter near the edge does not re-trigger.
+            // delta above idle, so jitter near the edge does not re-trigger; a motion frame keeps
+            // its streak, so a motion-only arrival can reach the required count.
             if (!e.IsOccupied || e.OccupancyLevel < _idleOccupancyLevel + GetArrivalOccupancyDelta() * 0.5)
             {
                 _motionApproachLatched = false;
-                _approachStreak = 0;
+                if (!e.IsMotion) _approachStreak = 0;
             }
 
             return;

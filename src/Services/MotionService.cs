@@ -79,9 +79,10 @@ public sealed class MotionService : IMotionService
         if (_settings.MotionSimulationEnabled && _settings.MotionSimulationIntervalSeconds > 0)
         {
             // Simulated motion bypasses the cooldown and the enabled check, so it fires every
-            // interval even while detection is paused.
+            // interval even while detection is paused. The timer ticks on a pool thread, so the
+            // motion is raised on the UI thread like a camera arrival.
             _simulationTimer = new Timer(
-                _ => RaiseMotion(bypassCooldown: true),
+                _ => RunOnUiThread(() => RaiseMotion(bypassCooldown: true)),
                 null,
                 TimeSpan.FromSeconds(_settings.MotionSimulationIntervalSeconds),
                 TimeSpan.FromSeconds(_settings.MotionSimulationIntervalSeconds));
@@ -407,7 +408,8 @@ public sealed class MotionService : IMotionService
         // dropped.
         ResetArmingState();
         _detector?.ResetMotionLatch();
-        SetStatus($"Camera settling ({_detector?.OpenedCameraName ?? "camera"})…");
+        var status = $"Camera settling ({_detector?.OpenedCameraName ?? "camera"})…";
+        RunOnUiThread(() => SetStatus(status));
     }
 
     private void ResetArmingState()
@@ -558,7 +560,8 @@ public sealed class MotionService : IMotionService
         if (_idleOccupancyLevel <= 0 && !e.IsOccupied)
             _idleOccupancyLevel = e.OccupancyLevel;
         _detector?.ResetMotionLatch();
-        SetStatus($"Ready — step up to check in ({_detector?.OpenedCameraName ?? "camera"}).");
+        var status = $"Ready — step up to check in ({_detector?.OpenedCameraName ?? "camera"}).";
+        RunOnUiThread(() => SetStatus(status));
     }
 
     private void RaiseMotion(bool bypassCooldown = false)

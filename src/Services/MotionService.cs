@@ -79,9 +79,10 @@ public sealed class MotionService : IMotionService
         if (_settings.MotionSimulationEnabled && _settings.MotionSimulationIntervalSeconds > 0)
         {
             // Simulated motion bypasses the cooldown and the enabled check, so it fires every
-            // interval even while detection is paused.
+            // interval even while detection is paused. The timer ticks on a pool thread, so the
+            // motion is raised on the UI thread like a camera arrival.
             _simulationTimer = new Timer(
-                _ => RaiseMotion(bypassCooldown: true),
+                _ => RunOnUiThread(() => RaiseMotion(bypassCooldown: true)),
                 null,
                 TimeSpan.FromSeconds(_settings.MotionSimulationIntervalSeconds),
                 TimeSpan.FromSeconds(_settings.MotionSimulationIntervalSeconds));
@@ -407,7 +408,8 @@ public sealed class MotionService : IMotionService
         // dropped.
         ResetArmingState();
         _detector?.ResetMotionLatch();
-        SetStatus($"Camera settling ({_detector?.OpenedCameraName ?? "camera"})…");
+        var status = $"Camera settling ({_detector?.OpenedCameraName ?? "camera"})…";
+        RunOnUiThread(() => SetStatus(status));
     }
 
     private void ResetArmingState()
@@ -436,11 +438,12 @@ public sealed class MotionService : IMotionService
         if (!DetectClientApproach(e))
         {
             // The approach latch and streak clear only when occupancy falls below half the arrival
-            // delta above idle, so jitter near the edge does not re-trigger.
+            // delta above idle, so jitter near the edge does not re-trigger; a motion frame keeps
+            // its streak, so a motion-only arrival can reach the required count.
             if (!e.IsOccupied || e.OccupancyLevel < _idleOccupancyLevel + GetArrivalOccupancyDelta() * 0.5)
             {
                 _motionApproachLatched = false;
-                _approachStreak = 0;
+                if (!e.IsMotion) _approachStreak = 0;
             }
 
             return;
@@ -552,9 +555,13 @@ public sealed class MotionService : IMotionService
         if (_armedForArrival) return;
         _armedForArrival = true;
         _motionApproachLatched = false;
-        _idleOccupancyLevel = e.OccupancyLevel;
+        // The quiet-frame average stays the idle reference; only without one does an unoccupied
+        // frame seed it, since an occupied frame shows the client rather than the empty scene.
+        if (_idleOccupancyLevel <= 0 && !e.IsOccupied)
+            _idleOccupancyLevel = e.OccupancyLevel;
         _detector?.ResetMotionLatch();
-        SetStatus($"Ready — step up to check in ({_detector?.OpenedCameraName ?? "camera"}).");
+        var status = $"Ready — step up to check in ({_detector?.OpenedCameraName ?? "camera"}).";
+        RunOnUiThread(() => SetStatus(status));
     }
 
     private void RaiseMotion(bool bypassCooldown = false)

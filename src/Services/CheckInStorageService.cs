@@ -239,7 +239,7 @@ public sealed class CheckInStorageService : ICheckInStorageService
     private List<CheckInRecord> ReadAllUnlocked()
     {
         // A missing, empty or unreadable file all count as no records, and the next write replaces
-        // whatever was there.
+        // whatever was there; an unreadable file is first copied aside, so its history is kept.
         try
         {
             if (!File.Exists(_filePath))
@@ -257,6 +257,7 @@ public sealed class CheckInStorageService : ICheckInStorageService
         }
         catch
         {
+            File.Copy(_filePath, _filePath + ".bad", overwrite: true);
             return [];
         }
     }

@@ -56,7 +56,7 @@ public sealed class SettingsService : ISettingsService
                     var json     = File.ReadAllText(SettingsFilePath);
                     // Deserialize returns null for a literal "null" document; that case and any
                     // read or parse exception both fall through to fresh defaults, which then
-                    // overwrite the file.
+                    // overwrite the file (an unreadable one is first kept aside).
                     var loaded   = JsonSerializer.Deserialize<KioskSettings>(json, JsonOptions);
                     if (loaded is not null)
                     {
@@ -69,15 +69,17 @@ public sealed class SettingsService : ISettingsService
             }
             catch (Exception)
             {
-                // Fall through to defaults — never crash on a bad settings file.
+                // Fall through to defaults — never crash on a bad settings file — but keep the file
+                // beside them first, so its categories, services, technicians and PINs are not lost.
+                File.Copy(SettingsFilePath, SettingsFilePath + ".bad", overwrite: true);
             }
 
             // Reached when the file is missing, unreadable, or null, so existing settings are
-            // replaced and persisted here.
+            // replaced and persisted here; an unreadable file was copied to Settings.json.bad.
             _current = CreateDefaultSettings();
             // Centralize on the salon's wall time.
             SalonClock.Use(_current.TimeZoneId);
-            // Unlike the catch above, a write failure here escapes as IOException, so a
+            // A write failure here, like a failed copy above, escapes as IOException, so a
             // constructor call can throw when the folder is not writable.
             SaveSettingsUnlocked();
             return _current;

@@ -1,3 +1,4 @@
+using SalonCheckin.Models;
 using SalonCheckin.Models.Settings;
 using SalonCheckin.Services;
 using Xunit;
@@ -44,5 +45,29 @@ public class StorageTests
         // A first run gates the LAN with the admin PIN, as every later load does.
         var fresh = SettingsService.CreateDefaultSettings();
         Assert.Equal(fresh.AdminPin, fresh.LanPin);
+    }
+
+    /// <summary>A file cut short by a crash is kept beside the new one, not written over and lost.</summary>
+    [Fact]
+    public async Task SettingsAndRecordsFilesThatDoNotParseAreKeptAside()
+    {
+        var settingsPath = new SettingsService().SettingsFilePath;
+        var records = Path.Combine(Path.GetDirectoryName(settingsPath)!, "CheckInRecords.json");
+        var savedRecords = File.Exists(records) ? File.ReadAllText(records) : "[]";
+        const string cut = "[{ \"ticketNumber\": \"A001\", \"customerName\": \"Ana";
+        try
+        {
+            File.WriteAllText(settingsPath, "{ \"salonName\": \"Sunny Nails\", \"categories\": [");
+            Assert.Equal("My Salon", new SettingsService().Current.SalonName);
+            Assert.Contains("Sunny Nails", File.ReadAllText(settingsPath + ".bad"));
+
+            File.WriteAllText(records, cut);
+            await new CheckInStorageService().SaveRecord(new CheckInRecord { Timestamp = new DateTime(2001, 1, 1) });
+            Assert.Equal(cut, File.ReadAllText(records + ".bad"));
+        }
+        finally
+        {
+            File.WriteAllText(records, savedRecords);
+        }
     }
 }

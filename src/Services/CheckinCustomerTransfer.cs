@@ -229,7 +229,13 @@ public sealed class CheckinCustomerTransfer
                 // Phones are normalized the same way as in MapRows so the lookup keys match, e.g.
                 // "+1 (555) 123-4567" and "5551234567".
                 var phone = Digits(Text(reader, 0));
-                var when = ParseWhen(Text(reader, 1), Text(reader, 2));
+                // Date-typed columns give plain day and time text, since round-trip text can't be
+                // joined: Date its day alone when TimeIn is there to follow it, TimeIn its time.
+                var time = reader.GetValue(2) is DateTime t ? t.ToString("HH:mm:ss", CultureInfo.InvariantCulture) : Text(reader, 2);
+                var day = reader.GetValue(1) is DateTime d && time.Length > 0
+                    ? d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)
+                    : Text(reader, 1);
+                var when = ParseWhen(day, time);
                 if (phone.Length >= 10 && when != null)
                 {
                     // Keeps the latest visit per phone across all detail rows.
@@ -352,12 +358,17 @@ public sealed class CheckinCustomerTransfer
         var headers = new List<string>();
         foreach (var cell in headerRow.CellsUsed())
         {
+            // Blank header cells, which CellsUsed leaves out, hold their place as empty names.
+            while (headers.Count < cell.Address.ColumnNumber - 1)
+            {
+                headers.Add(string.Empty);
+            }
+
             headers.Add(cell.GetString().Trim());
         }
 
         var rows = new List<Dictionary<string, string>>();
-        // The first used row is the header; its index i matches column i+1 only when the header
-        // starts in column A.
+        // The first used row is the header; its index i matches column i+1.
         foreach (var line in ws.RowsUsed(XLCellsUsedOptions.AllContents).Skip(1))
         {
             var row = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -443,7 +454,8 @@ public sealed class CheckinCustomerTransfer
     private static List<Customer> ReadSqlite(string path)
     {
         // Opened read-only so importing never changes the chosen file.
-        using var conn = new SqliteConnection($"Data Source={path};Mode=ReadOnly");
+        using var conn = new SqliteConnection(
+            new SqliteConnectionStringBuilder { DataSource = path, Mode = SqliteOpenMode.ReadOnly }.ToString());
         conn.Open();
         try
         {

@@ -92,9 +92,11 @@ public sealed class TechnicianService : ITechnicianService
     {
         var all = await GetAvailableTechniciansAsync().ConfigureAwait(false);
         // A spoken phrase matches when it equals a name or contains one, so "with Anna please"
-        // finds Anna; the first match in list order wins.
-        return all.FirstOrDefault(t => t.Name.Equals(spoken, StringComparison.OrdinalIgnoreCase)
-                                    || spoken.Contains(t.Name, StringComparison.OrdinalIgnoreCase));
+        // finds Anna; an equal name wins, then the longest name held, so "Annabelle" is not taken
+        // for Anna; among names of one length the first in list order wins.
+        return all.FirstOrDefault(t => t.Name.Equals(spoken, StringComparison.OrdinalIgnoreCase))
+               ?? all.Where(t => spoken.Contains(t.Name, StringComparison.OrdinalIgnoreCase))
+                     .OrderByDescending(t => t.Name.Length).FirstOrDefault();
     }
 
     public Technician? GetPreferredOrFirstAvailable(IReadOnlyList<Technician> technicians, int? preferredId)

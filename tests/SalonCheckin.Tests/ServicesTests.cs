@@ -335,6 +335,27 @@ public class ServicesTests
     }
 
     [Fact]
+    public async Task TechnicianIsFoundBySpokenNameThatHoldsAShorterOne()
+    {
+        var settings = new SettingsService();
+        settings.UpdateSetting(s => s.Technicians = new List<TechnicianDefinition>
+        {
+            new() { Id = "t-kim", Name = "Kim", Active = true },
+            new() { Id = "t-kimberly", Name = "Kimberly", Active = true }
+        });
+        var storage = new CheckInStorageService();
+        var db = new DatabaseService();
+        var api = new SalonCheckinPosApiClient(new HttpClient(), new SalonCheckinPosApiOptions());
+        var technicians = new TechnicianService(settings, db, new LocalTurnEngine(settings, storage), api, storage);
+
+        Assert.Equal("Kimberly", (await technicians.FindBySpokenNameAsync("Kimberly"))?.Name);
+        Assert.Equal("Kimberly", (await technicians.FindBySpokenNameAsync("with Kimberly please"))?.Name);
+        Assert.Equal("Kim", (await technicians.FindBySpokenNameAsync("with Kim please"))?.Name);
+        // Bare hours, as in "9-7", are hours of the day, not days.
+        Assert.Equal((TimeSpan.FromHours(9), TimeSpan.FromHours(19)), TechnicianWorkSchedule.ParseSalonHours("Mon–Sat 9-7"));
+    }
+
+    [Fact]
     public async Task ServiceIsFoundBySpokenName()
     {
         var settings = new SettingsService();

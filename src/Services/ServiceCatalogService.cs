@@ -337,7 +337,7 @@ public sealed class ServiceCatalogService : IServiceCatalogService
                     }
 
                     categoryId = waxingCat?.Id ?? "Waxing";
-                    cat = waxingCat ?? cat;
+                    cat = waxingCat;
                 }
 
                 // Category name precedence: a resolved record, then the waxing rule, then a name

@@ -925,11 +925,19 @@ public sealed class SpeechService : ISpeechService, IDisposable
         try
         {
             // Any state other than Stopped means the engine is still running from an earlier
-            // start. Calling RecognizeAsync again would throw, so only the flags and the event are
-            // set.
+            // start, or is still finishing a stop that RecognizeAsyncStop only requested. Calling
+            // RecognizeAsync now would throw, so the flags and the event are set, and recognition
+            // is started again once that run completes, if listening is still wanted then.
             if (_windowsRecognizer.AudioState != System.Speech.Recognition.AudioState.Stopped)
             {
-                // Already running (e.g. post-interrupt resume path).
+                var engine = _windowsRecognizer;
+                void Resume(object? s, System.Speech.Recognition.RecognizeCompletedEventArgs e)
+                {
+                    engine.RecognizeCompleted -= Resume;
+                    if (_listening && !_disposed)
+                        try { engine.RecognizeAsync(System.Speech.Recognition.RecognizeMode.Multiple); } catch { }
+                }
+                engine.RecognizeCompleted += Resume;
                 _listening = true;
                 _sttReady = true;
                 ListeningStarted?.Invoke(this, EventArgs.Empty);

@@ -848,8 +848,9 @@ public sealed class SpeechService : ISpeechService, IDisposable
                 }
 
                 var startTask = _azureRecognizer.StartContinuousRecognitionAsync();
-                // The Azure start is capped at 3 s. If it does not finish in time, the start task
-                // is left running and the Windows recognizer may be started instead.
+                // The Azure start is capped at 3 s when the Windows recognizer can take over. The
+                // late Azure start is then stopped once it completes. Without fallback the start is
+                // awaited however long it takes.
                 var completed = await Task.WhenAny(startTask, Task.Delay(3000)).ConfigureAwait(false);
 
                 // A Canceled event can switch to mic failure or to Windows while the start is
@@ -868,9 +869,11 @@ public sealed class SpeechService : ISpeechService, IDisposable
                     if (_options.FallbackToWindows)
                     {
                         _useWindows = true;
+                        var late = _azureRecognizer;
+                        _ = startTask.ContinueWith(_ => late.StopContinuousRecognitionAsync(), TaskScheduler.Default);
                         await StartWindowsListeningAsync().ConfigureAwait(false);
+                        return;
                     }
-                    return;
                 }
 
                 await startTask.ConfigureAwait(false);

@@ -706,9 +706,13 @@ public sealed class SpeechService : ISpeechService, IDisposable
 
         // Handler removes itself so that later prompts on the shared synthesizer do not complete
         // this task.
+        var prompt = new System.Speech.Synthesis.Prompt(text);
         void Handler(object? s, System.Speech.Synthesis.PromptEventArgs e)
         {
-            // SpeakCompleted fires for cancelled prompts; treat as generic completion.
+            // SpeakCompleted also fires for a cancelled earlier prompt; only this prompt's own
+            // completion, finished or cancelled, ends this task.
+            if (e.Prompt != prompt)
+                return;
             _windowsSynthesizer.SpeakCompleted -= Handler;
             tcs.TrySetResult();
         }
@@ -726,7 +730,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
         });
 
         _windowsSynthesizer.SpeakCompleted += Handler;
-        _windowsSynthesizer.SpeakAsync(text);
+        _windowsSynthesizer.SpeakAsync(prompt);
         LastError = null;
         await tcs.Task.ConfigureAwait(false);
     }

@@ -982,7 +982,17 @@ public sealed class SpeechService : ISpeechService, IDisposable
         try
         {
             if (_synthConfig != null && !string.IsNullOrWhiteSpace(voice.VoiceName))
+            {
                 _synthConfig.SpeechSynthesisVoiceName = voice.VoiceName.Trim();
+                // A synthesizer reads its config only when it is built, so the one built at start
+                // is built again to speak with the new voice.
+                var previous = _azureSynthesizer;
+                if (previous != null)
+                {
+                    _azureSynthesizer = new SpeechSynthesizer(_synthConfig, AudioConfig.FromDefaultSpeakerOutput());
+                    try { previous.Dispose(); } catch { }
+                }
+            }
             if (_options != null && !string.IsNullOrWhiteSpace(voice.VoiceName))
                 _options.VoiceName = voice.VoiceName.Trim();
             if (_windowsSynthesizer != null)

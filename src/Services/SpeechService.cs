@@ -706,9 +706,13 @@ public sealed class SpeechService : ISpeechService, IDisposable
 
         // Handler removes itself so that later prompts on the shared synthesizer do not complete
         // this task.
+        var prompt = new System.Speech.Synthesis.Prompt(text);
         void Handler(object? s, System.Speech.Synthesis.PromptEventArgs e)
         {
-            // SpeakCompleted fires for cancelled prompts; treat as generic completion.
+            // SpeakCompleted also fires for a cancelled earlier prompt; only this prompt's own
+            // completion, finished or cancelled, ends this task.
+            if (e.Prompt != prompt)
+                return;
             _windowsSynthesizer.SpeakCompleted -= Handler;
             tcs.TrySetResult();
         }
@@ -726,7 +730,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
         });
 
         _windowsSynthesizer.SpeakCompleted += Handler;
-        _windowsSynthesizer.SpeakAsync(text);
+        _windowsSynthesizer.SpeakAsync(prompt);
         LastError = null;
         await tcs.Task.ConfigureAwait(false);
     }
@@ -848,8 +852,9 @@ public sealed class SpeechService : ISpeechService, IDisposable
                 }
 
                 var startTask = _azureRecognizer.StartContinuousRecognitionAsync();
-                // The Azure start is capped at 3 s. If it does not finish in time, the start task
-                // is left running and the Windows recognizer may be started instead.
+                // The Azure start is capped at 3 s when the Windows recognizer can take over. The
+                // late Azure start is then stopped once it completes. Without fallback the start is
+                // awaited however long it takes.
                 var completed = await Task.WhenAny(startTask, Task.Delay(3000)).ConfigureAwait(false);
 
                 // A Canceled event can switch to mic failure or to Windows while the start is
@@ -868,9 +873,11 @@ public sealed class SpeechService : ISpeechService, IDisposable
                     if (_options.FallbackToWindows)
                     {
                         _useWindows = true;
+                        var late = _azureRecognizer;
+                        _ = startTask.ContinueWith(_ => late.StopContinuousRecognitionAsync(), TaskScheduler.Default);
                         await StartWindowsListeningAsync().ConfigureAwait(false);
+                        return;
                     }
-                    return;
                 }
 
                 await startTask.ConfigureAwait(false);
@@ -925,11 +932,19 @@ public sealed class SpeechService : ISpeechService, IDisposable
         try
         {
             // Any state other than Stopped means the engine is still running from an earlier
-            // start. Calling RecognizeAsync again would throw, so only the flags and the event are
-            // set.
+            // start, or is still finishing a stop that RecognizeAsyncStop only requested. Calling
+            // RecognizeAsync now would throw, so the flags and the event are set, and recognition
+            // is started again once that run completes, if listening is still wanted then.
             if (_windowsRecognizer.AudioState != System.Speech.Recognition.AudioState.Stopped)
             {
-                // Already running (e.g. post-interrupt resume path).
+                var engine = _windowsRecognizer;
+                void Resume(object? s, System.Speech.Recognition.RecognizeCompletedEventArgs e)
+                {
+                    engine.RecognizeCompleted -= Resume;
+                    if (_listening && !_disposed)
+                        try { engine.RecognizeAsync(System.Speech.Recognition.RecognizeMode.Multiple); } catch { }
+                }
+                engine.RecognizeCompleted += Resume;
                 _listening = true;
                 _sttReady = true;
                 ListeningStarted?.Invoke(this, EventArgs.Empty);
@@ -967,7 +982,17 @@ public sealed class SpeechService : ISpeechService, IDisposable
         try
         {
             if (_synthConfig != null && !string.IsNullOrWhiteSpace(voice.VoiceName))
+            {
                 _synthConfig.SpeechSynthesisVoiceName = voice.VoiceName.Trim();
+                // A synthesizer reads its config only when it is built, so the one built at start
+                // is built again to speak with the new voice.
+                var previous = _azureSynthesizer;
+                if (previous != null)
+                {
+                    _azureSynthesizer = new SpeechSynthesizer(_synthConfig, AudioConfig.FromDefaultSpeakerOutput());
+                    try { previous.Dispose(); } catch { }
+                }
+            }
             if (_options != null && !string.IsNullOrWhiteSpace(voice.VoiceName))
                 _options.VoiceName = voice.VoiceName.Trim();
             if (_windowsSynthesizer != null)

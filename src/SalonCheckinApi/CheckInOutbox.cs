@@ -122,9 +122,11 @@ public static class CheckInOutbox
                 // Cancellation stops between files; files already accepted stay deleted.
                 cancellationToken.ThrowIfCancellationRequested();
                 PendingFile? item;
+                string text;
                 try
                 {
-                    item = JsonSerializer.Deserialize<PendingFile>(await File.ReadAllTextAsync(file, cancellationToken).ConfigureAwait(false), Json);
+                    text = await File.ReadAllTextAsync(file, cancellationToken).ConfigureAwait(false);
+                    item = JsonSerializer.Deserialize<PendingFile>(text, Json);
                 }
                 catch
                 {
@@ -139,10 +141,11 @@ public static class CheckInOutbox
                 }
 
                 // Files are kept whenever the POS does not accept, so they are posted again next
-                // flush.
+                // flush. A file that Save rewrote while its older event was being posted is kept too,
+                // so the newer event goes out on the next flush.
                 if (await client.PostCheckInEventAsync(item.ToPayload(), cancellationToken).ConfigureAwait(false))
                 {
-                    try { File.Delete(file); } catch { }
+                    try { if (File.ReadAllText(file) == text) File.Delete(file); } catch { }
                 }
             }
         }

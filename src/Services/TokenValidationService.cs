@@ -242,7 +242,8 @@ public sealed class TokenValidationService : ITokenValidationService
 
         if (existing is not null)
         {
-            existing.Name = customer.Name;
+            if (!string.IsNullOrWhiteSpace(result.Name))
+                existing.Name = customer.Name;
             if (!string.IsNullOrWhiteSpace(customer.Phone))
                 existing.Phone = customer.Phone;
             existing.PreferredTechnicianId = customer.PreferredTechnicianId ?? existing.PreferredTechnicianId;

@@ -176,6 +176,25 @@ public class ServicesTests
     }
 
     [Fact]
+    public async Task ServerAcceptingAnOldSignedCodeWithoutANameKeepsTheStoredName()
+    {
+        var db = new DatabaseService();
+        await db.InitializeAsync();
+        var phone = "555" + Random.Shared.Next(1000000, 9999999);
+        var maria = await db.CreateCustomerAsync("Maria Lopez", phone);
+        using var server = new Cloud.LocalCloudServer((_, _, _) => (200, $$"""{"isValid":true,"customerId":{{maria.Id}}}"""));
+        var options = new QrCheckInOptions { SalonId = "sunny-1", ValidationEndpoint = server.BaseUrl };
+        var token = new CheckInQrToken { CustomerId = maria.Id, SalonId = "sunny-1", TimestampUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
+        token.Signature = QRScanService.ComputeHmac(token.PayloadToSign, options.SigningSecret);
+
+        var result = await new TokenValidationService(options, db, new HttpClient()).ValidateAsync(token);
+
+        Assert.True(result.IsValid, result.Error);
+        Assert.Equal("Maria Lopez", result.Customer!.Name);
+        Assert.Equal("Maria Lopez", (await db.GetCustomerByIdAsync(maria.Id))!.Name);
+    }
+
+    [Fact]
     public void PcPowerScheduleFromSettingsGivesPowerOffWarningAndSkipTonight()
     {
         var now = SalonClock.Now;

@@ -115,7 +115,7 @@ public sealed class DeskLanClient
                 _downUntilUtc = DateTime.UtcNow.AddSeconds(30);
             return null;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _downUntilUtc = DateTime.UtcNow.AddSeconds(30);
             _upUntilUtc = DateTime.MinValue;
@@ -164,7 +164,7 @@ public sealed class DeskLanClient
             Remember();
             return true;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _downUntilUtc = DateTime.UtcNow.AddSeconds(30);
             return false;

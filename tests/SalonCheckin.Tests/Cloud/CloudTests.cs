@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Net;
+using System.Reflection;
 using System.Text.Json;
 using SalonCheckin.Configuration;
 using SalonCheckin.Models.Settings;
@@ -444,5 +445,40 @@ public class LanClientHostTests
         host.Restart();
         Assert.Equal("LAN pull is off.", host.ListenHint);
         await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync("local/health"));
+    }
+}
+
+public class DeskLanClientTests
+{
+    /// <summary>A desk on 127.0.0.1 that answers the profile only to the given pin, after the given delay.</summary>
+    private static LocalCloudServer Desk(string pin, int delayMs = 0) => new(async (_, path, _) =>
+    {
+        if (path.StartsWith("/local/health")) return (200, """{"salonId":"SUNNY01"}""");
+        await Task.Delay(delayMs);
+        return path.Contains("pin=" + pin) ? (200, """{"salonId":"SUNNY01","salonName":"Sunny Nails"}""") : (401, "{}");
+    });
+
+    /// <summary>The shared client started on a stored address and pin, with no desk marked up or down.</summary>
+    private static (DeskLanClient Client, MemorySettingsService Settings) Start(string url, string pin)
+    {
+        var settings = new MemorySettingsService(new KioskSettings { SalonId = "SUNNY01", DeskLanUrl = url, DeskLanPin = pin });
+        var client = DeskLanClient.Instance;
+        client.Start(settings);
+        SetWindow(client, "_upUntilUtc", DateTime.MinValue);
+        SetWindow(client, "_downUntilUtc", DateTime.MinValue);
+        return (client, settings);
+    }
+
+    /// <summary>Stands for the time a desk stays marked up or down running out.</summary>
+    private static void SetWindow(DeskLanClient client, string field, DateTime until) =>
+        typeof(DeskLanClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, until);
+
+    [Fact]
+    public async Task DeskTooSlowToAnswerGivesNoProfile()
+    {
+        using var desk = Desk("2222", delayMs: 5000);
+        var (client, _) = Start(desk.BaseUrl, "2222");
+
+        Assert.Null(await client.GetProfileAsync("SUNNY01", CancellationToken.None));
     }
 }

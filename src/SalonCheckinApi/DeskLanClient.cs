@@ -112,7 +112,10 @@ public sealed class DeskLanClient
             }
             response.Dispose();
             if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+            {
                 _downUntilUtc = DateTime.UtcNow.AddSeconds(30);
+                _upUntilUtc = DateTime.MinValue;
+            }
             return null;
         }
         catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
@@ -132,7 +135,9 @@ public sealed class DeskLanClient
         if (now < _downUntilUtc) return false;
         if (now < _upUntilUtc && _baseUrl.Length > 0 && _pin.Length > 0) return true;
 
-        if (_baseUrl.Length == 0 || _pin.Length == 0)
+        // Also after a failure (the desk was marked down), so a desk that moved or changed its pin is
+        // found again by its beacon; with none heard the stored address is kept.
+        if (_baseUrl.Length == 0 || _pin.Length == 0 || _downUntilUtc != DateTime.MinValue)
             await DiscoverAsync(expected, cancellationToken).ConfigureAwait(false);
 
         if (_baseUrl.Length == 0 || _pin.Length == 0)
@@ -161,6 +166,7 @@ public sealed class DeskLanClient
             }
 
             _upUntilUtc = DateTime.UtcNow.AddSeconds(15);
+            _downUntilUtc = DateTime.MinValue;
             Remember();
             return true;
         }

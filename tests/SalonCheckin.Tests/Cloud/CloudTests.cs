@@ -1,6 +1,8 @@
 using System.Diagnostics;
 using System.Net;
+using System.Net.Sockets;
 using System.Reflection;
+using System.Text;
 using System.Text.Json;
 using SalonCheckin.Configuration;
 using SalonCheckin.Models.Settings;
@@ -473,6 +475,17 @@ public class DeskLanClientTests
     private static void SetWindow(DeskLanClient client, string field, DateTime until) =>
         typeof(DeskLanClient).GetField(field, BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(client, until);
 
+    private static async Task SendBeaconsAsync(int port, string pin, CancellationToken stop)
+    {
+        using var udp = new UdpClient();
+        var beacon = Encoding.UTF8.GetBytes($$"""{"app":"salon-desk","salonId":"SUNNY01","port":{{port}},"pin":"{{pin}}"}""");
+        while (!stop.IsCancellationRequested)
+        {
+            await udp.SendAsync(beacon, beacon.Length, new IPEndPoint(IPAddress.Loopback, DeskLanClient.BeaconPort));
+            await Task.Delay(50);
+        }
+    }
+
     [Fact]
     public async Task DeskTooSlowToAnswerGivesNoProfile()
     {
@@ -480,5 +493,24 @@ public class DeskLanClientTests
         var (client, _) = Start(desk.BaseUrl, "2222");
 
         Assert.Null(await client.GetProfileAsync("SUNNY01", CancellationToken.None));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task DeskThatMovedOrChangedItsPinIsFoundAgainByItsBeacon(bool moved)
+    {
+        using var desk = Desk("2222");
+        var port = new Uri(desk.BaseUrl).Port;
+        var deskUrl = $"http://127.0.0.1:{port}";
+        var (client, settings) = moved ? Start($"http://127.0.0.1:{LocalCloudServer.FreePort()}", "2222") : Start(deskUrl, "1111");
+        using var beacons = new CancellationTokenSource(TimeSpan.FromSeconds(10));
+        _ = SendBeaconsAsync(port, "2222", beacons.Token);
+
+        Assert.Null(await client.GetProfileAsync("SUNNY01", CancellationToken.None));
+        SetWindow(client, "_downUntilUtc", DateTime.UtcNow.AddSeconds(-1));
+
+        Assert.Equal("Sunny Nails", (await client.GetProfileAsync("SUNNY01", CancellationToken.None))?.SalonName);
+        Assert.Equal((deskUrl, "2222"), (settings.Current.DeskLanUrl, settings.Current.DeskLanPin));
     }
 }

@@ -182,7 +182,10 @@ public sealed class DeskLanClient
         UdpClient? udp = null;
         try
         {
-            udp = new UdpClient(BeaconPort);
+            // Shared, so two calls discovering at once can both listen for the beacon.
+            udp = new UdpClient { ExclusiveAddressUse = false };
+            udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            udp.Client.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, BeaconPort));
             var until = DateTime.UtcNow.AddMilliseconds(700);
             while (DateTime.UtcNow < until && !cancellationToken.IsCancellationRequested)
             {
@@ -205,6 +208,7 @@ public sealed class DeskLanClient
                     return;
                 }
                 catch (OperationCanceledException) { return; }
+                catch (JsonException) { /* not a beacon → keep listening */ }
                 catch { return; }
             }
         }

@@ -103,12 +103,15 @@ public sealed class SalonCheckinEventPublisher
             return;
 
         // The key falls back from ticket number to active override ticket, client id, phone and
-        // then name; a blank key means nothing is posted.
-        var ticket = app.Session.Ticket?.TicketNumber
-                     ?? SalonCheckin.TicketFlow.TicketFlowOverride.Instance.ActiveTicketNumber
-                     ?? app.Session.Customer?.ClientId
-                     ?? app.Session.PhoneInput
-                     ?? app.Session.NameInput;
+        // then name, skipping blank ones; a blank key means nothing is posted.
+        var ticket = new[]
+        {
+            app.Session.Ticket?.TicketNumber,
+            SalonCheckin.TicketFlow.TicketFlowOverride.Instance.ActiveTicketNumber,
+            app.Session.Customer?.ClientId,
+            app.Session.PhoneInput,
+            app.Session.NameInput
+        }.FirstOrDefault(key => !string.IsNullOrWhiteSpace(key));
         if (string.IsNullOrWhiteSpace(ticket))
             return;
 

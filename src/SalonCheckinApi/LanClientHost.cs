@@ -226,7 +226,10 @@ public sealed class LanClientHost
         if (path.StartsWith(ticketsPrefix, StringComparison.OrdinalIgnoreCase))
         {
             var code = Uri.UnescapeDataString(path[ticketsPrefix.Length..]);
-            var ticket = LanTicketStore.Find(code);
+            LanTicketDto? ticket;
+            // A database that can't be read is reported as such, not as a ticket not found.
+            try { ticket = LanTicketStore.Find(code); }
+            catch (Exception ex) { return (500, new { error = "Ticket lookup failed: " + ex.Message }); }
             return ticket is null ? (404, new { error = "Ticket not found" }) : (200, (object)ticket);
         }
 

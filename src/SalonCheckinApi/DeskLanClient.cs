@@ -112,10 +112,13 @@ public sealed class DeskLanClient
             }
             response.Dispose();
             if (response.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+            {
                 _downUntilUtc = DateTime.UtcNow.AddSeconds(30);
+                _upUntilUtc = DateTime.MinValue;
+            }
             return null;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _downUntilUtc = DateTime.UtcNow.AddSeconds(30);
             _upUntilUtc = DateTime.MinValue;
@@ -132,7 +135,9 @@ public sealed class DeskLanClient
         if (now < _downUntilUtc) return false;
         if (now < _upUntilUtc && _baseUrl.Length > 0 && _pin.Length > 0) return true;
 
-        if (_baseUrl.Length == 0 || _pin.Length == 0)
+        // Also after a failure (the desk was marked down), so a desk that moved or changed its pin is
+        // found again by its beacon; with none heard the stored address is kept.
+        if (_baseUrl.Length == 0 || _pin.Length == 0 || _downUntilUtc != DateTime.MinValue)
             await DiscoverAsync(expected, cancellationToken).ConfigureAwait(false);
 
         if (_baseUrl.Length == 0 || _pin.Length == 0)
@@ -161,10 +166,11 @@ public sealed class DeskLanClient
             }
 
             _upUntilUtc = DateTime.UtcNow.AddSeconds(15);
+            _downUntilUtc = DateTime.MinValue;
             Remember();
             return true;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException)
+        catch (Exception ex) when (ex is not OperationCanceledException || !cancellationToken.IsCancellationRequested)
         {
             _downUntilUtc = DateTime.UtcNow.AddSeconds(30);
             return false;
@@ -176,7 +182,10 @@ public sealed class DeskLanClient
         UdpClient? udp = null;
         try
         {
-            udp = new UdpClient(BeaconPort);
+            // Shared, so two calls discovering at once can both listen for the beacon.
+            udp = new UdpClient { ExclusiveAddressUse = false };
+            udp.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+            udp.Client.Bind(new System.Net.IPEndPoint(System.Net.IPAddress.Any, BeaconPort));
             var until = DateTime.UtcNow.AddMilliseconds(700);
             while (DateTime.UtcNow < until && !cancellationToken.IsCancellationRequested)
             {
@@ -199,6 +208,7 @@ public sealed class DeskLanClient
                     return;
                 }
                 catch (OperationCanceledException) { return; }
+                catch (JsonException) { /* not a beacon → keep listening */ }
                 catch { return; }
             }
         }

@@ -74,40 +74,42 @@ internal static class LanTicketStore
     private static LanTicketDto? ReadDatabase(string dbPath, string scan)
     {
         if (!File.Exists(dbPath)) return null;
-        using SqliteConnection conn = new($"Data Source={dbPath}");
-        conn.Open();
-        using SqliteCommand cmd = conn.CreateCommand();
-        // Newest ticket first; the first row that matches is returned. A ticket with no
-        // check-in still matches, and its customer fields come back as "Guest" or empty.
-        cmd.CommandText = @"SELECT t.TicketNumber, t.BarcodeValue, c.Name, c.Phone, s.Name, tech.Name, i.CheckInTime
+        {
+            using SqliteConnection conn = new($"Data Source={dbPath}");
+            conn.Open();
+            using SqliteCommand cmd = conn.CreateCommand();
+            // Newest ticket first; the first row that matches is returned. A ticket with no
+            // check-in still matches, and its customer fields come back as "Guest" or empty.
+            cmd.CommandText = @"SELECT t.TicketNumber, t.BarcodeValue, c.Name, c.Phone, s.Name, tech.Name, i.CheckInTime
 FROM Tickets t
 LEFT JOIN CheckIns i ON i.TicketId = t.Id
 LEFT JOIN Customers c ON c.Id = i.CustomerId
 LEFT JOIN Services s ON s.Id = i.ServiceId
 LEFT JOIN Technicians tech ON tech.Id = i.TechnicianId
 ORDER BY t.Id DESC";
-        using SqliteDataReader r = cmd.ExecuteReader();
-        while (r.Read())
-        {
-            string tnum = r.IsDBNull(0) ? string.Empty : r.GetString(0);
-            string bc = r.IsDBNull(1) ? string.Empty : r.GetString(1);
-            if (!SameTicket(scan, tnum) && !SameTicket(scan, bc)) continue;
-            // Uses the current time when no check-in time is stored or it can't be parsed.
-            DateTime at = DateTime.Now;
-            if (!r.IsDBNull(6) && DateTime.TryParse(r.GetString(6), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime parsed))
-                at = parsed;
-            return new LanTicketDto
+            using SqliteDataReader r = cmd.ExecuteReader();
+            while (r.Read())
             {
-                TicketNumber = string.IsNullOrWhiteSpace(tnum) ? scan.Trim() : tnum.Trim(),
-                BarcodeValue = bc,
-                CustomerName = r.IsDBNull(2) ? "Guest" : r.GetString(2),
-                CustomerPhone = Digits(r.IsDBNull(3) ? null : r.GetString(3)),
-                ServiceName = r.IsDBNull(4) ? string.Empty : r.GetString(4),
-                ServicesText = r.IsDBNull(4) ? string.Empty : r.GetString(4),
-                TechnicianName = r.IsDBNull(5) ? string.Empty : r.GetString(5),
-                Status = "CheckedIn",
-                Timestamp = at
-            };
+                string tnum = r.IsDBNull(0) ? string.Empty : r.GetString(0);
+                string bc = r.IsDBNull(1) ? string.Empty : r.GetString(1);
+                if (!SameTicket(scan, tnum) && !SameTicket(scan, bc)) continue;
+                // Uses the current time when no check-in time is stored or it can't be parsed.
+                DateTime at = DateTime.Now;
+                if (!r.IsDBNull(6) && DateTime.TryParse(r.GetString(6), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime parsed))
+                    at = parsed;
+                return new LanTicketDto
+                {
+                    TicketNumber = string.IsNullOrWhiteSpace(tnum) ? scan.Trim() : tnum.Trim(),
+                    BarcodeValue = bc,
+                    CustomerName = r.IsDBNull(2) ? "Guest" : r.GetString(2),
+                    CustomerPhone = Digits(r.IsDBNull(3) ? null : r.GetString(3)),
+                    ServiceName = r.IsDBNull(4) ? string.Empty : r.GetString(4),
+                    ServicesText = r.IsDBNull(4) ? string.Empty : r.GetString(4),
+                    TechnicianName = r.IsDBNull(5) ? string.Empty : r.GetString(5),
+                    Status = "CheckedIn",
+                    Timestamp = at
+                };
+            }
         }
 
         return null;

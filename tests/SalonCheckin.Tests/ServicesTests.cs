@@ -187,7 +187,7 @@ public class ServicesTests
         var phone = "555" + Random.Shared.Next(1000000, 9999999);
         var maria = await db.CreateCustomerAsync("Maria Lopez", phone);
         using var server = new Cloud.LocalCloudServer((_, _, _) => (200, $$"""{"isValid":true,"customerId":{{maria.Id}}}"""));
-        var options = new QrCheckInOptions { SalonId = "sunny-1", ValidationEndpoint = server.BaseUrl };
+        var options = new QrCheckInOptions { SalonId = "sunny-1", SigningSecret = "sunny-secret", ValidationEndpoint = server.BaseUrl };
         var token = new CheckInQrToken { CustomerId = maria.Id, SalonId = "sunny-1", TimestampUnix = DateTimeOffset.UtcNow.ToUnixTimeSeconds() };
         token.Signature = QRScanService.ComputeHmac(token.PayloadToSign, options.SigningSecret);
 

@@ -20,6 +20,8 @@ public sealed class NameJsonStore
     private readonly string _primaryPath;
     private readonly string _writablePath;
     private List<string> _names = new();
+    /// <summary>Files the last Reload could not read; they are not written over.</summary>
+    private readonly HashSet<string> _unreadable = new();
 
     private NameJsonStore()
     {
@@ -79,6 +81,7 @@ public sealed class NameJsonStore
         lock (_sync)
         {
             var merged = new List<string>();
+            _unreadable.Clear();
             // Entries from both files are merged; duplicates collapse in Normalize, so neither
             // file overrides the other.
             merged.AddRange(ParseNamesFile(_primaryPath));
@@ -86,7 +89,7 @@ public sealed class NameJsonStore
 
             _names = Normalize(merged);
             // An empty result, including from missing or unreadable files, reseeds the defaults
-            // and persists them.
+            // and persists them; a file that could not be read keeps its names.
             if (_names.Count == 0)
             {
                 _names = Normalize(SeedDefaults());
@@ -102,9 +105,9 @@ public sealed class NameJsonStore
 
     /// <summary>
     /// Accepts a bare JSON array or an object with a "names" property; any read or parse error
-    /// gives an empty list.
+    /// gives an empty list and marks the file unreadable.
     /// </summary>
-    private static List<string> ParseNamesFile(string path)
+    private List<string> ParseNamesFile(string path)
     {
         try
         {
@@ -120,6 +123,7 @@ public sealed class NameJsonStore
         }
         catch
         {
+            _unreadable.Add(path);
             return new List<string>();
         }
     }
@@ -139,7 +143,7 @@ public sealed class NameJsonStore
 
     /// <summary>
     /// Callers must hold _sync. Each target is written on its own, so a failure on one still lets
-    /// the other save.
+    /// the other save; a file the last Reload could not read is skipped.
     /// </summary>
     private void PersistUnlocked()
     {
@@ -150,7 +154,8 @@ public sealed class NameJsonStore
             var writableDir = Path.GetDirectoryName(_writablePath);
             if (!string.IsNullOrEmpty(writableDir))
                 Directory.CreateDirectory(writableDir);
-            File.WriteAllText(_writablePath, json);
+            if (!_unreadable.Contains(_writablePath))
+                File.WriteAllText(_writablePath, json);
         }
         catch
         {
@@ -162,7 +167,8 @@ public sealed class NameJsonStore
             var primaryDir = Path.GetDirectoryName(_primaryPath);
             if (!string.IsNullOrEmpty(primaryDir))
                 Directory.CreateDirectory(primaryDir);
-            File.WriteAllText(_primaryPath, json);
+            if (!_unreadable.Contains(_primaryPath))
+                File.WriteAllText(_primaryPath, json);
         }
         catch
         {

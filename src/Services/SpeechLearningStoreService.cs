@@ -25,6 +25,8 @@ public sealed class SpeechLearningStoreService
     private readonly object _sync = new();
     private readonly string _filePath;
     private SpeechLearningStore _store;
+    /// <summary>Set when the existing file could not be read; it is then never written over.</summary>
+    private bool _unreadable;
 
     public SpeechLearningStoreService()
     {
@@ -132,7 +134,8 @@ public sealed class SpeechLearningStoreService
         }
         catch
         {
-            // Corrupt or partial JSON — fall through to a fresh store
+            // Corrupt, partial or locked file — fall through to a fresh store kept in memory only
+            _unreadable = true;
         }
 
         // A fresh file is seeded with copies of the defaults, so the seeds appear in both lists.
@@ -145,7 +148,8 @@ public sealed class SpeechLearningStoreService
         };
         try
         {
-            File.WriteAllText(_filePath, JsonSerializer.Serialize(fresh, JsonOptions));
+            if (!_unreadable)
+                File.WriteAllText(_filePath, JsonSerializer.Serialize(fresh, JsonOptions));
         }
         catch
         {
@@ -159,7 +163,8 @@ public sealed class SpeechLearningStoreService
     /// </summary>
     private void PersistUnlocked()
     {
-        // Caller already holds _sync; just rewrite the whole document
+        // Caller already holds _sync; just rewrite the whole document, unless it could not be read
+        if (_unreadable) return;
         try
         {
             File.WriteAllText(_filePath, JsonSerializer.Serialize(_store, JsonOptions));

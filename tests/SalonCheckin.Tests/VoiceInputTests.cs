@@ -36,6 +36,19 @@ public class VoiceInputTests
     public void NameIsTakenOutOfASentence(string sentence, string name) =>
         Assert.Equal(name, NameExtractor.Extract(sentence));
 
+    [Fact]
+    public void NamesFileThatCannotBeReadIsNotWrittenOver()
+    {
+        var store = NameJsonStore.Instance;
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SalonCheckin", "names.json");
+        const string typo = "[\"Ana Lopez\", \"Beatriz\",]";
+        File.WriteAllText(path, typo);
+
+        store.Reload();
+        store.TryAdd("Carmen");
+        Assert.Equal(typo, File.ReadAllText(path));
+    }
+
     [Theory]
     [InlineData("Go back to phone.", SpeechIntentType.GoBack, null)]
     [InlineData("555 123 4567", SpeechIntentType.Phone, "5551234567")]

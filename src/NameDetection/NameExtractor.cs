@@ -31,11 +31,12 @@ public static class NameExtractor
         var lower = s.ToLowerInvariant();
         bool stripped = false;
         // Longest prefixes go first so "my name is" wins over "name is" or "name". LastIndexOf
-        // keeps only the text after the last occurrence: "um my name is ana" becomes "ana".
+        // keeps only the text after the last occurrence: "um my name is ana" becomes "ana". The
+        // prefix must start a word, so "tsoy" in a name is no "soy".
         foreach (var prefix in Prefixes.OrderByDescending(p => p.Length))
         {
             var padded = prefix + " ";
-            var idx = lower.LastIndexOf(padded, StringComparison.Ordinal);
+            var idx = (" " + lower).LastIndexOf(" " + padded, StringComparison.Ordinal);
             if (idx >= 0)
             {
                 lower = lower[(idx + padded.Length)..].Trim();

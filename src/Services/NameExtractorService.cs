@@ -95,6 +95,12 @@ public sealed partial class NameExtractorService
                 var candidate = string.Join(' ', tokens.Skip(start).Take(phraseLen));
                 var occurrences = FindPhraseOccurrences(text, candidate.Split(' '));
                 if (occurrences.Count < 2) continue;
+                // A whole introduction said twice ("my name is ana my name is ana") repeats the name
+                // with it: a phrase with nothing after its last copy, or whose following words also
+                // come between the copies, holds the name and teaches no prefix or filler.
+                var after = text[(occurrences[^1] + candidate.Length)..].Split(' ', StringSplitOptions.RemoveEmptyEntries);
+                var between = text[Math.Min(occurrences[^2] + candidate.Length, occurrences[^1])..occurrences[^1]].Split(' ');
+                if (after.Length == 0 || after.Any(between.Contains)) continue;
 
                 _learning.LearnPrefix(candidate);
 
@@ -256,8 +262,9 @@ public sealed partial class NameExtractorService
         {
             var token = prefix + " ";
             // The last prefix occurrence is used, so everything before the final lead-in is
-            // dropped; a text equal to a prefix yields empty.
-            var lastStart = text.LastIndexOf(token, StringComparison.Ordinal);
+            // dropped; a text equal to a prefix yields empty. The prefix must start a word, so
+            // "tsoy" in a name is no "soy".
+            var lastStart = (" " + text).LastIndexOf(" " + token, StringComparison.Ordinal);
             if (lastStart >= 0)
                 return text[(lastStart + token.Length)..].Trim();
 

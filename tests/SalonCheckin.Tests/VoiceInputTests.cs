@@ -33,8 +33,20 @@ public class VoiceInputTests
     [InlineData("my name is maria garcia", "Maria Garcia")]
     [InlineData("Hi, I'm John.", "John")]
     [InlineData("what's your name", "")]
+    [InlineData("ana tsoy garcia", "Ana Tsoy Garcia")]
     public void NameIsTakenOutOfASentence(string sentence, string name) =>
         Assert.Equal(name, NameExtractor.Extract(sentence));
+
+    [Fact]
+    public void NameSaidTwiceWithItsLeadInIsKeptAndTeachesNothing()
+    {
+        var names = new NameExtractorService(new SpeechLearningStoreService());
+        Assert.Equal("Ana", names.ExtractName("my name is ana my name is ana"));
+        // The next guest's name is no learned lead-in or filler.
+        Assert.Equal("Ana Ruiz", names.ExtractName("my name is ana ruiz"));
+        // A lead-in counts only as whole words: "soy" inside "tsoy" cuts nothing.
+        Assert.Equal("Ana Tsoy Garcia", names.ExtractName("ana tsoy garcia"));
+    }
 
     [Fact]
     public void NamesFileThatCannotBeReadIsNotWrittenOver()

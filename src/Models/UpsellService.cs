@@ -131,8 +131,10 @@ public class UpsellService
             .ToArray();
         if (nameTokens.Length == 0) return 0;
 
+        // A spoken word of 2 letters or fewer is no hit either, so the "a" of "a gel manicure" is
+        // not found inside "paraffin".
         int hits = nameTokens.Count(w =>
-            spokenWords.Any(s => s == w || s.Contains(w) || w.Contains(s)));
+            spokenWords.Any(s => s == w || s.Contains(w) || (s.Length > 2 && w.Contains(s))));
         if (hits == 0) return 0;
         if (hits == nameTokens.Length) return 6;
         if (hits >= 2) return 5;

@@ -61,6 +61,14 @@ public class VoiceInputTests
         Assert.Equal(typo, File.ReadAllText(path));
     }
 
+    [Fact]
+    public void SpokenAddOnMatchesOnNameWordsNotOnSingleLetters()
+    {
+        var shown = new[] { new UpsellService { Id = "paraffin", Name = "Paraffin Treatment" } };
+        Assert.Null(UpsellService.FindBySpokenName("a gel manicure please", shown));
+        Assert.Same(shown[0], UpsellService.FindBySpokenName("add paraffin", shown));
+    }
+
     [Theory]
     [InlineData("Go back to phone.", SpeechIntentType.GoBack, null)]
     [InlineData("555 123 4567", SpeechIntentType.Phone, "5551234567")]

@@ -147,7 +147,7 @@ public sealed class ServiceRepository
         {
             if (Normalize(key) == needle ||
                 Normalize(entry.NameEs).Contains(needle, StringComparison.Ordinal) ||
-                needle.Contains(Normalize(entry.NameEs), StringComparison.Ordinal) ||
+                (Normalize(entry.NameEs) is { Length: > 0 } nameEs && needle.Contains(nameEs, StringComparison.Ordinal)) ||
                 entry.AliasesEs.Any(a =>
                     Normalize(a) == needle ||
                     needle.Contains(Normalize(a), StringComparison.Ordinal) ||
@@ -224,7 +224,7 @@ public sealed class ServiceRepository
         var fromCatalog = catalog
             .Where(s =>
                 Normalize(s.CategoryName).Contains(needle, StringComparison.Ordinal) ||
-                needle.Contains(Normalize(s.CategoryName), StringComparison.Ordinal) ||
+                (Normalize(s.CategoryName) is { Length: > 0 } category && needle.Contains(category, StringComparison.Ordinal)) ||
                 Normalize(s.Name).Contains(needle, StringComparison.Ordinal) ||
                 IsCategoryAlias(needle, s))
             .OrderBy(s => s.SortOrder)
@@ -240,7 +240,7 @@ public sealed class ServiceRepository
             if (Normalize(catKey) == needle ||
                 Normalize(cat.NameEs) == needle ||
                 needle.Contains(Normalize(catKey), StringComparison.Ordinal) ||
-                needle.Contains(Normalize(cat.NameEs), StringComparison.Ordinal))
+                (Normalize(cat.NameEs) is { Length: > 0 } catEs && needle.Contains(catEs, StringComparison.Ordinal)))
             {
                 // Returns Spanish type names. GetCategoryPriceRange resolves these again through
                 // GetServiceByName's alias matching.

@@ -125,6 +125,8 @@ public class SpeechTests
                 new() { Id = "s1", Name = "Gel Manicure", Price = 35m, CategoryId = "c1", Active = true, Description = "shaping, cuticle care and gel polish" },
                 new() { Id = "s2", Name = "Deluxe Pedicure", Price = 52.5m, CategoryId = "c2", Active = true, SortOrder = 1 },
                 new() { Id = "s3", Name = "Classic Pedicure", Price = 30m, CategoryId = "c2", Active = true, SortOrder = 2 },
+                // No category: listed under none.
+                new() { Id = "s4", Name = "Nail Art", Price = 5m, Active = true, SortOrder = 3 },
             };
         });
         var services = new ServiceCollection().AddSingleton<ISettingsService>(settings).BuildServiceProvider();

@@ -88,7 +88,7 @@ public static class NameExtractor
         // Drops leftover lead-in words that are not whole prefixes, e.g. "is maria" after a noise
         // word was removed.
         while (words.Count > 0 &&
-               words[0].ToLowerInvariant() is "my" or "is" or "am" or "me" or "name" or "this" or "call" or "i'm" or "i")
+               words[0].ToLowerInvariant() is "my" or "is" or "am" or "me" or "name" or "this" or "call" or "i'm" or "it's" or "i")
             words.RemoveAt(0);
 
         if (words.Count == 0) return string.Empty;
@@ -136,7 +136,9 @@ public static class NameExtractor
                 return true;
         }
 
-        var words = normalized.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        // Words keep their apostrophes here, so a contraction such as "it's" stays one word and is
+        // not counted as the prompt word "it".
+        var words = Regex.Replace(raw.ToLowerInvariant(), @"[^\p{L}']+", " ").Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // With three or more words, it is a prompt when at least half are prompt or noise words;
         // for example 2 of 4 counts.
         if (words.Length >= 3 && words.Count(w => PromptWords.Contains(w) || NoiseWords.Contains(w)) * 2 >= words.Length)

@@ -33,6 +33,7 @@ public class VoiceInputTests
     [InlineData("my name is maria garcia", "Maria Garcia")]
     [InlineData("Hi, I'm John.", "John")]
     [InlineData("what's your name", "")]
+    [InlineData("Hi, it's Ana", "Ana")]
     [InlineData("ana tsoy garcia", "Ana Tsoy Garcia")]
     public void NameIsTakenOutOfASentence(string sentence, string name) =>
         Assert.Equal(name, NameExtractor.Extract(sentence));

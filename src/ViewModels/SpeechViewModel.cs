@@ -158,10 +158,13 @@ public partial class SpeechViewModel : ObservableObject
                 SpeechGuard.Instance.BeginListening();
             // While the kiosk is talking, only phrases the router accepts as interrupt candidates
             // get through; anything else is treated as likely echo of the prompt and discarded.
+            var bargeIn = false;
             if (SpeechGuard.Instance.IsKioskSpeaking || _speech.IsSpeaking || IsSpeaking)
             {
                 if (!SalonIntentRouter.Instance.IsInterruptCandidate(text))
                     return;
+                // Read before Interrupt, which clears the prompt flag.
+                bargeIn = _promptActive;
                 // Interrupt failures are swallowed so the recognized text is still processed;
                 // ForceClearMute then runs so the guard does not keep the mic muted after the
                 // prompt was cut off.
@@ -200,9 +203,9 @@ public partial class SpeechViewModel : ObservableObject
             }
             else
             {
-                // A barge-in is reported at most once per prompt: the flag is cleared before
-                // raising the event, and SpeakAsync or the SpeechStarted handler sets it again.
-                if (_promptActive)
+                // A barge-in is speech that cut into a prompt, reported at most once per prompt:
+                // Interrupt cleared the flag, and SpeakAsync or the SpeechStarted handler sets it again.
+                if (bargeIn)
                 {
                     _promptActive = false;
                     BargeInDetected?.Invoke(this, EventArgs.Empty);
@@ -210,8 +213,13 @@ public partial class SpeechViewModel : ObservableObject
                 await ProcessIntentAsync(text);
             }
         }
-        catch
+        catch (OperationCanceledException)
         {
+        }
+        catch (Exception ex)
+        {
+            SetOnUi(() => LastError = "Sorry, I didn't catch that. Say it once more, or use the screen.");
+            SpeechError?.Invoke(this, ex.Message);
         }
     }
 

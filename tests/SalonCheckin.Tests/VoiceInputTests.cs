@@ -33,8 +33,42 @@ public class VoiceInputTests
     [InlineData("my name is maria garcia", "Maria Garcia")]
     [InlineData("Hi, I'm John.", "John")]
     [InlineData("what's your name", "")]
+    [InlineData("Hi, it's Ana", "Ana")]
+    [InlineData("ana tsoy garcia", "Ana Tsoy Garcia")]
     public void NameIsTakenOutOfASentence(string sentence, string name) =>
         Assert.Equal(name, NameExtractor.Extract(sentence));
+
+    [Fact]
+    public void NameSaidTwiceWithItsLeadInIsKeptAndTeachesNothing()
+    {
+        var names = new NameExtractorService(new SpeechLearningStoreService());
+        Assert.Equal("Ana", names.ExtractName("my name is ana my name is ana"));
+        // The next guest's name is no learned lead-in or filler.
+        Assert.Equal("Ana Ruiz", names.ExtractName("my name is ana ruiz"));
+        // A lead-in counts only as whole words: "soy" inside "tsoy" cuts nothing.
+        Assert.Equal("Ana Tsoy Garcia", names.ExtractName("ana tsoy garcia"));
+    }
+
+    [Fact]
+    public void NamesFileThatCannotBeReadIsNotWrittenOver()
+    {
+        var store = NameJsonStore.Instance;
+        var path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SalonCheckin", "names.json");
+        const string typo = "[\"Ana Lopez\", \"Beatriz\",]";
+        File.WriteAllText(path, typo);
+
+        store.Reload();
+        store.TryAdd("Carmen");
+        Assert.Equal(typo, File.ReadAllText(path));
+    }
+
+    [Fact]
+    public void SpokenAddOnMatchesOnNameWordsNotOnSingleLetters()
+    {
+        var shown = new[] { new UpsellService { Id = "paraffin", Name = "Paraffin Treatment" } };
+        Assert.Null(UpsellService.FindBySpokenName("a gel manicure please", shown));
+        Assert.Same(shown[0], UpsellService.FindBySpokenName("add paraffin", shown));
+    }
 
     [Theory]
     [InlineData("Go back to phone.", SpeechIntentType.GoBack, null)]

@@ -505,12 +505,20 @@ public class DeskLanClientTests
         var deskUrl = $"http://127.0.0.1:{port}";
         var (client, settings) = moved ? Start($"http://127.0.0.1:{LocalCloudServer.FreePort()}", "2222") : Start(deskUrl, "1111");
         using var beacons = new CancellationTokenSource(TimeSpan.FromSeconds(10));
-        _ = SendBeaconsAsync(port, "2222", beacons.Token);
+        var sending = SendBeaconsAsync(port, "2222", beacons.Token);
+        try
+        {
+            Assert.Null(await client.GetProfileAsync("SUNNY01", CancellationToken.None));
+            SetWindow(client, "_downUntilUtc", DateTime.UtcNow.AddSeconds(-1));
 
-        Assert.Null(await client.GetProfileAsync("SUNNY01", CancellationToken.None));
-        SetWindow(client, "_downUntilUtc", DateTime.UtcNow.AddSeconds(-1));
-
-        Assert.Equal("Sunny Nails", (await client.GetProfileAsync("SUNNY01", CancellationToken.None))?.SalonName);
-        Assert.Equal((deskUrl, "2222"), (settings.Current.DeskLanUrl, settings.Current.DeskLanPin));
+            Assert.Equal("Sunny Nails", (await client.GetProfileAsync("SUNNY01", CancellationToken.None))?.SalonName);
+            Assert.Equal((deskUrl, "2222"), (settings.Current.DeskLanUrl, settings.Current.DeskLanPin));
+        }
+        finally
+        {
+            // A beacon still sent after this row would point the next row at this row's closed desk.
+            beacons.Cancel();
+            await sending;
+        }
     }
 }

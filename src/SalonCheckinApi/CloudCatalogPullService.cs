@@ -464,7 +464,7 @@ public sealed class CloudCatalogPullService
                 Id = id,
                 Name = name,
                 Icon = icon,
-                SortOrder = settings.Categories.Count + 1,
+                SortOrder = settings.Categories.Select(c => c.SortOrder).DefaultIfEmpty().Max() + 1,
                 Active = true
             });
         }

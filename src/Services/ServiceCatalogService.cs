@@ -115,15 +115,15 @@ public sealed class ServiceCatalogService : IServiceCatalogService
             return false;
         }
 
-        // The new category sorts after everything already present: SortOrder is the count before
-        // adding plus one.
+        // The new category sorts after everything already present: SortOrder is the highest in
+        // use plus one, which a deleted category may have left above the count.
         settings.Categories ??= new List<CategoryDefinition>();
         settings.Categories.Add(new CategoryDefinition
         {
             Id = name,
             Name = name,
             Icon = icon,
-            SortOrder = settings.Categories.Count + 1,
+            SortOrder = settings.Categories.Select(c => c.SortOrder).DefaultIfEmpty().Max() + 1,
             Active = true
         });
         return true;

@@ -81,8 +81,7 @@ public partial class App : Application
         // network problem at startup does not keep the UI from showing.
         try
         {
-            var salonId = _services.GetRequiredService<ISettingsService>().Current.SalonId;
-            await SubscriptionCoordinator.SyncAsync(salonId);
+            await SubscriptionCoordinator.SyncAsync(_services.GetRequiredService<ISettingsService>().Current.SalonId);
         }
         catch
         {
@@ -137,8 +136,7 @@ public partial class App : Application
                 return;
             }
 
-            var vm = _services?.GetService<AppStateViewModel>();
-            vm?.CheckInactivityTimeout();
+            _services?.GetService<AppStateViewModel>()?.CheckInactivityTimeout();
         };
         _inactivityTimer.Start();
     }
@@ -219,10 +217,9 @@ public partial class App : Application
         };
         _catalogPullTimer.Tick += (_, _) =>
         {
-            var vm = _services?.GetService<AppStateViewModel>();
             // Catalog pulls are skipped while an admin is signed in, so cloud data does not
             // overwrite services or categories being edited on the kiosk.
-            if (vm?.IsAdminMode == true)
+            if (_services?.GetService<AppStateViewModel>()?.IsAdminMode == true)
             {
                 return;
             }

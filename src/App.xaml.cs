@@ -330,8 +330,8 @@ public partial class App : Application
     protected override void OnExit(ExitEventArgs e)
     {
         (_services?.GetService<ISpeechService>() as IDisposable)?.Dispose();
-        (_services?.GetService<IMotionService>() as IDisposable)?.Dispose();
-        (_services?.GetService<HttpClient>() as IDisposable)?.Dispose();
+        _services?.GetService<IMotionService>()?.Dispose();
+        _services?.GetService<HttpClient>()?.Dispose();
         // Timers are stopped before the provider is disposed, so a late tick cannot resolve
         // services from a disposed container.
         if (_inactivityTimer is not null)

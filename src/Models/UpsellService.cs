@@ -148,8 +148,8 @@ public class UpsellService
     {
         // Punctuation becomes spaces and runs of spaces collapse, so "Hot-Stone  Massage!" becomes
         // "hot stone massage".
-        var sb = new string(value.ToLowerInvariant().Select(ch => char.IsLetterOrDigit(ch) ? ch : ' ').ToArray());
-        return string.Join(' ', sb.Split(' ', StringSplitOptions.RemoveEmptyEntries));
+        var spaced = new string(value.ToLowerInvariant().Select(ch => char.IsLetterOrDigit(ch) ? ch : ' ').ToArray());
+        return string.Join(' ', spaced.Split(' ', StringSplitOptions.RemoveEmptyEntries));
     }
 
     /// <summary>

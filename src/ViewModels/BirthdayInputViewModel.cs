@@ -48,7 +48,7 @@ public partial class BirthdayInputViewModel : PageViewModelBase
         UpdateLabel();
     }
 
-    // KBD-2: External setter for keyboard-pop flow. Sets month, rebuilds the
+    // External setter for keyboard-pop flow. Sets month, rebuilds the
     // day list for that month, then selects the day if it fits the month,
     // otherwise clears the day. No-op if the month is out of range.
     public void SetMonthDay(int month, int day)

@@ -40,9 +40,9 @@ public partial class TicketPrintViewModel : PageViewModelBase
         ServiceName = session.SelectedService?.Name ?? string.Empty;
         decimal servicePrice = session.SelectedService?.Price ?? 0;
         var upsells = session.SelectedUpsells;
-        // Despite its name, this is the ticket total: service price plus all add-ons, e.g. 40.00 +
+        // The ticket total: service price plus all add-ons, e.g. 40.00 +
         // 15.00 = 55.00. TotalPrice displays it.
-        decimal upsellTotal = servicePrice + session.UpsellTotal;
+        decimal ticketTotal = servicePrice + session.UpsellTotal;
         // Add-on minutes count toward the duration, e.g. 45 + 15 = 60 min, while ServiceMeta shows
         // only the base service price next to it.
         int duration = (session.SelectedService?.DurationMinutes ?? 0) + session.UpsellExtraMinutes;
@@ -57,7 +57,7 @@ public partial class TicketPrintViewModel : PageViewModelBase
         WaitMessage = session.SelectedTechnician is null
             ? "Technician assigned at the salon"
             : $"Estimated wait: ~{session.EstimatedWaitMinutes} minutes";
-        TotalPrice = upsellTotal.ToString("C");
+        TotalPrice = ticketTotal.ToString("C");
         BarcodeImage = barcode;
         StatusText = "Printing your ticket… Thank you for visiting!";
     }

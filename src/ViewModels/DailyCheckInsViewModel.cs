@@ -518,7 +518,7 @@ public partial class DailyCheckInsViewModel : PageViewModelBase
     /// </summary>
     private static List<CheckInRecord> DeduplicateByTicket(IEnumerable<CheckInRecord> records)
     {
-        var deduped = records
+        return records
             .GroupBy(r =>
             {
                 if (!string.IsNullOrWhiteSpace(r.TicketNumber))
@@ -531,7 +531,6 @@ public partial class DailyCheckInsViewModel : PageViewModelBase
                 .First())
             .OrderByDescending(r => r.Timestamp)
             .ToList();
-        return deduped;
     }
 
     /// <summary>

@@ -282,10 +282,9 @@ public partial class SetupGuideViewModel : PageViewModelBase
 
             for (var i = 0; i < filterInfoCollection.Count; i++)
             {
-                var filterName = filterInfoCollection[i].Name;
                 // Index is the device's position in this enumeration, and the motion options store
                 // it.
-                Cameras.Add(new CameraChoice(i, filterName));
+                Cameras.Add(new CameraChoice(i, filterInfoCollection[i].Name));
             }
         }
         catch
@@ -302,11 +301,10 @@ public partial class SetupGuideViewModel : PageViewModelBase
         // Match the saved camera by name (ignoring case) first, as the motion detector does, then by
         // DirectShow enumeration index, and otherwise use the first camera. An index can point at a
         // different device after cameras are plugged or unplugged.
-        var match = Cameras.FirstOrDefault(c =>
-                        string.Equals(c.Name, _motionOptions.MotionCameraName, StringComparison.OrdinalIgnoreCase))
-                    ?? Cameras.FirstOrDefault(c => c.Index == _motionOptions.MotionCameraIndex)
-                    ?? Cameras[0];
-        SelectedCamera = match;
+        SelectedCamera = Cameras.FirstOrDefault(c =>
+                             string.Equals(c.Name, _motionOptions.MotionCameraName, StringComparison.OrdinalIgnoreCase))
+                         ?? Cameras.FirstOrDefault(c => c.Index == _motionOptions.MotionCameraIndex)
+                         ?? Cameras[0];
     }
 
     private void RefreshLanDisplay()

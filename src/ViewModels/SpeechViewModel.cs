@@ -108,8 +108,7 @@ public partial class SpeechViewModel : ObservableObject
 
     private static void SetOnUi(Action action)
     {
-        var app = Application.Current;
-        var dispatcher = app?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         // With no application or dispatcher, or when already on the UI thread, the action runs
         // inline.
         if (dispatcher is null || dispatcher.CheckAccess())

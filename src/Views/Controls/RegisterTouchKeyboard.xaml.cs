@@ -26,7 +26,7 @@ public partial class RegisterTouchKeyboard : UserControl
     private bool _replaceNext;
     private bool _capsLock;
     private bool _shiftOnce;
-    private DependencyPropertyDescriptor? _passwordCharDesc;
+    private DependencyPropertyDescriptor? _revealDescriptor;
 
     public RegisterTouchKeyboard()
     {
@@ -212,16 +212,16 @@ public partial class RegisterTouchKeyboard : UserControl
     private void AttachSecretWatch(TextBox box)
     {
         // Watches the reveal property so the masked preview refreshes while the pad is open.
-        _passwordCharDesc = DependencyPropertyDescriptor.FromProperty(KioskField.RevealProperty, typeof(TextBox));
-        _passwordCharDesc?.AddValueChanged(box, OnSecretChanged);
+        _revealDescriptor = DependencyPropertyDescriptor.FromProperty(KioskField.RevealProperty, typeof(TextBox));
+        _revealDescriptor?.AddValueChanged(box, OnSecretChanged);
     }
 
     private void DetachSecretWatch()
     {
-        if (_target is not null && _passwordCharDesc is not null)
-            _passwordCharDesc.RemoveValueChanged(_target, OnSecretChanged);
+        if (_target is not null && _revealDescriptor is not null)
+            _revealDescriptor.RemoveValueChanged(_target, OnSecretChanged);
 
-        _passwordCharDesc = null;
+        _revealDescriptor = null;
     }
 
     private void OnSecretChanged(object? sender, EventArgs e)

@@ -142,7 +142,7 @@ public sealed class AppointmentVisitOverride
         if (AudioFilter.IsTextEcho(text, _speech?.LastSpoken))
             return true;
         // Unrecognised text returns false so other handlers can still use it.
-        if (!AppointmentVisitReply.TryApply(text, out var reply))
+        if (!AppointmentVisitReply.TryParse(text, out var reply))
             return false;
 
         if (reply == AppointmentReply.Yes)
@@ -199,16 +199,16 @@ public sealed class AppointmentVisitOverride
         if (_app is null || _screenDone)
             return;
         // Never open the hold screen over the confirm sheet / ticket.
-        var route = _app.CurrentState;
-        if (route is SalonCheckin.State.AppState.Confirmation or SalonCheckin.State.AppState.PrintTicket)
+        var state = _app.CurrentState;
+        if (state is SalonCheckin.State.AppState.Confirmation or SalonCheckin.State.AppState.PrintTicket)
             return;
         // Awaited, so the state may have moved on; identity and route are checked again
         // afterwards.
         await DetectAsync();
         if (_screenDone || !IdentityReady() || ActiveMatch is null)
             return;
-        route = _app.CurrentState;
-        if (route is SalonCheckin.State.AppState.Confirmation or SalonCheckin.State.AppState.PrintTicket)
+        state = _app.CurrentState;
+        if (state is SalonCheckin.State.AppState.Confirmation or SalonCheckin.State.AppState.PrintTicket)
             return;
         OpenAppointmentScreen();
     }

@@ -34,7 +34,7 @@ public static class AppointmentVisitReply
         return AppointmentReply.Unknown;
     }
 
-    public static bool TryApply(string text, out AppointmentReply reply)
+    public static bool TryParse(string text, out AppointmentReply reply)
     {
         reply = Parse(text);
         return reply is AppointmentReply.Yes or AppointmentReply.No;

@@ -122,6 +122,6 @@ public class VoiceInputTests
     public void AppointmentQuestionIsAnsweredYesOrNo(string reply, AppointmentReply expected)
     {
         Assert.Equal(expected, AppointmentVisitReply.Parse(reply));
-        Assert.Equal(expected != AppointmentReply.Unknown, AppointmentVisitReply.TryApply(reply, out _));
+        Assert.Equal(expected != AppointmentReply.Unknown, AppointmentVisitReply.TryParse(reply, out _));
     }
 }

@@ -47,7 +47,7 @@ public sealed class CheckInFlowOverride
     /// Each scheduled greeting carries a generation number. An older delayed greeting sees that its
     /// number is stale and stays silent.
     /// </summary>
-    private int _suppressGeneration;
+    private int _greetingGeneration;
 
     private CheckInFlowOverride() { }
 
@@ -116,7 +116,7 @@ public sealed class CheckInFlowOverride
             return;
 
         _qrGreetingHandled = true;
-        var gen = System.Threading.Interlocked.Increment(ref _suppressGeneration);
+        var gen = System.Threading.Interlocked.Increment(ref _greetingGeneration);
         _ = SpeakQrGreetingOnceAsync(gen);
     }
 
@@ -139,7 +139,7 @@ public sealed class CheckInFlowOverride
             await Task.Delay(2500).ConfigureAwait(true);
 
             // If a newer greeting was scheduled during the delay, this one gives up.
-            if (generation != System.Threading.Volatile.Read(ref _suppressGeneration))
+            if (generation != System.Threading.Volatile.Read(ref _greetingGeneration))
                 return;
 
             if (app.CurrentState != AppState.ServiceSelection)

@@ -11,7 +11,7 @@ using SalonCheckin.PhoneDetection;
 using SalonCheckin.ViewModels;
 using SalonCheckin.State;
 using SalonCheckin.VoiceSanitizer;
-using VBApp = System.Windows.Application;
+using System.Windows;
 
 namespace SalonCheckin.InputValidationFlow;
 
@@ -112,7 +112,7 @@ public sealed class InputValidationOverride
             or AppState.TechnicianSelection
             or AppState.Confirmation)
         {
-            var disp = VBApp.Current?.Dispatcher;
+            var disp = Application.Current?.Dispatcher;
             if (disp == null)
                 return;
 
@@ -350,7 +350,7 @@ public sealed class InputValidationOverride
             var raw = PhoneSanitizer.Sanitize(app.Session.PhoneInput);
             // An invalid session phone that still sanitizes to 10 digits is kept rather than
             // cleared.
-            if (raw.Length != 10)
+            if (raw.Length != PhoneSanitizer.RequiredLength)
                 app.Session.PhoneInput = string.Empty;
         }
 

@@ -212,13 +212,13 @@ public sealed class UsbScannerInput : IDisposable
     private static int CountKeyboardHidDevices()
     {
         uint size = 0;
-        var rid = (uint)Marshal.SizeOf<RAWINPUTDEVICELIST>();
+        var entrySize = (uint)Marshal.SizeOf<RAWINPUTDEVICELIST>();
         // First call with a null array only reports the device count in size.
-        GetRawInputDeviceList(null, ref size, rid);
+        GetRawInputDeviceList(null, ref size, entrySize);
         if (size == 0) return 0;
 
-        var list = new RAWINPUTDEVICELIST[(int)size];
-        var got = GetRawInputDeviceList(list, ref size, rid);
+        var list = new RAWINPUTDEVICELIST[size];
+        var got = GetRawInputDeviceList(list, ref size, entrySize);
         // The call returns uint.MaxValue on failure; zero entries also means nothing to count.
         if (got == uint.MaxValue || got == 0) return 0;
 

@@ -29,9 +29,9 @@ public sealed class UpsellUiOverride
     private static readonly Thickness CardMargin = new(14);
     private static readonly Thickness PageMargin = new(0);
     private static readonly Thickness ActionPadding = new(28, 18, 28, 18);
-    private const double RouteCardWidth = 360;
-    private const double RouteCardHeight = 180;
-    private const int RouteGridColumns = 3;
+    private const double CardWidth = 360;
+    private const double CardHeight = 180;
+    private const int GridColumns = 3;
 
     private static readonly SolidColorBrush SkipBorderBrush = CreateFrozenBrush(26, 107, 99);
     private static readonly SolidColorBrush SkipForeground = CreateFrozenBrush(26, 107, 99);
@@ -203,7 +203,7 @@ public sealed class UpsellUiOverride
         if ((items.Tag as string) != "UpsellUi.Grid")
         {
             var uniform = new FrameworkElementFactory(typeof(UniformGrid));
-            uniform.SetValue(UniformGrid.ColumnsProperty, RouteGridColumns);
+            uniform.SetValue(UniformGrid.ColumnsProperty, GridColumns);
             uniform.SetValue(FrameworkElement.HorizontalAlignmentProperty,
                 HorizontalAlignment.Center);
             uniform.SetValue(FrameworkElement.VerticalAlignmentProperty,
@@ -216,7 +216,7 @@ public sealed class UpsellUiOverride
         // built before the template swap keeps its old Columns value.
         foreach (var grid in FindVisualChildren<UniformGrid>(items))
         {
-            grid.Columns = RouteGridColumns;
+            grid.Columns = GridColumns;
             grid.HorizontalAlignment = HorizontalAlignment.Center;
         }
     }
@@ -230,12 +230,12 @@ public sealed class UpsellUiOverride
             // Setting Width, Min and Max together pins each card at 360x180, so the grid cannot
             // stretch or shrink it. A row of three with 14 px margins needs about 3 × (360 + 28) =
             // 1164 px.
-            border.Width = RouteCardWidth;
-            border.Height = RouteCardHeight;
-            border.MinWidth = RouteCardWidth;
-            border.MinHeight = RouteCardHeight;
-            border.MaxWidth = RouteCardWidth;
-            border.MaxHeight = RouteCardHeight;
+            border.Width = CardWidth;
+            border.Height = CardHeight;
+            border.MinWidth = CardWidth;
+            border.MinHeight = CardHeight;
+            border.MaxWidth = CardWidth;
+            border.MaxHeight = CardHeight;
             border.Padding = CardPadding;
             border.Margin = CardMargin;
             border.CornerRadius = new CornerRadius(24);
@@ -373,7 +373,7 @@ public sealed class UpsellUiOverride
         // The first DockPanel found anywhere on the page is preferred as the host, and the group
         // is docked to its right edge. Without one, the group is appended to the buttons' former
         // panel.
-        var host = FindVisualChild<DockPanel>(page) ?? (Panel)parent;
+        var host = FindVisualChild<DockPanel>(page) ?? parent;
 
         continueBtn.Margin = new Thickness(0, 0, 32, 0);
         skipBtn.Margin = new Thickness(0);

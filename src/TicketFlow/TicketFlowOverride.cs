@@ -193,11 +193,10 @@ public sealed class TicketFlowOverride
             else
             {
                 var n = TicketGenerator.Next(_settings?.Current.SalonName);
-                var bc = TicketGenerator.ToBarcode(n);
                 var ticket = new Ticket
                 {
                     TicketNumber = n,
-                    BarcodeValue = bc,
+                    BarcodeValue = TicketGenerator.ToBarcode(n),
                     PrintedAt = DateTime.UtcNow
                 };
                 app.Session.Ticket = ticket;

@@ -176,7 +176,7 @@ public sealed class LanClientHost
                 using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(10));
                 var stream = client.GetStream();
                 var head = await ReadHeadAsync(stream, timeout.Token).ConfigureAwait(false);
-                var (status, body) = head is null ? (400, (object)new { error = "Bad request" }) : Answer(head);
+                var (status, body) = head is null ? (400, new { error = "Bad request" }) : Answer(head);
                 var json = JsonSerializer.SerializeToUtf8Bytes(body, Json);
                 var header = Encoding.ASCII.GetBytes(
                     $"HTTP/1.1 {status} {Reason(status)}\r\nContent-Type: application/json; charset=utf-8\r\n" +
@@ -230,7 +230,7 @@ public sealed class LanClientHost
             // A database that can't be read is reported as such, not as a ticket not found.
             try { ticket = LanTicketStore.Find(code); }
             catch (Exception ex) { return (500, new { error = "Ticket lookup failed: " + ex.Message }); }
-            return ticket is null ? (404, new { error = "Ticket not found" }) : (200, (object)ticket);
+            return ticket is null ? (404, new { error = "Ticket not found" }) : (200, ticket);
         }
 
         if (string.Equals(path, "/local/clients", StringComparison.OrdinalIgnoreCase))

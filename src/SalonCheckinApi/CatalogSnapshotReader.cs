@@ -24,8 +24,7 @@ internal static class CatalogSnapshotReader
             {
                 if (!File.Exists(path))
                     continue;
-                var raw = File.ReadAllText(path);
-                var dto = JsonSerializer.Deserialize<CloudSalonProfileDto>(raw, Json);
+                var dto = JsonSerializer.Deserialize<CloudSalonProfileDto>(File.ReadAllText(path), Json);
                 if (dto is null)
                     continue;
                 // A snapshot with no categories, services, technicians or upsells is skipped so an

@@ -220,15 +220,13 @@ public sealed class CloudCatalogPullService
                             }
                         }
 
-                        var categoryId = rawCategoryId;
-
                         return new ServiceDefinition
                         {
                             Id = id,
                             Name = name,
                             Price = x.Price,
                             DurationMinutes = x.DurationMinutes > 0 ? x.DurationMinutes : 60,
-                            CategoryId = categoryId,
+                            CategoryId = rawCategoryId,
                             Description = x.Description ?? "",
                             RecommendedUpsells = s.Upsells.Where(u => string.Equals(u.ServiceId, id, StringComparison.OrdinalIgnoreCase))
                                                          .Select(u => u.Id)

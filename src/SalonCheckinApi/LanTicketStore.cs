@@ -184,8 +184,7 @@ ORDER BY t.Id DESC";
             // Sequences of up to 3 digits must equal the full number. Longer ones may match as a
             // suffix, e.g. "1007" against 11007.
             if (seqDigits.Length <= 3) return want == full;
-            string fullStr = full.ToString();
-            return want == full || fullStr.EndsWith(seqDigits, StringComparison.Ordinal);
+            return want == full || full.ToString().EndsWith(seqDigits, StringComparison.Ordinal);
         }
 
         return false;

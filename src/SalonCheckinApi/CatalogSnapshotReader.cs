@@ -67,7 +67,7 @@ internal static class CatalogSnapshotReader
     /// </summary>
     private static IEnumerable<string> CandidatePaths(string? salonId = null)
     {
-        var cd = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+        var programData = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
         var pub = Environment.GetEnvironmentVariable("PUBLIC");
         // Falls back to the usual public folder when the variable is unset.
         if (string.IsNullOrWhiteSpace(pub))
@@ -76,12 +76,12 @@ internal static class CatalogSnapshotReader
         var safeId = SalonTenant.FileSafeId(salonId);
         if (safeId.Length > 0)
         {
-            yield return Path.Combine(cd, @"bradeFen", $"catalog-snapshot-{safeId}.json");
+            yield return Path.Combine(programData, @"bradeFen", $"catalog-snapshot-{safeId}.json");
             yield return Path.Combine(pub, @"bradeFen", $"catalog-snapshot-{safeId}.json");
             yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"SalonManagement", $"catalog-snapshot-{safeId}.json");
         }
 
-        yield return Path.Combine(cd, @"bradeFen", @"catalog-snapshot.json");
+        yield return Path.Combine(programData, @"bradeFen", @"catalog-snapshot.json");
         yield return Path.Combine(pub, @"bradeFen", @"catalog-snapshot.json");
         yield return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), @"SalonManagement", @"catalog-snapshot.json");
     }

@@ -90,17 +90,17 @@ ORDER BY t.Id DESC";
             using SqliteDataReader r = cmd.ExecuteReader();
             while (r.Read())
             {
-                string tnum = r.IsDBNull(0) ? string.Empty : r.GetString(0);
-                string bc = r.IsDBNull(1) ? string.Empty : r.GetString(1);
-                if (!SameTicket(scan, tnum) && !SameTicket(scan, bc)) continue;
+                string ticketNumber = r.IsDBNull(0) ? string.Empty : r.GetString(0);
+                string barcode = r.IsDBNull(1) ? string.Empty : r.GetString(1);
+                if (!SameTicket(scan, ticketNumber) && !SameTicket(scan, barcode)) continue;
                 // Uses the current time when no check-in time is stored or it can't be parsed.
                 DateTime at = DateTime.Now;
                 if (!r.IsDBNull(6) && DateTime.TryParse(r.GetString(6), CultureInfo.InvariantCulture, DateTimeStyles.AssumeLocal, out DateTime parsed))
                     at = parsed;
                 return new LanTicketDto
                 {
-                    TicketNumber = string.IsNullOrWhiteSpace(tnum) ? scan.Trim() : tnum.Trim(),
-                    BarcodeValue = bc,
+                    TicketNumber = string.IsNullOrWhiteSpace(ticketNumber) ? scan.Trim() : ticketNumber.Trim(),
+                    BarcodeValue = barcode,
                     CustomerName = r.IsDBNull(2) ? "Guest" : r.GetString(2),
                     CustomerPhone = Digits(r.IsDBNull(3) ? null : r.GetString(3)),
                     ServiceName = r.IsDBNull(4) ? string.Empty : r.GetString(4),

@@ -141,7 +141,7 @@ public sealed class BackgroundNameListener
         var candidates = NameJsonStore.Instance.GetNames();
         var result = NameMatcher.FindBest(spoken, candidates);
         // Even when the matcher accepts a name, it must also score at least 0.85 here.
-        if (!result.Accepted || result.Score < 0.85)
+        if (!result.Accepted || result.Score < NameMatcher.AcceptThreshold)
         {
             _lastRejected = spoken;
             _lastRejectedUtc = DateTime.UtcNow;

@@ -250,7 +250,7 @@ public sealed class NamePhoneLiveUpdater
 
         var cleaned = PhoneSanitizer.Sanitize(text);
         // Ten digits is treated as complete; anything from 1 to 9 triggers the re-ask.
-        if (cleaned.Length == 10)
+        if (cleaned.Length == PhoneSanitizer.RequiredLength)
             return;
         if (cleaned.Length == 0)
             return;

@@ -11,7 +11,7 @@ public static class PhoneSanitizer
         var digits = VoiceSanitizer.PhoneSanitizer.Sanitize(raw);
         // Only exactly ten digits get the grouped form; any other length comes back as bare
         // digits.
-        return digits.Length == 10
+        return digits.Length == VoiceSanitizer.PhoneSanitizer.RequiredLength
             ? $"({digits[..3]}) {digits[3..6]}-{digits[6..]}"
             : digits;
     }

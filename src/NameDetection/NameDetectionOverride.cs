@@ -329,10 +329,10 @@ public sealed class NameDetectionOverride
                 // no, or by pressing Continue again with it.
                 _pendingName = match.Name;
                 _phase = Phase.ConfirmName;
-                var phraseKeyboard = app.NamePage.FullName?.Trim() ?? string.Empty;
+                var keyboardText = app.NamePage.FullName?.Trim() ?? string.Empty;
                 // The keyboard text is kept only when it equals the candidate. Otherwise the field
                 // is cleared so it doesn't show text that differs from the name being confirmed.
-                if (!string.Equals(phraseKeyboard, _pendingName, StringComparison.OrdinalIgnoreCase))
+                if (!string.Equals(keyboardText, _pendingName, StringComparison.OrdinalIgnoreCase))
                 {
                     app.NamePage.Clear();
                 }
@@ -343,7 +343,7 @@ public sealed class NameDetectionOverride
                 var confirm = "I couldn't find that name. Is the spelling right? Just say yes or no.";
                 // When the typed text is exactly the candidate, the prompt reads the name back
                 // instead of asking about spelling.
-                if (!string.IsNullOrWhiteSpace(phraseKeyboard) && string.Equals(phraseKeyboard, _pendingName, StringComparison.OrdinalIgnoreCase))
+                if (!string.IsNullOrWhiteSpace(keyboardText) && string.Equals(keyboardText, _pendingName, StringComparison.OrdinalIgnoreCase))
                 {
                     confirm = $"I have your name as {_pendingName}. Does that sound right?";
                 }

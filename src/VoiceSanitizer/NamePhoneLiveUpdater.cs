@@ -288,16 +288,16 @@ public sealed class NamePhoneLiveUpdater
         if (NameExtractor.LooksLikeKioskPrompt(text))
             return false;
 
-        var c = text.Trim().ToLowerInvariant();
-        if (c.Contains("my name", StringComparison.Ordinal) ||
-            c.Contains("i am ", StringComparison.Ordinal) ||
-            c.Contains("i'm ", StringComparison.Ordinal) ||
-            c.Contains("this is ", StringComparison.Ordinal) ||
-            c.Contains("name is", StringComparison.Ordinal) ||
-            c.Contains("check in for", StringComparison.Ordinal) ||
-            c.Contains("check in under", StringComparison.Ordinal) ||
-            c.Contains("me llamo", StringComparison.Ordinal) ||
-            c.Contains("mi nombre", StringComparison.Ordinal))
+        var lower = text.Trim().ToLowerInvariant();
+        if (lower.Contains("my name", StringComparison.Ordinal) ||
+            lower.Contains("i am ", StringComparison.Ordinal) ||
+            lower.Contains("i'm ", StringComparison.Ordinal) ||
+            lower.Contains("this is ", StringComparison.Ordinal) ||
+            lower.Contains("name is", StringComparison.Ordinal) ||
+            lower.Contains("check in for", StringComparison.Ordinal) ||
+            lower.Contains("check in under", StringComparison.Ordinal) ||
+            lower.Contains("me llamo", StringComparison.Ordinal) ||
+            lower.Contains("mi nombre", StringComparison.Ordinal))
         {
             // Repeats the opening prompt check, so a lead-in phrase never rescues kiosk prompt
             // text.

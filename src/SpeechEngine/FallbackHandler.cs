@@ -21,8 +21,7 @@ public sealed class FallbackHandler
     {
         SalonResponseEngine.Instance.EnsureLoaded();
         // Defaults to English when no language is given.
-        var l = string.IsNullOrWhiteSpace(lang) ? "en" : lang;
-        var message = SalonResponseEngine.Instance.FallbackDefault(l);
+        var message = SalonResponseEngine.Instance.FallbackDefault(string.IsNullOrWhiteSpace(lang) ? "en" : lang);
         app.StatusMessage = message;
         app.RecordUserActivity();
         // Stops current speech first; failures while interrupting are ignored so the fallback

@@ -108,10 +108,9 @@ public sealed class NamePhoneLiveUpdater
         ApplyLive(text, isFinal: true);
 
         // Keep existing InputPhone callbacks intact; add one defensive retry path.
-        var d = Application.Current?.Dispatcher;
         // Runs at Background priority so the Send-priority live update from ApplyLive has already
         // applied.
-        d?.BeginInvoke(() => OnFinalPhoneValidationAsync(text), DispatcherPriority.Background);
+        Application.Current?.Dispatcher?.BeginInvoke(() => OnFinalPhoneValidationAsync(text), DispatcherPriority.Background);
     }
 
     private void ApplyLive(string text, bool isFinal)

@@ -154,8 +154,7 @@ public sealed class NameSanitizer
             return;
         if (e.PropertyName is not (nameof(AppStateViewModel.CurrentState) or null or ""))
             return;
-        var st = _app.CurrentState;
-        if (st is AppState.InputName or AppState.CustomerLookup)
+        if (_app.CurrentState is AppState.InputName or AppState.CustomerLookup)
             ApplyToSessionAndPage();
     }
 

@@ -108,10 +108,9 @@ public sealed class NamePhoneLiveUpdater
         ApplyLive(text, isFinal: true);
 
         // Keep existing InputPhone callbacks intact; add one defensive retry path.
-        var d = Application.Current?.Dispatcher;
         // Runs at Background priority so the Send-priority live update from ApplyLive has already
         // applied.
-        d?.BeginInvoke(() => OnFinalPhoneValidationAsync(text), DispatcherPriority.Background);
+        Application.Current?.Dispatcher?.BeginInvoke(() => OnFinalPhoneValidationAsync(text), DispatcherPriority.Background);
     }
 
     private void ApplyLive(string text, bool isFinal)
@@ -250,7 +249,7 @@ public sealed class NamePhoneLiveUpdater
 
         var cleaned = PhoneSanitizer.Sanitize(text);
         // Ten digits is treated as complete; anything from 1 to 9 triggers the re-ask.
-        if (cleaned.Length == 10)
+        if (cleaned.Length == PhoneSanitizer.RequiredLength)
             return;
         if (cleaned.Length == 0)
             return;
@@ -288,16 +287,16 @@ public sealed class NamePhoneLiveUpdater
         if (NameExtractor.LooksLikeKioskPrompt(text))
             return false;
 
-        var c = text.Trim().ToLowerInvariant();
-        if (c.Contains("my name", StringComparison.Ordinal) ||
-            c.Contains("i am ", StringComparison.Ordinal) ||
-            c.Contains("i'm ", StringComparison.Ordinal) ||
-            c.Contains("this is ", StringComparison.Ordinal) ||
-            c.Contains("name is", StringComparison.Ordinal) ||
-            c.Contains("check in for", StringComparison.Ordinal) ||
-            c.Contains("check in under", StringComparison.Ordinal) ||
-            c.Contains("me llamo", StringComparison.Ordinal) ||
-            c.Contains("mi nombre", StringComparison.Ordinal))
+        var lower = text.Trim().ToLowerInvariant();
+        if (lower.Contains("my name", StringComparison.Ordinal) ||
+            lower.Contains("i am ", StringComparison.Ordinal) ||
+            lower.Contains("i'm ", StringComparison.Ordinal) ||
+            lower.Contains("this is ", StringComparison.Ordinal) ||
+            lower.Contains("name is", StringComparison.Ordinal) ||
+            lower.Contains("check in for", StringComparison.Ordinal) ||
+            lower.Contains("check in under", StringComparison.Ordinal) ||
+            lower.Contains("me llamo", StringComparison.Ordinal) ||
+            lower.Contains("mi nombre", StringComparison.Ordinal))
         {
             // Repeats the opening prompt check, so a lead-in phrase never rescues kiosk prompt
             // text.

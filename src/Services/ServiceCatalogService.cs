@@ -34,11 +34,11 @@ public sealed class ServiceCatalogService : IServiceCatalogService
         // Checking first avoids writing settings on every call. The update both adds missing
         // standard categories and prunes stray ones, and then clears the cache because the mapped
         // category names depend on both.
-        if (NeedsAcrylicCategory(current) || NeedsInventedCategoryPrune(current))
+        if (NeedsStandardCategory(current) || NeedsInventedCategoryPrune(current))
         {
             _settings.UpdateSetting(s =>
             {
-                EnsureAcrylicCategory(s);
+                EnsureStandardCategories(s);
                 PruneUnreferencedInventedCategories(s);
             });
             _cache = null;
@@ -55,9 +55,9 @@ public sealed class ServiceCatalogService : IServiceCatalogService
             .ToList());
     }
 
-    private static bool NeedsAcrylicCategory(KioskSettings settings)
+    private static bool NeedsStandardCategory(KioskSettings settings)
     {
-        // Despite its name, this check covers all four standard categories. It also replaces null
+        // This check covers all four standard categories. It also replaces null
         // lists in the settings it is given.
         settings.Categories ??= new List<CategoryDefinition>();
         settings.Services ??= new List<ServiceDefinition>();
@@ -90,7 +90,7 @@ public sealed class ServiceCatalogService : IServiceCatalogService
             || string.Equals(c.Name, categoryName, StringComparison.OrdinalIgnoreCase));
     }
 
-    private static bool EnsureAcrylicCategory(KioskSettings settings)
+    private static bool EnsureStandardCategories(KioskSettings settings)
     {
         var changed = false;
         changed |= EnsureNamedCategory(settings, "Acrylic", "✨");

@@ -29,7 +29,7 @@ public sealed partial class NameExtractorService
         var text = speechText.Trim().ToLowerInvariant();
         // Punctuation other than hyphen and apostrophe becomes a space, so hyphenated and
         // apostrophe names survive.
-        text = StrayWordRegex().Replace(text, " ");
+        text = PunctuationRegex().Replace(text, " ");
         text = WhitespaceRegex().Replace(text, " ").Trim();
         if (text.Length == 0) return string.Empty;
 
@@ -310,7 +310,7 @@ public sealed partial class NameExtractorService
     }
 
     [GeneratedRegex(@"[^\p{L}\p{N}\s\-']")]
-    private static partial Regex StrayWordRegex();
+    private static partial Regex PunctuationRegex();
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex WhitespaceRegex();

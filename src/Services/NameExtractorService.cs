@@ -104,8 +104,7 @@ public sealed partial class NameExtractorService
 
                 _learning.LearnPrefix(candidate);
 
-                var phraseStart = start;
-                var phraseEnd = phraseStart + phraseLen;
+                var phraseEnd = start + phraseLen;
                 var secondStart = IndexOfPhrase(tokens, candidate.Split(' '), phraseEnd);
                 // The words between the first and second copy of a repeated phrase are learned as
                 // fillers; in "i am uh i am ana", "uh" is learned.

@@ -661,19 +661,19 @@ public sealed class SpeechService : ISpeechService, IDisposable
             if (result.Reason == ResultReason.Canceled)
             {
                 var details = SpeechSynthesisCancellationDetails.FromResult(result);
-                var auth = $"{details.ErrorCode} — {details.ErrorDetails}";
+                var errorText = $"{details.ErrorCode} — {details.ErrorDetails}";
                 // A cancellation caused by end of stream, by the token, or by an already published
                 // barge-in counts as success. Returning true here keeps the caller from replaying
                 // the same text through the Windows voice.
                 if (details.Reason == CancellationReason.EndOfStream || token.IsCancellationRequested ||
                     Volatile.Read(ref _bargeInPublished) == 1)
                     return true;
-                if (IsAuthFailure(auth))
+                if (IsAuthFailure(errorText))
                 {
-                    MarkAzureAuthFailed(auth);
+                    MarkAzureAuthFailed(errorText);
                     return false;
                 }
-                SafeHandleError($"TTS failed: {auth}");
+                SafeHandleError($"TTS failed: {errorText}");
                 return false;
             }
 

@@ -157,8 +157,7 @@ public sealed class SpeechService : ISpeechService, IDisposable
 
         try
         {
-            var audioConfig = AudioConfig.FromDefaultMicrophoneInput();
-            _azureRecognizer = new SpeechRecognizer(_recoConfig, audioConfig);
+            _azureRecognizer = new SpeechRecognizer(_recoConfig, AudioConfig.FromDefaultMicrophoneInput());
             _azureRecognizer.Recognizing += OnAzureRecognizing;
             _azureRecognizer.Recognized += OnAzureRecognized;
             _azureRecognizer.Canceled += OnAzureCanceled;

@@ -29,7 +29,7 @@ public sealed partial class NameExtractorService
         var text = speechText.Trim().ToLowerInvariant();
         // Punctuation other than hyphen and apostrophe becomes a space, so hyphenated and
         // apostrophe names survive.
-        text = StrayWordRegex().Replace(text, " ");
+        text = PunctuationRegex().Replace(text, " ");
         text = WhitespaceRegex().Replace(text, " ").Trim();
         if (text.Length == 0) return string.Empty;
 
@@ -104,8 +104,7 @@ public sealed partial class NameExtractorService
 
                 _learning.LearnPrefix(candidate);
 
-                var phraseStart = start;
-                var phraseEnd = phraseStart + phraseLen;
+                var phraseEnd = start + phraseLen;
                 var secondStart = IndexOfPhrase(tokens, candidate.Split(' '), phraseEnd);
                 // The words between the first and second copy of a repeated phrase are learned as
                 // fillers; in "i am uh i am ana", "uh" is learned.
@@ -310,7 +309,7 @@ public sealed partial class NameExtractorService
     }
 
     [GeneratedRegex(@"[^\p{L}\p{N}\s\-']")]
-    private static partial Regex StrayWordRegex();
+    private static partial Regex PunctuationRegex();
 
     [GeneratedRegex(@"\s+")]
     private static partial Regex WhitespaceRegex();
